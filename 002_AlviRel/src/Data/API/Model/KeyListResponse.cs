@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace AlviRel.Data.API.Model
+{
+    public class KeyListResponse : Response
+    {
+        [JsonProperty("keys")]
+        public string[] Keys { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using SQLite;
+
+namespace AlviRel.Data.Database.Model
+{
+    public class DownloadListHiddenItem
+    {
+        [PrimaryKey]
+        public string DownloadId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace AlviRel.Data.Database.Model;
+
+public enum HistoryEntryType
+{
+    TitleGroup,
+    MusicLibraryCollection,
+}

@@ -1,0 +1,10 @@
+namespace AlviRel.Data.Database.Model
+{
+    public enum TitleType
+    {
+        MusicLibrary,
+        AlviRelFile,
+        Silence,
+        AbsolutePath,
+    }
+}

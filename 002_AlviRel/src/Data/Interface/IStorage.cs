@@ -1,0 +1,5 @@
+namespace AlviRel.Data.Interface;
+
+public interface IStorage {
+    ulong GetFreeDiskspace(string path);
+}

@@ -1,0 +1,9 @@
+namespace AlviRel.Model.Legacy.Playlists
+{
+    public enum SourceType
+    {
+        MusicLibrary,
+        AbsoluteFile,
+        AlviRelFile
+    }
+}

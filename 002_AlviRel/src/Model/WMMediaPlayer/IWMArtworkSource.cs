@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+namespace AlviRel.Model.WMMediaPlayer
+{
+    public interface IWMArtworkSource
+    {
+        ImageSource ArtworkImageSource { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace AlviRel.Services.Interface
+{
+    public interface IPushInfoService
+    {
+        bool GetPushNotificationsEnabled();
+    }
+}

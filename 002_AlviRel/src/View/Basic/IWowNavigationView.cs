@@ -1,0 +1,9 @@
+namespace AlviRel.View.Basic
+{
+    public interface IWowNavigationView
+    {
+        bool ShowWowNavigation { get; set; }
+
+        bool ShowMiniPlayer { get; set; }
+    }
+}

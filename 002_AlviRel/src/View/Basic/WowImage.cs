@@ -1,0 +1,14 @@
+using Plugin.FirebasePushNotification.Abstractions;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+
+namespace AlviRel.View.Basic
+{
+    public class WowImage: Image
+    {
+        public WowImage()
+        {
+            
+        }
+    }
+}

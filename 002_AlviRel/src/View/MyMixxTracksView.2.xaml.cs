@@ -1,0 +1,15 @@
+using AlviRel.ViewModel;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using CalneZa.View;
+using AlviRel.Model.Converter;
+using AlviRel.View.Basic;
+using AlviRel.Localization;
+
+namespace AlviRel.View
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class MyMixxTracksView : DSNavigationView, IWowNavigationView
+    {
+    }
+}

@@ -1,0 +1,203 @@
+using System;
+using System.IO;
+using System.Linq;
+using TagLib.Id3v2;
+using AlviRel.Data.Interface;
+using AlviRel.Data.Model;
+using AlviRel.Helpers;
+using TagLib;
+using Xamarin.Forms.Internals;
+
+using Android.Graphics;
+using AlviRel.Model.Extensions;
+using Android.Media;
+
+namespace AlviRel.Droid.Model
+{
+    public class AndroidMetadataReader2 : IMetadataReader
+    {
+        public AudioFileMetadata ReadAudioMetadata(string path)
+        {
+            return ReadAudioMetadata(UriAdditions.UriFromAbsolutePath(path));
+        }
+
+        public AudioFileMetadata ReadAudioMetadata(Uri uri)
+        {
+            if (uri == null)
+                return null;
+            else
+            {
+                if (uri.IsFile)
+                {
+                    try
+                    {
+                        string path = uri.FullPath();
+
+                        AudioFileMetadata metadata = null;
+                        using (TagLib.File file = TagLib.File.Create(path))
+                        {
+                            int bpmNum = 0;
+                            bool isBpmNumValid = false;
+
+                            if (file.GetTag(TagLib.TagTypes.Id3v2) is TagLib.Id3v2.Tag tag)
+                            {
+                                ByteVector bv = new ByteVector();
+                                bv.Add("TBPM");
+                                var bpm = tag.GetTextAsString(bv);
+
+                                bpmNum = bpm != null ? this.ConvertStringToInt(bpm) : 0;
+                                isBpmNumValid = bpm != null;
+                            }
+
+                            metadata = new AudioFileMetadata()
+                            {
+                                Title = file.Tag.Title,
+                                TitleNo = (int)file.Tag.Track,
+                                Album = file.Tag.Album,
+                                Artist = file.Tag.FirstPerformer,
+                                AlbumArtist = file.Tag.FirstAlbumArtist,
+                                Composer = file.Tag.JoinedComposers,
+                                BPM = (int)(isBpmNumValid ? (uint)bpmNum : file.Tag.BeatsPerMinute),
+                                ContainedExplicitBPMValue = isBpmNumValid || file.Tag.BeatsPerMinute != 0,
+                                Duration = file.Properties.Duration.TotalSeconds,
+                                Genre = file.Tag.FirstGenre,
+                                Info = file.Tag.Comment
+                            };
+                        }
+                        return metadata;
+                    }
+                    catch (Exception e)
+                    {
+                        e.LogException();
+                    }
+                }
+            }
+            return null;
+        }
+
+
+        private int ConvertStringToInt(string s)
+        {
+            var digits = new string(s.TakeWhile(char.IsDigit).ToArray());
+
+            try
+            {
+                return int.Parse(digits);
+            }
+            catch (Exception ex)
+            {
+                ex.LogException();
+
+                return 0;
+            }
+        }
+
+
+        public byte[] ReadPreviewImageData(string path)
+        {
+            return ReadPreviewImageData(UriAdditions.UriFromAbsolutePath(path));
+        }
+
+        public byte[] ReadPreviewImageData(Uri uri)
+        {
+            if (uri == null)
+                return null;
+            else
+            {
+                if (uri.IsFile)
+                {
+                    try
+                    {
+                        MediaMetadataRetriever retriever = new MediaMetadataRetriever();
+                        retriever.SetDataSource(uri.FullPath());
+
+                        byte[] data = retriever.GetEmbeddedPicture();
+
+                        return this.ResizedPreviewImage(data);
+                    }
+                    catch (Exception e)
+                    {
+                        e.LogException();
+                    }
+                }
+            }
+            return null;
+        }
+
+        public bool ResizeImage(string inPath, string outPath, int maximumDimension)
+        {
+            try
+            {
+                var bytes = System.IO.File.ReadAllBytes(inPath);
+
+                Bitmap bitmap = BitmapFactory.DecodeByteArray(bytes, 0, bytes.Length);
+                if (bitmap != null)
+                {
+
+                    //resize bitmap to iconsize
+                    var w = (double)bitmap.Width;
+                    var h = (double)bitmap.Height;
+                    var ratio = w / h;
+
+                    int width = maximumDimension, height = (int)(maximumDimension / ratio);
+
+                    if (ratio < 1)
+                    {
+                        width = (int)(maximumDimension * ratio);
+                        height = maximumDimension;
+                    }
+
+                    var resizedBitmap = Bitmap.CreateScaledBitmap(bitmap, width, height, true);
+
+                    using (MemoryStream ms = new MemoryStream())
+                    {
+                        if (outPath.ToLowerInvariant().Contains(".png"))
+                            resizedBitmap.Compress(Bitmap.CompressFormat.Png, 100, ms);
+                        else
+                            resizedBitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, ms);
+
+                        System.IO.File.WriteAllBytes(outPath, ms.ToArray());
+                    }
+
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                ex.LogException();
+            }
+
+            return false;
+        }
+
+        private byte[] ResizedPreviewImage(byte[] data)
+        {
+            if (data == null)
+                return null;
+
+            else
+            {
+                int dimension = 256;
+
+                Bitmap bitmap = BitmapFactory.DecodeByteArray(data, 0, data.Length);
+                if (bitmap != null)
+                {
+                    //make bitmap fit in the square dimension, resize bitmap
+                    var height = (double)bitmap.Height;
+                    var width = (double)bitmap.Width;
+                    var ratio = width / height;
+
+                    var newBitmap = Bitmap.CreateScaledBitmap(bitmap, dimension, (int)((double)dimension / ratio), true);
+
+                    using (MemoryStream ms = new MemoryStream())
+                    {
+                        newBitmap.Compress(Bitmap.CompressFormat.Png, 100, ms);
+
+                        return ms.ToArray();
+                    }
+                }
+                return null;
+            }
+        }
+    }
+}
