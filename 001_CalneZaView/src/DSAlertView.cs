@@ -63,6 +63,14 @@ namespace CalneZa.View
 			return tcs.Task;
 		}
 
+		/// <summary>
+		/// Shows a message with an OK button.
+		/// </summary>
+		public static Task<string> ShowAlert(string message)
+		{
+			return ShowAlert(null, message, "OK", null);
+		}
+
 		public static Task<DSOptionItem> ShowAlert(string title, string message, DSNavigationPage page = null, params DSOptionItem[] optionItems)
 		{
 			var tcs = new TaskCompletionSource<DSOptionItem>(); // Can return a result

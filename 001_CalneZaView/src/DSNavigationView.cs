@@ -22,6 +22,10 @@ namespace CalneZa.View
             this.BackgroundColor = DSColorScheme.DefaultLightBackgroundColor;
         }
 
+        public DSNavigationView(IAsyncDialogTransition transition) : this()
+        {
+        }
+
         public static readonly BindableProperty OnAppearCommandProperty =
               BindableProperty.Create("OnAppearCommand", typeof(object), typeof(DSNavigationView), null);
 

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
-using ManagedBass;
-using AlviRel.Data.API.Service;
 
 namespace AlviRel.Helpers
 {
 	public static class StringAdditions
 	{
-		public static String CreateMD5(String str)
+		public static String CreateMD5(this String str)
 		{
 			using (var md5 = MD5.Create())
 			{
@@ -28,7 +26,7 @@ namespace AlviRel.Helpers
 			}
 		}
 
-		public static bool IsDigitsOrWhitespaceOnly(string str)
+		public static bool IsDigitsOrWhitespaceOnly(this string str)
 		{
 			foreach (char c in str)
 			{
@@ -96,7 +94,7 @@ namespace AlviRel.Helpers
 			return res;
 		}
 
-		public static int CompareVersionString(string s1, string s2)
+		public static int CompareVersionString(this string s1, string s2)
 		{
 			if (s1 == null || s2 == null)
 				return 0;
@@ -136,7 +134,7 @@ namespace AlviRel.Helpers
 			return 0;
 		}
 
-		public static bool StringWordMatchesAnyTokens(string haystack, string[] needles)
+		public static bool StringWordMatchesAnyTokens(this string haystack, string[] needles)
 		{
 			if (haystack == null)
 				return false;
@@ -159,7 +157,7 @@ namespace AlviRel.Helpers
 			return false;
 		}
 
-		public static bool StringWordMatchesAllTokens(string haystack, string[] needles)
+		public static bool StringWordMatchesAllTokens(this string haystack, string[] needles)
 		{
 			if (haystack == null)
 				return false;

@@ -5,12 +5,8 @@ using System.Web;
 
 namespace AlviRel.Helpers
 {
-	public class UriAdditions
+	public static class UriAdditions
 	{
-		public UriAdditions()
-		{
-		}
-
 		public static Uri UriFromAbsolutePath(string path)
 		{
 			if (path == null)
@@ -30,7 +26,7 @@ namespace AlviRel.Helpers
 			return null;
 		}
 
-		public static string FullPath(Uri uri)
+		public static string FullPath(this Uri uri)
 		{
 			if (uri == null || uri.IsFile == false)
 				return "";

@@ -1,5 +1,7 @@
+using System;
 using System.ComponentModel;
 using System.Globalization;
+using Xamarin.Forms;
 
 namespace AlviRel.Localization
 {
@@ -16,8 +18,25 @@ namespace AlviRel.Localization
     // </ResourceDictionary>
     /// </remarks>
     [EditorBrowsable(EditorBrowsableState.Never)]
-    public class Localizer
+    public class Localizer : IValueConverter
     {
         public static CultureInfo Culture = AppResources.Culture;
+
+        public static Localizer Instance = new Localizer();
+
+        public string Localize(string key)
+        {
+            return AppResources.ResourceManager.GetString(key, Culture) ?? key;
+        }
+
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return value == null ? null : Localize(value.ToString());
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

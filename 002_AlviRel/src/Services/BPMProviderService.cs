@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using ManagedBass;
 using ManagedBass.Fx;
 
-using WowMusic.Config;
 using AlviRel.Helpers;
 using AlviRel.Model.Legacy.BPMDatabase;
 using AlviRel.Model.Metadata;

@@ -51,7 +51,7 @@ namespace AlviRel.Data.Database
 			var db = await GetDatabaseConnection().ConfigureAwait(false);
 			var conn = db;
 			var result = await AttemptAndRetry(() =>
-				conn.Table<TargetTempoEntry>().Where(x => x.CollectionIdentifier.Equals(collectionIdentifier)
+				conn.Table<TargetTempoEntry>().Where(x => x.CollectionIdentifier == collectionIdentifier
 					&& x.ItemIdentifier.Equals(itemIdentifier))
 					.ToListAsync()
 			).ConfigureAwait(false);
@@ -72,7 +72,7 @@ namespace AlviRel.Data.Database
 				
 				// Delete existing value if any
 				var result = await AttemptAndRetry(() =>
-					conn.Table<TargetTempoEntry>().Where(x => x.CollectionIdentifier.Equals(collectionIdentifier)
+					conn.Table<TargetTempoEntry>().Where(x => x.CollectionIdentifier == collectionIdentifier
 						&& x.ItemIdentifier.Equals(itemIdentifier))
 						.ToListAsync()
 				).ConfigureAwait(false);

@@ -2,7 +2,6 @@ using SQLite;
 using System;
 using System.Threading.Tasks;
 using AlviRel.Data.Database.Model;
-using AlviRel.Data.Database.Model.Enums;
 using AlviRel.Helpers;
 using System.Linq;
 using System.Collections.Generic;
