@@ -5,12 +5,9 @@
  */
 using AlviRel.Model;
 using AlviRel.ViewModel;
-using WowMusic.Controller;
 using AlviRel.View;
 using CalneZa.View;
 using Acr.UserDialogs;
-using AlviRel.View.Home;
-using AlviRel.Model.Client;
 using AlviRel.View.Basic;
 using AlviRel.Model.WMMediaPlayer;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using AlviRel.Data.Database;
+using AlviRel.Model.WMMediaPlayer;
 using AlviRel.Services;
 
 namespace AlviRel.Data
@@ -19,6 +20,11 @@ namespace AlviRel.Data
 		public static TempoManager Instance { get; } = new TempoManager();
 
 		public event EventHandler<TargetTempoChangedEventArgs> TargetTempoChangedEvent;
+
+		/// <summary>
+		/// The player, told of every tempo set here.
+		/// </summary>
+		public IWMMediaPlayerStorageReceiver Receiver { get; set; }
 
 		public int GetTargetTempo(string collectionIdentifier, string itemIdentifier, Uri source)
 		{
@@ -41,6 +47,7 @@ namespace AlviRel.Data
 		public async Task SetTargetTempoAsync(string collectionIdentifier, string itemIdentifier, int bpm)
 		{
 			await TempoRepository.SaveTargetTempo(collectionIdentifier, itemIdentifier, bpm > 0 ? bpm : (int?)null);
+			Receiver?.NotifyTargetBaseTempoChanged(collectionIdentifier, itemIdentifier, bpm);
 			TargetTempoChangedEvent?.Invoke(this, new TargetTempoChangedEventArgs { ItemIdentifier = itemIdentifier });
 		}
 
@@ -57,9 +64,10 @@ namespace AlviRel.Data
 			return await BPMProviderService.Instance.BpmForTrackAsync(source, identifier, isFreeContent);
 		}
 
-		public Task SetFileTempoAsync(string identifier, int bpm)
+		public async Task SetFileTempoAsync(string identifier, int bpm)
 		{
-			return TempoRepository.SaveFileTempo(identifier, bpm);
+			await TempoRepository.SaveFileTempo(identifier, bpm);
+			Receiver?.NotifyOriginalBpmChanged(identifier, bpm);
 		}
 	}
 }

@@ -121,7 +121,7 @@ namespace AlviRel.Services
 
         public async Task ShowMusicMixFolderOptionsDialogAsync(MusicFolder mixGroup)
         {
-            if (mixGroup.MyFolder.Type == MyWowFolder.FolderType.Main)
+            if (mixGroup.MyFolder.Type == Folder.FolderType.Sub)
             {
                 var move_title = StringAdditions.Translate("MoveToFolder");
                 var delete_title = StringAdditions.Translate("Delete");
@@ -155,9 +155,9 @@ namespace AlviRel.Services
                 return;
 
             MusicFolder rootFolder;
-            if (MusicManager.Instance.Downloads.ContainsSubFolder(folder, recursive:true))
+            if (MusicManager.Instance.Downloads.ContainsSubFolder(folder, recursiveSearch:true))
                 rootFolder = MusicManager.Instance.Downloads;
-            else if (MusicManager.Instance.MyMixxRootFolder.ContainsSubFolder(folder, recursive: true))
+            else if (MusicManager.Instance.MyMixxRootFolder.ContainsSubFolder(folder, recursiveSearch: true))
                 rootFolder = MusicManager.Instance.MyMixxRootFolder;
             else
                 rootFolder = MusicManager.Instance.Playlists;
@@ -281,7 +281,7 @@ namespace AlviRel.Services
             if (parentGroup == null)
                 return;
 
-            var rootFolder = MusicManager.Instance.Downloads.ContainsMusicMix(mix, recursive: true) ? MusicManager.Instance.Downloads : MusicManager.Instance.Playlists;
+            var rootFolder = MusicManager.Instance.Downloads.ContainsMusicMix(mix, recursiveSearch: true) ? MusicManager.Instance.Downloads : MusicManager.Instance.Playlists;
             var newParent = await FolderSelectView.ShowDialogAsync(mix.Name, StringAdditions.Translate("MoveToSubtitle"), rootFolder);
 
             if (newParent != null && newParent != parentGroup)

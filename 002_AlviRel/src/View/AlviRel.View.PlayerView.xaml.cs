@@ -1,5 +1,3 @@
-using CalneZa.EventArguments;
-using CalneZa.Extension;
 using CalneZa.View;
 using AlviRel.View.Basic;
 using Xamarin.Forms;
@@ -11,6 +9,14 @@ namespace AlviRel.View
 	[XamlFilePath("View/PlayerView.xaml")]
 	public partial class PlayerView : DSNavigationView, IWowNavigationView
 	{
+		private StackLayout WrapperStack;
+		private Label PositionLabel;
+		private Label RemainingLabel;
+		private WowWaveformSlider WaveformSlider;
+		private DSTableView ListView;
+		private StackLayout BottomButtonsLayout;
+		private StackLayout BottomButtonsTinyLayout;
+
 		private void __InitComponentRuntime()
 		{
 			Xamarin.Forms.Xaml.Extensions.LoadFromXaml(this, typeof(PlayerView));

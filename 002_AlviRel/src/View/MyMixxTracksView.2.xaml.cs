@@ -8,7 +8,6 @@ using AlviRel.Localization;
 
 namespace AlviRel.View
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MyMixxTracksView : DSNavigationView, IWowNavigationView
     {
     }

@@ -1,33 +1,13 @@
-using CalneZa.Helper.TimeDate;
 using CalneZa.View;
-using Wave.Client;
-using Wave.Client.Model;
-using Wave.Utils.Enum;
-using WowMusic.Helper;
 using Plugin.FirebasePushNotification;
-using AlviRel.Model.Helper;
-using AlviRel.ViewModel.Setting;
-using WowMusic.Mod.Helper.Cache;
 using AlviRel.View.Basic;
-using AlviRel.ViewModel.MyMixx;
-using AlviRel.ViewModel.TrackPlaylist;
-using AlviRel.ViewModel.Global;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace AlviRel.View
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
-    [XamlFilePath("View/MyMixxTracksView.xaml")]
     public partial class MyMixxTracksView : DSNavigationView, IWowNavigationView
     {
-               
-        public MyMixxTracksView()
-        {
-           
-            InitializeComponent();
-        }
-
         private IValueConverter GetConverter(string key)
         {
             if (Resources != null && Resources.TryGetValue(key, out var value))

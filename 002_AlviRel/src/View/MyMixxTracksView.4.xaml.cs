@@ -33,7 +33,7 @@ namespace AlviRel.View
                 LineBreakMode = LineBreakMode.TailTruncation,
                 TextColor = Color.White,
                 FontSize = 18,
-                FontFamily = (string)FindResource("NormalBoldFont"),
+                FontFamily = (string)(OnPlatform<string>)FindResource("NormalBoldFont"),
                 VerticalTextAlignment = TextAlignment.Center
             };
             name.SetBinding(Label.TextProperty, "Name");

@@ -1,6 +1,4 @@
-using CalneZa.Constant;
 using CalneZa.View;
-using WowMusic.Constant;
 using AlviRel.Localization;
 using AlviRel.View.Basic;
 using AlviRel.ViewModel;

@@ -1,10 +1,8 @@
 using CalneZa.View;
 using System;
 using AlviRel.Localization;
-using WowMusic.Modal;
 using AlviRel.Model;
 using AlviRel.ViewModel;
-using AlviRel.ViewModel.Basic;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

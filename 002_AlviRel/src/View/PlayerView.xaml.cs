@@ -2,8 +2,6 @@ using System;
 using CalneZa.Model;
 using AlviRel.ViewModel;
 using Xamarin.Forms;
-using AlviRel.ViewModel.Shared;
-using AlviRel.View.Shared;
 using AlviRel.Model.WMMediaPlayer;
 using CalneZa.View;
 using AlviRel.View.Basic;

@@ -25,7 +25,7 @@ namespace AlviRel.View
         {
             base.OnAppear();
 
-            if((Application.Current as App).IsTablet())
+            if((Xamarin.Forms.Application.Current as App).IsTablet())
             {
                 MessageLabel.FontSize = 20;
             }

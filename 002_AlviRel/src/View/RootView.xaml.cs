@@ -5,7 +5,6 @@ using AlviRel.ViewModel;
 using AlviRel.Localization;
 using CalneZa.View;
 using AlviRel.Data;
-using CalneZa.ViewModel;
 using AlviRel.View.Basic;
 using AlviRel.Data.Model;
 using AlviRel.Data.MusicLibrary;

@@ -4,7 +4,6 @@
  */
 using System;
 using System.Threading.Tasks;
-using CalneZa.Utility;
 using CalneZa.View;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -3,7 +3,6 @@
  * own view model and binds to it, so this class only sets navigation-view properties after the
  * markup loads.
  */
-using CalneZa.ViewModel;
 using AlviRel.ViewModel;
 using CalneZa.View;
 using AlviRel.View.Basic;

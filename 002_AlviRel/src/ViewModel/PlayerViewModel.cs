@@ -280,7 +280,7 @@ namespace AlviRel.ViewModel {
                 var playingCollection = PlayerManager.Instance.GetPlayingCollection();
                 if (playingCollection is MusicMix mix) {
                     CoverImageSource = ArtworkManager.GetMusicMixArtwork(mix);
-                } else if (playingCollection is MusicLibrary.ILibraryCollection collection) {
+                } else if (playingCollection is Data.MusicLibrary.ILibraryCollection collection) {
                     CoverImageSource = ArtworkManager.GetLibraryCollectionArtwork(collection);
                 }
             }

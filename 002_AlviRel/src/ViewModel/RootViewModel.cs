@@ -37,7 +37,7 @@ namespace AlviRel.ViewModel
 
         #endregion Commands
 
-        public ObservableRangeCollection<object> Recents { get; set; } = new ObservableRangeCollection<object>();
+        public DSObservableRangeCollection<object> Recents { get; set; } = new DSObservableRangeCollection<object>();
 
         public RootViewModel()
         {
@@ -126,7 +126,7 @@ namespace AlviRel.ViewModel
                 return;
             }
 
-            if (historyItem is MusicLibrary.ILibraryCollection collection)
+            if (historyItem is Data.MusicLibrary.ILibraryCollection collection)
             {
                 PlayerManager.Instance.Play(collection);
                 NavigationService.Instance.OpenPlayer();

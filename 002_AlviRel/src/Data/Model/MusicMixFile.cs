@@ -25,6 +25,11 @@ namespace AlviRel.Data.Model
 			get { return (MusicManager.Instance.MusicMixForFile(this)?.MusicFiles.IndexOf(this) ?? -1) + 1; }
 		}
 
+		public bool IsPlaying
+		{
+			get { return PlayerManager.Instance.GetPlayingItem() == this; }
+		}
+
 		/// <summary>
 		/// Downloaded files lie in the music directory under their id; library and absolute titles at
 		/// their native path; a silence has no source.

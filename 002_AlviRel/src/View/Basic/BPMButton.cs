@@ -1,8 +1,6 @@
 using ManagedBass;
 using System;
 using System.Collections.Generic;
-using WowMusic.Database.Implementation;
-using WowMusic.Database.Model;
 using Xamarin.Forms;
 
 namespace AlviRel.View.Basic

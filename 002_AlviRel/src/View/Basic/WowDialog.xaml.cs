@@ -15,11 +15,11 @@ namespace AlviRel.View.Basic
            return await ShowActionsAlertAsync(title, message, new string[] { action }, titleFontFamily, messageFontFamily, true, messageAlignment) == action;
         }
 
-        public static async Task<string> ShowActionsAlertAsync(string title, string message, string[] actions, string titleFontFamily = null, string messageFontFamily = null, bool cancelButtonVisible = true, Xamarin.Forms.TextAlignment messageAlignment = Xamarin.Forms.TextAlignment.Center)
+        public static async Task<string> ShowActionsAlertAsync(string title, string message, string[] actions, string titleFont = null, string subtitleFont = null, bool isCancelable = true, Xamarin.Forms.TextAlignment textAlignment = Xamarin.Forms.TextAlignment.Center)
         {
             var tcs = new TaskCompletionSource<string>();
 
-            var v = new WowDialog { Title = title, Message = message, Actions = actions, AttachedObject = tcs, TitleFontFamily = titleFontFamily, MessageFontFamily = messageFontFamily, MessageAlignment = messageAlignment, CancelButtonVisible = cancelButtonVisible };
+            var v = new WowDialog { Title = title, Message = message, Actions = actions, AttachedObject = tcs, TitleFontFamily = titleFont, MessageFontFamily = subtitleFont, MessageAlignment = textAlignment, CancelButtonVisible = isCancelable };
 
             v.OnAction = async (alert, attachment) =>
             {

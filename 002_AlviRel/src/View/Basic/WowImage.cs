@@ -1,4 +1,3 @@
-using Plugin.FirebasePushNotification.Abstractions;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 

@@ -1,8 +1,6 @@
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using WowMusic.Util;
-using WowMusic.Bean;
 using AlviRel.ViewModel;
 using Acr.UserDialogs;
 

@@ -14,6 +14,14 @@ namespace AlviRel.View.Basic
     {
         DSNavigationView _currentView;
         List<DSNavigationView> Views { get; set; }
+        Color _barSelectedBackgroundColor;
+        Color _barItemTextColor;
+
+        public WowTabView()
+        {
+            InitializeComponent();
+            Views = new List<DSNavigationView>();
+        }
 
         public override void OnAppear()
         {

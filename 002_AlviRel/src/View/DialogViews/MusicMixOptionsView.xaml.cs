@@ -46,6 +46,7 @@ namespace AlviRel.View.DialogViews
 
         void TitleEntry_Completed(System.Object sender, System.EventArgs e)
         {
+            (BindingContext as MusicMixOptionsViewModel)?.SaveNameCommand?.Execute(null);
         }
 
         void TitleEntry_TextChanged(System.Object sender, Xamarin.Forms.TextChangedEventArgs e)

@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using AlviRel.View.Basic;
 using AlviRel.ViewModel.NavigationViewModels;
-using AlviRel.ViewModel.BaseViewModels;
 using CalneZa.View;
 
 namespace AlviRel.View.NavigationViews

@@ -1,15 +1,8 @@
-using CalneZa.IO;
 using CalneZa.View;
 using AlviRel.Localization;
 using AlviRel.Model.Converter;
-using AlviRel.Model.DataTemplates;
-using AlviRel.Model.DataTypes;
-using AlviRel.Model.DialogService;
-using AlviRel.Model.Modules;
-using AlviRel.Model.Modules.Observable;
 using AlviRel.View.Basic;
 using AlviRel.ViewModel;
-using AlviRel.ViewModel.Navigation;
 using AlviRel.ViewModel.NavigationViewModels;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -18,16 +11,8 @@ using Xamarin.Forms.Xaml;
 
 namespace AlviRel.View.NavigationViews
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MusicMixGroupView : DSNavigationView, IWowNavigationView
     {
-        public MusicMixGroupView()
-        {
-            InitializeComponent();
-            if (Device.RuntimePlatform == Device.Android)
-                NewFolderButton.BorderWidth = 0;
-        }
-
         private void InitializeComponent()
         {
             var localizer = new Localizer();
@@ -82,7 +67,7 @@ namespace AlviRel.View.NavigationViews
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1) });
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
 
-            var bookFont = (string)Application.Current.Resources["BookFont"];
+            var bookFont = (string)(OnPlatform<string>)Application.Current.Resources["BookFont"];
 
             var headerButtons = new StackLayout
             {
@@ -178,7 +163,7 @@ namespace AlviRel.View.NavigationViews
             emptyDirectoryLabel.SetBinding(Label.TextProperty, new Binding(".", converter: localizer, source: "EmptyDirectory"));
             emptyDirectoryLabel.TextColor = Color.White;
             emptyDirectoryLabel.FontSize = 18;
-            emptyDirectoryLabel.FontFamily = (string)Application.Current.Resources["BookBoldFont"];
+            emptyDirectoryLabel.FontFamily = (string)(OnPlatform<string>)Application.Current.Resources["BookBoldFont"];
             emptyDirectoryLabel.HorizontalOptions = LayoutOptions.Center;
             emptyDirectoryLabel.VerticalOptions = LayoutOptions.Center;
             Grid.SetRow(emptyDirectoryLabel, 3);

@@ -1,6 +1,5 @@
 using CalneZa.View;
 using System.Collections.Generic;
-using AlviRel.View.Popup;
 using AlviRel.ViewModel;
 using AlviRel.View.Basic;
 using Xamarin.Forms;
@@ -53,7 +52,7 @@ namespace AlviRel.View.NavigationViews
                     LineBreakMode = LineBreakMode.TailTruncation,
                     TextColor = Color.White,
                     FontSize = 18,
-                    FontFamily = (string)FindResource("NormalBoldFont"),
+                    FontFamily = (string)(OnPlatform<string>)FindResource("NormalBoldFont"),
                     VerticalTextAlignment = TextAlignment.Start,
                     HeightRequest = 1,
                     VerticalOptions = LayoutOptions.FillAndExpand
@@ -100,7 +99,7 @@ namespace AlviRel.View.NavigationViews
                     MaxLines = 2,
                     TextColor = Color.FromRgb(0, 255, 192),
                     FontSize = 12,
-                    FontFamily = (string)FindResource("NormalFont"),
+                    FontFamily = (string)(OnPlatform<string>)FindResource("NormalFont"),
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     VerticalTextAlignment = TextAlignment.End,
                     HorizontalTextAlignment = TextAlignment.End,

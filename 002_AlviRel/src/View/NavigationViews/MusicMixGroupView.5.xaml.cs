@@ -8,8 +8,11 @@ using Xamarin.Forms.Xaml;
 // ReSharper disable All
 namespace AlviRel.View.NavigationViews
 {
-    [XamlFilePath( "View/NavigationViews/MusicMixGroupView.xaml" )]
     public partial class MusicMixGroupView : DSNavigationView, IWowNavigationView
     {
+        private MusicMixGroupView ThisMusicMixGroupView;
+        private Xamarin.Forms.Button NewFolderButton;
+        private Xamarin.Forms.Button NewPlaylistButton;
+        private DSSearchView SearchBar;
     }
 }

@@ -55,7 +55,7 @@ namespace AlviRel.View.NavigationViews
                     LineBreakMode = LineBreakMode.TailTruncation,
                     TextColor = Color.White,
                     FontSize = 18d,
-                    FontFamily = (string)boldFont,
+                    FontFamily = (string)(OnPlatform<string>)boldFont,
                     VerticalTextAlignment = TextAlignment.Start,
                     HeightRequest = 1d,
                     VerticalOptions = LayoutOptions.FillAndExpand
@@ -128,6 +128,29 @@ namespace AlviRel.View.NavigationViews
 
                 return grid;
             });
+        }
+    
+        private sealed partial class gc
+        {
+            internal MusicMixGroupView root;
+            internal object[] parentValues;
+        }
+
+        private sealed partial class gd
+        {
+            internal MusicMixGroupView root;
+            internal object[] parentValues;
+
+            internal object LoadDataTemplate()
+            {
+                return root.CreateMixGroupItemTemplate().CreateContent();
+            }
+        }
+
+        private sealed partial class ge
+        {
+            internal MusicMixGroupView root;
+            internal object[] parentValues;
         }
     }
 }

@@ -1,8 +1,6 @@
 using CalneZa.View;
-using WowMusic.DataAccess.Models;
 using AlviRel.View.Basic;
 using AlviRel.ViewModel.NavigationViewModels;
-using AlviRel.ViewModel.WindowViewModels;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -18,6 +16,8 @@ namespace AlviRel.View.NavigationViews
         public MusicMixGroupView()
         {
             InitializeComponent();
+            if (Device.RuntimePlatform == Device.Android)
+                NewFolderButton.BorderWidth = 0;
 
             StatusBarHeight = 0;
         }

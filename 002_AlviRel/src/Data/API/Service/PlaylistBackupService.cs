@@ -119,7 +119,7 @@ namespace AlviRel.Data.API.Service
             return false;
         }
 
-        public async Task<bool> RemovePlaylistFromShopApiWithPlaylistKey(PlaylistBackupService.PlaylistKey playlistKey, PlaylistBackupService.PlaylistImageKey coverKey)
+        public async Task<bool> RemovePlaylistFromShopApiWithPlaylistKey(PlaylistBackupService.PlaylistKey playlistKey, PlaylistBackupService.PlaylistImageKey coverKey = null)
         {
             try
             {

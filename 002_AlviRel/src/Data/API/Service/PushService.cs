@@ -5,6 +5,7 @@ using System.Collections.Specialized;
 using System.Threading.Tasks;
 using AlviRel.Data.API.Model;
 using AlviRel.Helpers;
+using CalneZa.Model;
 using AlviRel.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;

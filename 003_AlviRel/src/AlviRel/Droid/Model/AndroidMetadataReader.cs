@@ -5,23 +5,24 @@ using TagLib.Id3v2;
 using AlviRel.Data.Interface;
 using AlviRel.Data.Model;
 using AlviRel.Helpers;
+using AlviRel.Model.Metadata;
 using TagLib;
 using Xamarin.Forms.Internals;
 
 using Android.Graphics;
-using AlviRel.Model.Extensions;
 using Android.Media;
 
+[assembly: Xamarin.Forms.Dependency(typeof(AlviRel.Droid.Model.AndroidMetadataReader))]
 namespace AlviRel.Droid.Model
 {
-    public class AndroidMetadataReader2 : IMetadataReader
+    public class AndroidMetadataReader : MetadataReader, IMetadataReader
     {
-        public AudioFileMetadata ReadAudioMetadata(string path)
+        public override AudioFileMetadata ReadAudioMetadata(string path)
         {
             return ReadAudioMetadata(UriAdditions.UriFromAbsolutePath(path));
         }
 
-        public AudioFileMetadata ReadAudioMetadata(Uri uri)
+        public override AudioFileMetadata ReadAudioMetadata(Uri uri)
         {
             if (uri == null)
                 return null;
@@ -93,12 +94,12 @@ namespace AlviRel.Droid.Model
         }
 
 
-        public byte[] ReadPreviewImageData(string path)
+        public override byte[] ReadPreviewImageData(string path)
         {
             return ReadPreviewImageData(UriAdditions.UriFromAbsolutePath(path));
         }
 
-        public byte[] ReadPreviewImageData(Uri uri)
+        public override byte[] ReadPreviewImageData(Uri uri)
         {
             if (uri == null)
                 return null;
@@ -124,7 +125,7 @@ namespace AlviRel.Droid.Model
             return null;
         }
 
-        public bool ResizeImage(string inPath, string outPath, int maximumDimension)
+        public override bool ResizeImage(string inPath, string outPath, int maximumDimension)
         {
             try
             {

@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using AlviRel.Data.Database;
+using AlviRel.Data.Database.Model;
+using AlviRel.Data.Model;
+using AlviRel.Data.MusicLibrary;
+using AlviRel.Model.WMMediaPlayer;
+using CalneZa.Model;
+
+namespace AlviRel.Data
+{
+	/// <summary>
+	/// Between the catalogue and the player: queues the titles of a mix, a library collection or a
+	/// single title in WMMediaPlayer, remembers which collection and source items play, records each
+	/// played collection in the history and relays the player's events with the source items.
+	/// </summary>
+	public class PlayerManager
+	{
+		public class PlayingSongChangedEventArgs : EventArgs
+		{
+			public object OldItem { get; set; }
+			public object NewItem { get; set; }
+		}
+
+		public class ItemUpdatedEventArgs : EventArgs
+		{
+			public object Item { get; set; }
+		}
+
+		public class PlaybackStatusChangedEventArgs : EventArgs
+		{
+		}
+
+		static readonly Lazy<PlayerManager> _instance = new Lazy<PlayerManager>(() => new PlayerManager());
+		public static PlayerManager Instance => _instance.Value;
+
+		public event EventHandler<PlayingSongChangedEventArgs> PlayingSongChangedEvent;
+		public event EventHandler<ItemUpdatedEventArgs> ItemUpdatedEvent;
+		public event EventHandler<PlaybackStatusChangedEventArgs> PlaybackStatusChangedEvent;
+
+		static WMMediaPlayer Player => WMMediaPlayer.Instance;
+
+		object _playingCollection;
+		readonly Dictionary<WMMediaItem, object> _sourceItems = new Dictionary<WMMediaItem, object>();
+
+		PlayerManager()
+		{
+			Player.SongChangedEvent += (s, e) => PlayingSongChangedEvent?.Invoke(this, new PlayingSongChangedEventArgs { OldItem = ItemForMediaItem(e.OldItem), NewItem = ItemForMediaItem(e.NewItem) });
+			Player.ItemChangedEvent += (s, e) => ItemUpdatedEvent?.Invoke(this, new ItemUpdatedEventArgs { Item = ItemForMediaItem(e.Item) });
+			Player.PlaybackStatusChangedEvent += (s, e) => PlaybackStatusChangedEvent?.Invoke(this, new PlaybackStatusChangedEventArgs());
+		}
+
+		/// <summary>
+		/// Plays the mix from startIndex; a mix that already plays only resumes unless restart is set.
+		/// </summary>
+		public void Play(MusicMix mix, int startIndex = 0, bool restart = false)
+		{
+			if (!restart && ResumeIfPlaying(mix))
+			{
+				return;
+			}
+			var cover = ArtworkManager.GetFilePathForCover(mix);
+			var artwork = cover != null ? new WMFileArtworkSource(cover) : (IWMArtworkSource)new WMImageSourceArtworkSource(ArtworkManager.GetMusicMixArtwork(mix));
+			Queue(mix, mix.Name, mix.Group.Id, artwork, mix.BpmRangeFromMetadata, mix.MusicFiles.Select(x => (x as object, MediaItemForFile(x, mix.Group.Id))), startIndex);
+			HistoryRepository.AddHistoryEntry(mix.Group.Id, HistoryEntryType.TitleGroup).FireAndForgetAsync();
+		}
+
+		public void Play(ILibraryCollection collection, int startIndex = 0, bool restart = false)
+		{
+			if (!restart && ResumeIfPlaying(collection))
+			{
+				return;
+			}
+			var artwork = new WMImageSourceArtworkSource(ArtworkManager.GetLibraryCollectionArtwork(collection));
+			Queue(collection, collection.CollectionName, collection.Identifier, artwork, null, collection.Items.Select(x => (x as object, MediaItemForLibraryItem(x))), startIndex);
+			HistoryRepository.AddHistoryEntry(collection.Identifier, HistoryEntryType.MusicLibraryCollection).FireAndForgetAsync();
+		}
+
+		public void Play(MusicMixFile file)
+		{
+			var mix = MusicManager.Instance.MusicMixForFile(file);
+			var artwork = mix != null ? new WMImageSourceArtworkSource(ArtworkManager.GetMusicMixArtwork(mix)) : null;
+			Queue(mix, file.Title.TitleName, mix?.Group.Id, artwork, null, new[] { (file as object, MediaItemForFile(file, mix?.Group.Id)) }, 0);
+		}
+
+		public void Play(ILibraryItem item)
+		{
+			Queue(null, item.Name, null, null, null, new[] { (item as object, MediaItemForLibraryItem(item)) }, 0);
+		}
+
+		/// <summary>
+		/// The playing mix or library collection.
+		/// </summary>
+		public object GetPlayingCollection()
+		{
+			return _playingCollection;
+		}
+
+		/// <summary>
+		/// The MusicMixFile or ILibraryItem that plays.
+		/// </summary>
+		public object GetPlayingItem()
+		{
+			return ItemForMediaItem(Player.CurrentItem);
+		}
+
+		public object ItemForMediaItem(WMMediaItem mediaItem)
+		{
+			return mediaItem != null && _sourceItems.TryGetValue(mediaItem, out var item) ? item : null;
+		}
+
+		/// <summary>
+		/// The last played collections that still exist, newest first: MusicMix or ILibraryCollection.
+		/// </summary>
+		public async Task<IEnumerable<object>> LoadHistory(int count)
+		{
+			var entries = await HistoryRepository.GetHistory(count);
+			var library = entries.Any(x => x.Type == HistoryEntryType.MusicLibraryCollection)
+				? MusicLibraryManager.Instance.LoadRootPlaylists().Concat(MusicLibraryManager.Instance.LoadAlbums()).ToList()
+				: new List<ILibraryCollection>();
+			return entries.Select(x => x.Type == HistoryEntryType.TitleGroup
+					? (object)MusicManager.Instance.MusicMixWithIdentifier(x.CollectionIdentifier)
+					: library.FirstOrDefault(c => c.Identifier == x.CollectionIdentifier))
+				.Where(x => x != null).ToList();
+		}
+
+		bool ResumeIfPlaying(object collection)
+		{
+			if (collection != _playingCollection || Player.Count == 0)
+			{
+				return false;
+			}
+			Player.Play();
+			return true;
+		}
+
+		void Queue(object collection, string name, string identifier, IWMArtworkSource artwork, string bpmRange, IEnumerable<(object source, WMMediaItem mediaItem)> items, int startIndex)
+		{
+			Player.BeginItemTransaction();
+			Player.RemoveAllItems();
+			Player.ClearCollectionInfo();
+			_sourceItems.Clear();
+			_playingCollection = collection;
+			Player.CollectionName = name;
+			Player.CollectionIdentifier = identifier;
+			Player.CollectionArtwork = artwork;
+			Player.CollectionBpmRange = bpmRange;
+			foreach (var (source, mediaItem) in items)
+			{
+				_sourceItems[mediaItem] = source;
+				Player.AddItem(mediaItem);
+			}
+			Player.FinishItemTransaction();
+			if (startIndex >= 0 && startIndex < Player.Count)
+			{
+				Player.PlayItem(Player[startIndex]);
+			}
+		}
+
+		static WMMediaItem MediaItemForFile(MusicMixFile file, string collectionIdentifier)
+		{
+			var title = file.Title;
+			if (title.Type == TitleType.Silence)
+			{
+				return new WMSilenceItem(title.Duration) { Identifier = title.Id, DisplayName = title.TitleName, DisplayNameShort = title.TitleName };
+			}
+			var item = new WMMediaItem(file.SourceUri)
+			{
+				Identifier = title.Id,
+				DisplayName = string.IsNullOrEmpty(title.Artist) ? title.TitleName : title.Artist + " - " + title.TitleName,
+				DisplayNameShort = title.TitleName,
+				BaseDuration = title.Duration,
+				OriginalBPM = Math.Max(title.BPM, 0)
+			};
+			var targetTempo = TempoRepository.GetTargetTempo(collectionIdentifier, title.Id).Result;
+			if (targetTempo > 0)
+			{
+				item.BaseBPM = targetTempo;
+			}
+			return item;
+		}
+
+		static WMMediaItem MediaItemForLibraryItem(ILibraryItem libraryItem)
+		{
+			return new WMMediaItem(libraryItem.ItemUri)
+			{
+				Identifier = libraryItem.Identifier,
+				DisplayName = string.IsNullOrEmpty(libraryItem.Artist) ? libraryItem.Name : libraryItem.Artist + " - " + libraryItem.Name,
+				DisplayNameShort = libraryItem.Name,
+				BaseDuration = libraryItem.Duration,
+				OriginalBPM = Math.Max(libraryItem.BPM, 0)
+			};
+		}
+	}
+}
