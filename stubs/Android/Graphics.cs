@@ -33,6 +33,18 @@ namespace Android.Graphics
             var pixels = SKBitmap.Decode(new ReadOnlySpan<byte>(data, offset, length));
             return pixels == null ? null : new Bitmap(pixels);
         }
+
+        public static Bitmap DecodeStream(Stream stream)
+        {
+            var pixels = SKBitmap.Decode(stream);
+            return pixels == null ? null : new Bitmap(pixels);
+        }
+
+        public static Bitmap DecodeFile(string pathName)
+        {
+            var pixels = File.Exists(pathName) ? SKBitmap.Decode(pathName) : null;
+            return pixels == null ? null : new Bitmap(pixels);
+        }
     }
 }
 

@@ -30,5 +30,10 @@ namespace Plugin.Permissions
             Android.Content.Context.GrantedPermissions.Add(Android.Manifest.Permission.WriteExternalStorage);
             return Task.FromResult(permissions.ToDictionary(x => x, x => PermissionStatus.Granted));
         }
+
+        /// <summary>Requests here are answered at once, so no request waits for the activity's answer.</summary>
+        public void OnRequestPermissionsResult(int requestCode, string[] permissions, Android.Content.PM.Permission[] grantResults)
+        {
+        }
     }
 }

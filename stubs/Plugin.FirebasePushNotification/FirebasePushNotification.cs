@@ -40,6 +40,21 @@ namespace Plugin.FirebasePushNotification
         }
     }
 
+    /// <summary>The plugin's Android set-up; the Android types are objects here (this stand-in has no Android).</summary>
+    public static class FirebasePushNotificationManager
+    {
+        /// <summary>At the app's start: the token is made, as Firebase makes it at start.</summary>
+        public static void Initialize(object context, bool resetToken)
+        {
+            CrossFirebasePushNotification.Current.RegisterForPushNotifications();
+        }
+
+        /// <summary>An intent that opened an activity: only a tapped notification's carries push data, and none is tapped here.</summary>
+        public static void ProcessIntent(object activity, object intent, bool enableDelayedResponse = true)
+        {
+        }
+    }
+
     public static class CrossFirebasePushNotification
     {
         public static bool IsSupported => true;

@@ -1,13 +1,18 @@
 // Runs once before any test: the Forms platform stand-in and the app's folders in a fresh
-// temporary folder. Tests share these statics, so they run one at a time.
+// temporary folder. Tests share these statics, so they run one at a time, in a fixed order: the
+// classes that start the App last, as its start leaves work on the main thread for a few seconds.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using AlviRel.Helpers;
 using SQLite;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("AlviRel.Tests.AppTestsLast", "AlviRel.Tests")]
 
 namespace AlviRel.Tests
 {
@@ -35,5 +40,13 @@ namespace AlviRel.Tests
             db.Execute("INSERT INTO PlaylistGroupTitleGroup VALUES (?, ?, ?)", Guid.NewGuid().ToString(), LegacyChild.ToString(), LegacyGroupId);
             db.Execute("INSERT INTO PlaylistGroupPlaylistSubGroup VALUES (?, ?, ?)", Guid.NewGuid().ToString(), LegacyParent.ToString(), LegacyChild.ToString());
         }
+    }
+
+    public class AppTestsLast : ITestCollectionOrderer
+    {
+        static readonly string[] StartTheApp = { ".Droid.", ".Player.", ".BackupAndCoverTests", ".Screens." };
+
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => Array.FindIndex(StartTheApp, c.DisplayName.Contains)).ThenBy(c => c.DisplayName, StringComparer.Ordinal);
     }
 }

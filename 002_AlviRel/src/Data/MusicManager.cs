@@ -122,7 +122,7 @@ namespace AlviRel.Data
 			if (parent != null)
 			{
 				await parent.RemoveSubFolder(folder, false);
-				await parent.SaveWithoutInvokingEvents();
+				await SaveMusicFolder(parent);
 			}
 			RaiseMixesChanged(null, folder, MusicMixesChangeType.Removed);
 		}
@@ -155,6 +155,7 @@ namespace AlviRel.Data
 			if (mix.Group.Type == TitleGroup.GroupType.CustomPlaylist)
 			{
 				mix.Group.SyncedToApi = false;
+				_saves++;
 			}
 			await TitleRepository.SaveTitles(titles);
 			await TitleGroupRepository.SaveTitleGroup(mix.Group);
@@ -180,7 +181,7 @@ namespace AlviRel.Data
 			var parent = SearchParentFolderOfMix(mix);
 			if (parent != null && mix.Group.Type != TitleGroup.GroupType.FolderPrivateTitleGroup)
 			{
-				await parent.RemoveMusicMix(mix, false);
+				await parent.RemoveMusicMix(mix, invokeEvents);
 			}
 			await TitleGroupRepository.DeleteTitleGroup(mix.Group.Id);
 			foreach (var title in await TitleRepository.CleanTitles())
@@ -222,19 +223,30 @@ namespace AlviRel.Data
 			return AllMusicMixesWithType(TitleGroup.GroupType.MyMixx).SelectMany(x => x.MusicFiles).Where(x => FilterMatch(x, tokens)).ToList();
 		}
 
-		async Task BackupPlaylists()
+		// One backup at a time, as the service skips a call while one runs. A backup marks nothing
+		// synced when a playlist was saved while it ran: it may have sent the state before that save,
+		// and the backup queued by that save sends the new state and marks it.
+		static readonly TaskQueue BackupQueue = new TaskQueue();
+		int _saves;
+
+		Task BackupPlaylists() => BackupQueue.Enqueue(async () =>
 		{
 			if (!PlaylistBackupService.IsAuthorized)
 			{
 				return;
 			}
+			var saves = _saves;
 			var synced = await PlaylistBackupService.Instance.BackupPlaylistsToShopApi(AllMusicMixesWithType(TitleGroup.GroupType.CustomPlaylist));
+			if (saves != _saves)
+			{
+				return;
+			}
 			foreach (var mix in synced ?? Enumerable.Empty<MusicMix>())
 			{
 				mix.Group.SyncedToApi = true;
 				await TitleGroupRepository.SaveTitleGroup(mix.Group);
 			}
-		}
+		});
 		#endregion
 
 		#region Files

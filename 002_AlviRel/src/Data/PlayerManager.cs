@@ -50,6 +50,47 @@ namespace AlviRel.Data
 			Player.SongChangedEvent += (s, e) => PlayingSongChangedEvent?.Invoke(this, new PlayingSongChangedEventArgs { OldItem = ItemForMediaItem(e.OldItem), NewItem = ItemForMediaItem(e.NewItem) });
 			Player.ItemChangedEvent += (s, e) => ItemUpdatedEvent?.Invoke(this, new ItemUpdatedEventArgs { Item = ItemForMediaItem(e.Item) });
 			Player.PlaybackStatusChangedEvent += (s, e) => PlaybackStatusChangedEvent?.Invoke(this, new PlaybackStatusChangedEventArgs());
+			MusicManager.Instance.MixesChangedEvent += (s, e) =>
+			{
+				if (e.Mix != null && e.Mix == _playingCollection && e.Type == MusicManager.MusicMixesChangeType.FilesChanged)
+				{
+					Xamarin.Forms.Device.BeginInvokeOnMainThread(() => FollowMix(e.Mix));
+				}
+			};
+		}
+
+		/// <summary>
+		/// Brings the queue of the playing mix in line with its titles after they were moved, inserted or
+		/// removed; the playing item plays on unless it was removed. A shuffled queue keeps its order.
+		/// </summary>
+		void FollowMix(MusicMix mix)
+		{
+			if (mix != _playingCollection)
+			{
+				return;
+			}
+			var queued = _sourceItems.ToDictionary(x => x.Value, x => x.Key);
+			var removed = queued.Where(x => !mix.MusicFiles.Contains(x.Key)).Select(x => x.Value).ToArray();
+			Player.BeginItemTransaction();
+			Player.RemoveItems(removed);
+			foreach (var item in removed)
+			{
+				_sourceItems.Remove(item);
+			}
+			for (var i = 0; i < mix.MusicFiles.Count; i++)
+			{
+				if (!queued.TryGetValue(mix.MusicFiles[i], out var item))
+				{
+					item = MediaItemForFile(mix.MusicFiles[i], mix.Group.Id);
+					_sourceItems[item] = mix.MusicFiles[i];
+					Player.Insert(i, item);
+				}
+				else if (!Player.ShuffleMode && Player.IndexOfItem(item) != i)
+				{
+					Player.MoveItem(Player.IndexOfItem(item), i);
+				}
+			}
+			Player.FinishItemTransaction();
 		}
 
 		/// <summary>
@@ -116,14 +157,14 @@ namespace AlviRel.Data
 		/// </summary>
 		public async Task<IEnumerable<object>> LoadHistory(int count)
 		{
-			var entries = await HistoryRepository.GetHistory(count);
+			var entries = await HistoryRepository.GetHistory(int.MaxValue);
 			var library = entries.Any(x => x.Type == HistoryEntryType.MusicLibraryCollection)
 				? MusicLibraryManager.Instance.LoadRootPlaylists().Concat(MusicLibraryManager.Instance.LoadAlbums()).ToList()
 				: new List<ILibraryCollection>();
 			return entries.Select(x => x.Type == HistoryEntryType.TitleGroup
 					? (object)MusicManager.Instance.MusicMixWithIdentifier(x.CollectionIdentifier)
 					: library.FirstOrDefault(c => c.Identifier == x.CollectionIdentifier))
-				.Where(x => x != null).ToList();
+				.Where(x => x != null).Take(count).ToList();
 		}
 
 		bool ResumeIfPlaying(object collection)

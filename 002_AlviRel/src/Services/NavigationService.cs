@@ -22,16 +22,12 @@ namespace AlviRel.Services
 
 		static DSNavigationContainer Container => Page.Container;
 
+		/// <summary>
+		/// A new home screen: its view model reads the import button's state when it is made.
+		/// </summary>
 		public void Root()
 		{
-			if (Container.RootView is RootView)
-			{
-				Container.PopToRoot();
-			}
-			else
-			{
-				Container.SetRootView(new RootView());
-			}
+			Container.SetRootView(new RootView());
 		}
 
 		public void Trial()

@@ -263,21 +263,41 @@ namespace AlviRel.View
             __tableView.SetBinding(global::CalneZa.View.DSTableView.ItemsSourceProperty, new global::Xamarin.Forms.Binding {Path = "MediaItems"});
             __tableView.SetBinding(global::CalneZa.View.DSTableView.ItemClickCommandProperty, new global::Xamarin.Forms.Binding {Path = "ItemSelectedCommand"});
             __tableView.VerticalOptions = global::Xamarin.Forms.LayoutOptions.FillAndExpand;
+            // A queue row as PlayerView.xaml lays it out: the playing and the next title by their short
+            // name, the others in full, then comment, BPM, options and the move buttons.
             DataTemplate __template = new global::Xamarin.Forms.DataTemplate (() => {
-                global::Xamarin.Forms.Grid __root1 = new global::Xamarin.Forms.Grid();
-                __root1.VerticalOptions = global::Xamarin.Forms.LayoutOptions.FillAndExpand;
-                __root1.HorizontalOptions = global::Xamarin.Forms.LayoutOptions.FillAndExpand;
-                Label __label8 = new global::Xamarin.Forms.Label();
-                Label __label9 = __label8;
-                FontSizeConverter conv =  new global::Xamarin.Forms.FontSizeConverter();
-                __label9.FontSize = (double)conv.ConvertFromInvariantString("15");
-                __label9.TextColor = global::Xamarin.Forms.Color.LightGray;
-                __label9.BackgroundColor = global::Xamarin.Forms.Color.Transparent;
-                __label9.VerticalTextAlignment = global::Xamarin.Forms.TextAlignment.Center;
-                __label9.HorizontalTextAlignment = global::Xamarin.Forms.TextAlignment.Center;
-                __label9.VerticalOptions = global::Xamarin.Forms.LayoutOptions.FillAndExpand;
-                __root1.Children.Add (__label8);
-                return __root1;
+                StackLayout __row = new StackLayout { Orientation = StackOrientation.Horizontal, Spacing = 0, Padding = new Thickness(10, 0), HeightRequest = 40, BackgroundColor = Color.FromHex("#265ED9") };
+                foreach (var (__text, __color, __size, __font, __visible) in new[] { ("DisplayNameShort", "#00FFC0", 20d, "NormalBoldFont", "IsPlaying"), ("DisplayNameShort", "#FFFFFF", 20d, "NormalBoldFont", "IsNext"), ("DisplayName", "#FFFFFF", 17d, "NormalFont", "NotPlayingNotNext") }) {
+                    Label __name = new Label { TextColor = Color.FromHex(__color), FontSize = __size, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand, VerticalTextAlignment = TextAlignment.Center, MaxLines = 1, LineBreakMode = LineBreakMode.CharacterWrap };
+                    __name.SetDynamicResource(Label.FontFamilyProperty, __font);
+                    __name.SetBinding(Label.TextProperty, __text);
+                    __name.SetBinding(VisualElement.IsVisibleProperty, __visible);
+                    __row.Children.Add(__name);
+                }
+                DSImageButton NewButton(string image, string command, double height, LayoutOptions verticalOptions) {
+                    DSImageButton __button = new DSImageButton { Source = image, BackgroundColor = Color.Transparent, HeightRequest = height, VerticalOptions = verticalOptions };
+                    __button.SetBinding(DSImageButton.CommandProperty, command);
+                    __button.SetBinding(DSImageButton.CommandParameterProperty, ".");
+                    return __button;
+                }
+                DSImageButton __comment = NewButton("comment_pen", "CommentCommand", 30, LayoutOptions.Center);
+                __comment.WidthRequest = 15;
+                __comment.HorizontalOptions = LayoutOptions.End;
+                __comment.SetBinding(VisualElement.IsVisibleProperty, "HasDefaultComment");
+                __row.Children.Add(__comment);
+                Label __bpm = new Label { TextColor = Color.White, FontSize = 13, WidthRequest = 28, MinimumWidthRequest = 28, HorizontalOptions = LayoutOptions.End, HorizontalTextAlignment = TextAlignment.End, VerticalOptions = LayoutOptions.FillAndExpand, VerticalTextAlignment = TextAlignment.Center };
+                __bpm.SetBinding(Label.TextProperty, "BPMString");
+                __row.Children.Add(__bpm);
+                DSImageButton __options = NewButton("vdots", "OptionsCommand", 30, LayoutOptions.Center);
+                __options.WidthRequest = 30;
+                __options.HorizontalOptions = LayoutOptions.End;
+                __row.Children.Add(__options);
+                StackLayout __move = new StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0, WidthRequest = 30, MinimumWidthRequest = 30, VerticalOptions = LayoutOptions.FillAndExpand, HorizontalOptions = LayoutOptions.End, Padding = new Thickness(0, 1) };
+                __move.SetBinding(VisualElement.IsVisibleProperty, "CanMove");
+                __move.Children.Add(NewButton("button_up", "MoveUpCommand", 20, LayoutOptions.FillAndExpand));
+                __move.Children.Add(NewButton("button_down", "MoveDownCommand", 20, LayoutOptions.FillAndExpand));
+                __row.Children.Add(__move);
+                return __row;
             }) ;
             __tableView.ItemTemplate = __template;
             __root.Children.Add (__tableView);

@@ -51,7 +51,7 @@ namespace AlviRel.Tests.Foundation
         [Fact]
         public async Task SubFoldersAreLinkedAndTheSetIsReplaced()
         {
-            var root = await NewFolder(FolderType.DownloadsRoot);
+            var root = await NewFolder();
             var a = await NewFolder();
             var b = await NewFolder();
 
@@ -73,6 +73,7 @@ namespace AlviRel.Tests.Foundation
 
             Assert.Contains(root.Id, (await FolderRepository.GetRootFoldersWithType(FolderType.MyMixxRoot)).Select(x => x.Id));
             Assert.DoesNotContain(root.Id, (await FolderRepository.GetRootFoldersWithType(FolderType.PlaylistsRoot)).Select(x => x.Id));
+            await FolderRepository.DeleteEmptyFolder(root.Id); // the catalogue's own MyMixx root stays the only one
         }
 
         [Fact]
