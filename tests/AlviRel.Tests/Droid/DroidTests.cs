@@ -4,7 +4,6 @@
 // The app's internal storage is the tests' Library folder; external storage a folder of its own.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -23,6 +22,7 @@ using Android.Media.Session;
 using Android.Views;
 using FormsPlatform;
 using Xunit;
+using static AlviRel.Tests.Player.PlayerTests;
 using Application = Xamarin.Forms.Application;
 
 namespace AlviRel.Tests.Droid
@@ -82,16 +82,6 @@ namespace AlviRel.Tests.Droid
             await (Task)typeof(PurchaseService).GetMethod("UpdateStatusAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(PurchaseService.Instance, null);
             System.CallActivityOnStart(activity);
             System.CallActivityOnResume(activity);
-        }
-
-        static async Task Until(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "The condition was not met in time.");
-                await Task.Delay(20);
-            }
         }
 
         [Fact]

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using AlviRel.Data;
@@ -26,16 +25,8 @@ namespace AlviRel.Tests.Screens
 {
     static class BrowseApp
     {
-        static readonly List<string> BindingErrors = new List<string>();
+        static List<string> BindingErrors => Screen.BindingErrors; // bindings to missing members
         static readonly StringWriter Output = new StringWriter();
-
-        // A two-way binding to a get-only member is reported in the same words; only a missing member counts.
-        static BrowseApp() => Xamarin.Forms.Internals.Log.Listeners.Add(new Xamarin.Forms.Internals.DelegateLogListener((category, message) =>
-        {
-            var found = Regex.Match(message, "^'(.+)' property not found on '(.+)',");
-            if (category == "Binding" && typeof(App).Assembly.GetType(found.Groups[2].Value)?.GetProperty(found.Groups[1].Value) == null)
-                lock (BindingErrors) BindingErrors.Add(message);
-        }));
 
         /// <summary>Each test: the App started with anna logged in (a trial with Access), or with a trial that ended.</summary>
         public static void Run(Func<Task> test, bool access = true) => Platform.Run(async () =>

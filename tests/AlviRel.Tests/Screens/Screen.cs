@@ -23,7 +23,7 @@ namespace AlviRel.Tests.Screens
 {
     static class Screen
     {
-        static readonly List<string> BindingErrors = new List<string>();
+        internal static readonly List<string> BindingErrors = new List<string>();
 
         // Bindings to members that do not exist (a two-way binding to a read-only member is reported in
         // the same words, harmlessly, as on a device).
