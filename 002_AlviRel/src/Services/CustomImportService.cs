@@ -18,7 +18,7 @@ namespace AlviRel.Services
         public static async Task ImportUri(Uri uri)
         {
             DownloadListService listService = DownloadListService.Instance;
-            WowShopImportView progressView = WowShopImportView.Show(API.UserEmail, null);
+            WowShopImportView progressView = await WowShopImportView.Show(API.UserEmail, null);
             string subTitle = "Import".Translate();
             bool error = false;
             string errorMessage = null;

@@ -29,7 +29,14 @@ namespace AlviRel.Services
 			return LegacyMixManager.Instance.MixDirectories.Count > 0 || LegacyPlaylistManager.Instance.Playlists.Count > 0;
 		}
 
-		public static async Task MigrateAsync()
+		static Task migration = Task.CompletedTask;
+
+		public static Task MigrateAsync()
+		{
+			return migration = Migrate();
+		}
+
+		static async Task Migrate()
 		{
 			var migratedFiles = new Dictionary<string, Title>();
 			foreach (var directory in LegacyMixManager.Instance.MixDirectories.ToList())
@@ -93,9 +100,11 @@ namespace AlviRel.Services
 			}
 		}
 
-		public static Task<bool> MigratedMixesNeedIdUpdate()
+		/// <summary>Asked once the download list is loaded; waits for a migration that is still running.</summary>
+		public static async Task<bool> MigratedMixesNeedIdUpdate()
 		{
-			return Task.FromResult(MigratedMixes().Any());
+			await Task.WhenAny(migration);
+			return MigratedMixes().Any();
 		}
 
 		/// <summary>

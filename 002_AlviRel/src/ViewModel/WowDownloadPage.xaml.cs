@@ -263,7 +263,7 @@ namespace AlviRel.ViewModel
 
             var cts = new System.Threading.CancellationTokenSource();
 
-            var progressView = WowShopImportView.Show(API.UserEmail, null);
+            var progressView = await WowShopImportView.Show(API.UserEmail, null);
 
             int current = 0;
             int count = downloadItems.Count(x => x.ItemType == CollectionType.WOWMix);

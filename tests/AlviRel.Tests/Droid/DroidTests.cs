@@ -123,14 +123,15 @@ namespace AlviRel.Tests.Droid
             return Task.CompletedTask;
         });
 
-        // The second link comes once the screen's transitions have ended: an import that ends while its
-        // dialog still waits for one to end leaves the dialog open (see the report).
+        // The second link comes while a screen is still moving (the screens' lock held for as long as an
+        // import takes): its import dialog closes all the same once the screens are still.
         [Fact]
         public void WowDownloadLink_AtLaunchAndInANewIntent_ShowsTheRootAndImportsTheMix() => Run(async () =>
         {
             async Task Imported()
             {
-                await Until(() => Page.Container.CurrentView is RootView && !Page.HasModalView && MusicManager.Instance.MusicMixWithIdentifier("2001") != null);
+                await Until(() => Page.Container.CurrentView is RootView && !Page.HasModalView && Page.Container.UiSemaphore.CurrentCount == 1
+                    && MusicManager.Instance.MusicMixWithIdentifier("2001") != null);
                 await MusicManager.Instance.DeleteMusicMix(MusicManager.Instance.MusicMixWithIdentifier("2001"));
             }
             if (MusicManager.Instance.MusicMixWithIdentifier("2001") is var mix && mix != null)
@@ -139,8 +140,10 @@ namespace AlviRel.Tests.Droid
             var activity = Launch(Link);
             await Start(activity);
             await Imported();
-            await Task.Delay(1000);
+            await Page.Container.UiSemaphore.WaitAsync();
             System.CallActivityOnNewIntent(activity, new Intent(Intent.ActionView, Android.Net.Uri.Parse(Link)));
+            await Task.Delay(1000);
+            Page.Container.UiSemaphore.Release();
             await Imported();
         });
 

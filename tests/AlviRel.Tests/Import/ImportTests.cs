@@ -1,6 +1,6 @@
 // The import jobs through MusicMixImporter and MigrationService, as the screens and App.OnStart call
 // them, against the shop server stand-in: a bought mix, a wow-download link, a backed-up playlist
-// and the mixes and playlists of older versions.
+// and mixes that no folder holds.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,8 +17,6 @@ using AlviRel.Data.Interface;
 using AlviRel.Data.Model;
 using AlviRel.Droid.Model;
 using AlviRel.Helpers;
-using AlviRel.Model.Legacy.Mixes;
-using AlviRel.Model.Legacy.Playlists;
 using AlviRel.Model.Metadata;
 using AlviRel.Services;
 using Dependency.Droid.Services;
@@ -130,43 +128,6 @@ namespace AlviRel.Tests.Import
             var restored = Manager.Playlists.MusicMixWithIdentifier(mix.Group.Id);
             Assert.Equal(("Backed up", true), (restored.Name, restored.Group.SyncedToApi));
             Assert.Equal(new[] { "present.mp3" }, restored.MusicFiles.Select(x => x.Title.TitleName));
-        });
-
-        [Fact]
-        public void LegacyData_IsMigratedOnce_MixesTakeTheirDownloadIdOnceTheListLoaded() => Run(async () =>
-        {
-            await Forget("1001");
-            var mixes = Directory.CreateDirectory(Path.Combine(FileSystemLocations.DocumentsDirectory, "WOWMusicMixes")).FullName;
-            var playlists = Directory.CreateDirectory(Path.Combine(FileSystemLocations.DocumentsDirectory, "Playlists")).FullName;
-            var folder = Directory.CreateDirectory(Path.Combine(mixes, "Summer Mix")).FullName;
-            File.Copy(Tone("tone3s.mp3"), Path.Combine(folder, "1 Warm Up.mp3"), true);
-            File.Copy(Tone("tone5s.mp3"), Path.Combine(folder, "2 Cool Down.mp3"), true);
-            var playlist = Guid.NewGuid().ToString();
-            File.WriteAllLines(Path.Combine(playlists, playlist + ".txt"), new[] { "AlviRelFile:Summer Mix/2 Cool Down.mp3", "AbsoluteFile:/music/Elsewhere.mp3", "no entry" });
-
-            LegacyMixManager.Instance.LoadMixes(mixes);
-            LegacyPlaylistManager.Instance.LoadPlaylists(playlists);
-            Assert.True(MigrationService.CanMigrate());
-            await MigrationService.MigrateAsync();
-            LegacyMixManager.Instance.LoadMixes(mixes);
-            LegacyPlaylistManager.Instance.LoadPlaylists(playlists);
-            Assert.False(MigrationService.CanMigrate());
-
-            await Manager.ReloadGroups();
-            var migrated = Manager.Downloads.MusicMixWithName("Summer Mix");
-            Assert.True(migrated.Group.HasTemporaryId);
-            Assert.Equal(new[] { "1 Warm Up", "2 Cool Down" }, migrated.MusicFiles.Select(x => x.Title.TitleName));
-            Assert.All(migrated.MusicFiles, x => Assert.True(File.Exists(x.SourceUri.FullPath())));
-            var custom = Manager.Playlists.MusicMixWithName(playlist);
-            Assert.Equal(new[] { migrated.MusicFiles[1].Title.Id, "/music/Elsewhere.mp3".CreateMD5() }, custom.MusicFiles.Select(x => x.Title.Id));
-
-            Assert.True(await MigrationService.MigratedMixesNeedIdUpdate());
-            await DownloadListService.Instance.Update();
-            await MigrationService.UpdateMigratedMixes();
-            Assert.False(await MigrationService.MigratedMixesNeedIdUpdate());
-            await Manager.ReloadGroups();
-            var updated = Manager.Downloads.MusicMixWithIdentifier("1001");
-            Assert.Equal(("Summer Mix", false, 2), (updated.Name, updated.Group.HasTemporaryId, updated.MusicFiles.Count));
         });
 
         [Fact]

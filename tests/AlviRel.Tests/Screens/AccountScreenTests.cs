@@ -1,4 +1,4 @@
-// The start, the account jobs (trial, login, promo field, account view, logout) and the downloads
+// The start (with the migration of legacy data), the account jobs (trial, login, promo field, account view, logout) and the downloads
 // screen (hide, import with progress, restore backed-up playlists) on the started App.
 using System;
 using System.IO;
@@ -9,6 +9,7 @@ using AlviRel.Data.API.Service;
 using AlviRel.Data.Database;
 using AlviRel.Data.Database.Model;
 using AlviRel.Data.Model;
+using AlviRel.Helpers;
 using AlviRel.Model.WMMediaPlayer;
 using AlviRel.Services;
 using AlviRel.View;
@@ -63,6 +64,35 @@ namespace AlviRel.Tests.Screens
             await Shows<RootView>();
             Assert.IsType<SlimPlayerView>(AppHost.Page.FooterView);
         }, "anna@example.com", async () => await HistoryRepository.AddHistoryEntry((await ToneMix("Recent")).Group.Id, HistoryEntryType.TitleGroup));
+
+        // Mixes and playlists of older versions are migrated once at the first start; a mix takes the id of
+        // its download as soon as the download list has loaded.
+        [Fact]
+        public void LegacyData_IsMigratedAtTheStart_AMixTakesItsDownloadId() => Run(async () =>
+        {
+            await Shows<RootView>();
+            var mix = await Until(() => MusicManager.Instance.Downloads.MusicMixWithIdentifier("1001"));
+            Assert.Equal("Summer Mix", mix.Name);
+            Assert.Equal(new[] { "1 Warm Up", "2 Cool Down" }, mix.MusicFiles.Select(x => x.Title.TitleName));
+            Assert.All(mix.MusicFiles, x => Assert.True(File.Exists(x.SourceUri.FullPath())));
+            Assert.DoesNotContain(MusicManager.Instance.Downloads.MusicMixes, x => x.Group.HasTemporaryId);
+            var custom = MusicManager.Instance.Playlists.MusicMixes.Single(x => x.Name == legacy);
+            Assert.Equal(new[] { mix.MusicFiles[1].Title.Id, "/music/Elsewhere.mp3".CreateMD5() }, custom.MusicFiles.Select(x => x.Title.Id));
+            Assert.False(MigrationService.CanMigrate());
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(FileSystemLocations.DocumentsDirectory, "WOWMusicMixes")));
+            await MusicManager.Instance.DeleteMusicMix(custom);
+        }, "anna@example.com", () =>
+        {
+            var documents = FileSystemLocations.DocumentsDirectory;
+            var folder = Directory.CreateDirectory(Path.Combine(documents, "WOWMusicMixes", "Summer Mix")).FullName;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "tone3s.mp3"), Path.Combine(folder, "1 Warm Up.mp3"), true);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "tone5s.mp3"), Path.Combine(folder, "2 Cool Down.mp3"), true);
+            Directory.CreateDirectory(Path.Combine(documents, "Playlists"));
+            File.WriteAllLines(Path.Combine(documents, "Playlists", legacy + ".txt"), new[] { "AlviRelFile:Summer Mix/2 Cool Down.mp3", "AbsoluteFile:/music/Elsewhere.mp3", "no entry" });
+            return Task.CompletedTask;
+        });
+
+        static readonly string legacy = "Legacy " + Guid.NewGuid();
 
         [Theory]
         [InlineData("anna@example.com", "secret1", false, typeof(WowPreviewDownloadsMessageView))] // "order-physical"

@@ -51,25 +51,25 @@ namespace AlviRel.Data.Database
 				// Update existing tables so we don't lose data
 				try
 				{
-					var playlistGroupTableExists = await TableExists("PlaylistGroup");
+					var playlistGroupTableExists = await TableExists("PlaylistGroup").ConfigureAwait(false);
 					if (playlistGroupTableExists)
 					{
-						await DatabaseConnection.ExecuteAsync("ALTER TABLE PlaylistGroup RENAME TO Folder;");
+						await DatabaseConnection.ExecuteAsync("ALTER TABLE PlaylistGroup RENAME TO Folder;").ConfigureAwait(false);
 					}
 					
-					var playlistGroupTitleGroupTableExists = await TableExists("PlaylistGroupTitleGroup");
+					var playlistGroupTitleGroupTableExists = await TableExists("PlaylistGroupTitleGroup").ConfigureAwait(false);
 					if (playlistGroupTitleGroupTableExists)
 					{
-						await DatabaseConnection.ExecuteAsync("ALTER TABLE PlaylistGroupTitleGroup RENAME PlaylistGroupId TO FolderId;");
-						await DatabaseConnection.ExecuteAsync("ALTER TABLE PlaylistGroupTitleGroup RENAME TO FolderTitleGroup;");
+						await DatabaseConnection.ExecuteAsync("ALTER TABLE PlaylistGroupTitleGroup RENAME PlaylistGroupId TO FolderId;").ConfigureAwait(false);
+						await DatabaseConnection.ExecuteAsync("ALTER TABLE PlaylistGroupTitleGroup RENAME TO FolderTitleGroup;").ConfigureAwait(false);
 					}
 					
-					var playlistGroupPlaylistSubGroupTableExists = await TableExists("PlaylistGroupPlaylistSubGroup");
+					var playlistGroupPlaylistSubGroupTableExists = await TableExists("PlaylistGroupPlaylistSubGroup").ConfigureAwait(false);
 					if (playlistGroupPlaylistSubGroupTableExists)
 					{
-						await DatabaseConnection.ExecuteAsync("ALTER TABLE PlaylistGroupPlaylistSubGroup RENAME ParentGroupId TO ParentFolderId;");
-						await DatabaseConnection.ExecuteAsync("ALTER TABLE PlaylistGroupPlaylistSubGroup RENAME PlaylistGroupId TO FolderId;");
-						await DatabaseConnection.ExecuteAsync("ALTER TABLE PlaylistGroupPlaylistSubGroup RENAME TO FolderSubFolder;");
+						await DatabaseConnection.ExecuteAsync("ALTER TABLE PlaylistGroupPlaylistSubGroup RENAME ParentGroupId TO ParentFolderId;").ConfigureAwait(false);
+						await DatabaseConnection.ExecuteAsync("ALTER TABLE PlaylistGroupPlaylistSubGroup RENAME PlaylistGroupId TO FolderId;").ConfigureAwait(false);
+						await DatabaseConnection.ExecuteAsync("ALTER TABLE PlaylistGroupPlaylistSubGroup RENAME TO FolderSubFolder;").ConfigureAwait(false);
 					}
 				}
 				catch (Exception ex)
@@ -92,7 +92,7 @@ namespace AlviRel.Data.Database
 		{
 			try
 			{
-				var info = await DatabaseConnection.GetTableInfoAsync(tableName);
+				var info = await DatabaseConnection.GetTableInfoAsync(tableName).ConfigureAwait(false);
 				if (info.Count > 0)
 				{
 					return true;

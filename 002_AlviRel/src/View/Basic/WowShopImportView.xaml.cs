@@ -12,7 +12,7 @@ namespace AlviRel.View.Basic
         IProgress<double> _progressHandler;
         Action _cancelButtonAction;
 
-        public static WowShopImportView Show(string title, DSNavigationPage page = null)
+        public static async Task<WowShopImportView> Show(string title, DSNavigationPage page = null)
         {
             if (page == null)
                 page = DSProgressView.DefaultNavigationPage;
@@ -21,7 +21,7 @@ namespace AlviRel.View.Basic
             {
                 Title = title
             };
-            page?.PushModalView(downloadView, true, false);
+            await page?.PushModalView(downloadView, true, false);
             page.DismissModalOnTapOutside = false;
 
             return downloadView;
