@@ -94,8 +94,7 @@ namespace Android.App
         /// <summary>The user allows them: granted, and the answer arrives on the main thread.</summary>
         public void RequestPermissions(string[] permissions, int requestCode)
         {
-            foreach (var permission in permissions)
-                GrantedPermissions.Add(permission);
+            GrantPermissions(permissions);
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                 OnRequestPermissionsResult(requestCode, permissions, permissions.Select(x => Permission.Granted).ToArray()));
         }

@@ -1,8 +1,8 @@
 // Stands in for Android (Mono.Android): Context, Application, permissions, StatFs and Java.IO.File;
 // it is not the real one. The app's files and permissions live on this machine: DataDirectory is
 // the app's internal storage (FilesDir; its preferences in shared_prefs there), ExternalStorageDirectory
-// the device's shared storage (none: null) and GrantedPermissions what the user has allowed (a host
-// or test sets them). System services are one of each per process.
+// the device's shared storage (none: null) and GrantedPermissions what the user has allowed (kept in
+// DataDirectory, as a device keeps them). System services are one of each per process.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -50,8 +50,16 @@ namespace Android.Content
         /// <summary>Stand-in setting: the folder that is the device's shared (external) storage; null: there is none.</summary>
         public static string ExternalStorageDirectory { get; set; }
 
-        /// <summary>Stand-in setting: the permissions the user has granted; a permission request adds to it.</summary>
-        public static HashSet<string> GrantedPermissions { get; } = new HashSet<string>();
+        /// <summary>The permissions the user has granted, kept in DataDirectory; a permission request adds to them.</summary>
+        static IReadOnlyCollection<string> GrantedPermissions => File.Exists(PermissionsFile) ? File.ReadAllLines(PermissionsFile) : new string[0];
+
+        public static void GrantPermissions(IEnumerable<string> permissions)
+        {
+            Directory.CreateDirectory(DataDirectory);
+            File.WriteAllLines(PermissionsFile, GrantedPermissions.Union(permissions));
+        }
+
+        static string PermissionsFile => Path.Combine(DataDirectory, "granted_permissions");
 
         static readonly Dictionary<string, Java.Lang.Object> Services = new Dictionary<string, Java.Lang.Object>
         {

@@ -26,8 +26,7 @@ namespace Plugin.Permissions
         public Task<Dictionary<Permission, PermissionStatus>> RequestPermissionsAsync(params Permission[] permissions)
         {
             // Storage is READ_ and WRITE_EXTERNAL_STORAGE, as on Android.
-            Android.Content.Context.GrantedPermissions.Add(Android.Manifest.Permission.ReadExternalStorage);
-            Android.Content.Context.GrantedPermissions.Add(Android.Manifest.Permission.WriteExternalStorage);
+            Android.Content.Context.GrantPermissions(new[] { Android.Manifest.Permission.ReadExternalStorage, Android.Manifest.Permission.WriteExternalStorage });
             return Task.FromResult(permissions.ToDictionary(x => x, x => PermissionStatus.Granted));
         }
 

@@ -30,6 +30,7 @@ namespace AlviRel.Tests
             Root = Path.Combine(Path.GetTempPath(), "alvirel-tests-" + Path.GetRandomFileName());
             FileSystemLocations.DocumentsDirectory = Directory.CreateDirectory(Path.Combine(Root, "Documents")).FullName;
             FileSystemLocations.LibraryDirectory = Directory.CreateDirectory(Path.Combine(Root, "Library")).FullName;
+            Android.Content.Context.DataDirectory = FileSystemLocations.LibraryDirectory;
             FormsPlatform.Platform.Init(Path.Combine(Root, "Forms"));
 
             using var db = new SQLiteConnection(Path.Combine(FileSystemLocations.LibraryDirectory, "WowData.sqlite"));

@@ -98,7 +98,7 @@ namespace AlviRel.Data
 		/// </summary>
 		public void Play(MusicMix mix, int startIndex = 0, bool restart = false)
 		{
-			if (!restart && ResumeIfPlaying(mix))
+			if (!restart && ResumeIfPlaying(mix.Group.Id))
 			{
 				return;
 			}
@@ -110,7 +110,7 @@ namespace AlviRel.Data
 
 		public void Play(ILibraryCollection collection, int startIndex = 0, bool restart = false)
 		{
-			if (!restart && ResumeIfPlaying(collection))
+			if (!restart && ResumeIfPlaying(collection.Identifier))
 			{
 				return;
 			}
@@ -167,9 +167,9 @@ namespace AlviRel.Data
 				.Where(x => x != null).Take(count).ToList();
 		}
 
-		bool ResumeIfPlaying(object collection)
+		bool ResumeIfPlaying(string collectionIdentifier)
 		{
-			if (collection != _playingCollection || Player.Count == 0)
+			if (collectionIdentifier != Player.CollectionIdentifier || Player.Count == 0)
 			{
 				return false;
 			}
@@ -212,8 +212,7 @@ namespace AlviRel.Data
 				Identifier = title.Id,
 				DisplayName = string.IsNullOrEmpty(title.Artist) ? title.TitleName : title.Artist + " - " + title.TitleName,
 				DisplayNameShort = title.TitleName,
-				BaseDuration = title.Duration,
-				OriginalBPM = Math.Max(title.BPM, 0)
+				BaseDuration = title.Duration
 			};
 			var targetTempo = TempoRepository.GetTargetTempo(collectionIdentifier, title.Id).Result;
 			if (targetTempo > 0)
@@ -230,8 +229,7 @@ namespace AlviRel.Data
 				Identifier = libraryItem.Identifier,
 				DisplayName = string.IsNullOrEmpty(libraryItem.Artist) ? libraryItem.Name : libraryItem.Artist + " - " + libraryItem.Name,
 				DisplayNameShort = libraryItem.Name,
-				BaseDuration = libraryItem.Duration,
-				OriginalBPM = Math.Max(libraryItem.BPM, 0)
+				BaseDuration = libraryItem.Duration
 			};
 		}
 	}

@@ -7,7 +7,7 @@ namespace AlviRel.ViewModel
 {
     public class EqualizerViewModel : DSNavigationViewModel
     {
-        private static double[] EQ_FREQUENCIES = new double[5]
+        internal static double[] EQ_FREQUENCIES = new double[5]
         {
             50, //LOW
             200, //MID-LOW

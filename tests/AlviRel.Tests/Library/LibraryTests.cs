@@ -158,7 +158,7 @@ namespace AlviRel.Tests.Library
         public async Task WithoutLibraryAccessTheLibraryIsEmptyUntilAccessIsRequested()
         {
             ThreeSongsAndAPlaylist();
-            Android.Content.Context.GrantedPermissions.Clear();
+            Android.Content.Context.DataDirectory = Path.Combine(TestSetup.Root, "Device " + Guid.NewGuid()); // nothing granted there yet
 
             Assert.False(await Manager.HasLibraryAccessAsync());
             Assert.True(await Manager.CanRequestLibraryAccessAsync());

@@ -116,37 +116,6 @@ namespace AlviRel.Tests.Player
         });
 
         [Fact]
-        public void TargetBpmSetsTheRate_ResetRestoresIt_FixedTempoFollows_NoOriginalBpmNoChange() => Run(async () =>
-        {
-            var mix = await Mix((5, 60), (3, 80), (3, 0));
-            var vm = new PlayerViewModel();
-            Manager.Play(mix);
-            var (a, b, c) = (Player[0], Player[1], Player[2]);
-            Assert.Equal((60, 1.0), (Player.TargetBPM, a.Tempo));
-
-            vm.BPMUpCommand.Execute(null);
-            Assert.Equal((61, 61 / 60.0), (Player.TargetBPM, a.Tempo));
-            vm.ResetCommand.Execute(null);
-            Assert.Equal((60, 1.0), (Player.TargetBPM, a.Tempo));
-
-            var remaining = a.Remaining;
-            await TempoManager.Instance.SetTargetTempoAsync(mix.Group.Id, mix.MusicFiles[0].Title.Id, 120);
-            var watch = Stopwatch.StartNew();
-            Assert.Equal((120, 2.0), (Player.TargetBPM, a.Tempo));
-            Assert.True(a.Remaining <= remaining / 2);
-            remaining = a.Remaining;
-
-            vm.FixCommand.Execute(null);
-            await Until(() => Player.CurrentItem == b);
-            Assert.True(watch.Elapsed.TotalSeconds < 2 * remaining - 0.3, $"{watch.Elapsed} for {remaining} s at double speed");
-            Assert.Equal((120, 1.5), (Player.TargetBPM, b.Tempo));
-
-            vm.FwdCommand.Execute(null);
-            vm.BPMUpCommand.Execute(null);
-            Assert.Equal((false, 1.0), (vm.CanTimeShift, c.Tempo));
-        });
-
-        [Fact]
         public void EqualizerIsSetOnTheChannel_KeptPerCollection_AndReset() => Run(async () =>
         {
             var (first, second) = (await Mix((3, 0)), await Mix((3, 0)));

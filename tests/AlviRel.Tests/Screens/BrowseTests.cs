@@ -363,5 +363,23 @@ namespace AlviRel.Tests.Screens
             }
             Assert.Equal(T("BpmAll"), titles.BpmRangeString);
         });
+
+        [Fact]
+        public void Job21_TheOriginalBpmSetOnALibraryTitle_ComesBeforeItsTag_AlsoInThePlayer() => Run(async () =>
+        {
+            Song("Tagged", "128");
+            await Execute(Home.LibraryCommand);
+            await Until(() => CurrentScreen is MusicLibraryView);
+            var titles = (MusicLibraryTitlesViewModel)Descendants(CurrentScreen).OfType<MusicLibraryTitlesView>().Single().BindingContext;
+            await Until(() => titles.FilteredItems?.Count == 1);
+            var title = titles.FilteredItems[0];
+            Prompt("130");
+            await Execute(titles.ItemOptionsCommand, title);
+            await Tap(T("SetOriginalBpm"));
+            await Until(() => TempoRepository.GetFileTempo(title.Item.Identifier).Result == 130);
+            await Task.Delay(100); // the dialog's work ends before the title plays
+            await Execute(titles.ItemSelectedCommand, title);
+            await Until(() => MediaPlayer.CurrentItem?.OriginalBPM == 130);
+        });
     }
 }

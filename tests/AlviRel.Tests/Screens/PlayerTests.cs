@@ -52,6 +52,20 @@ namespace AlviRel.Tests.Screens
             await Until(() => root.Recents.FirstOrDefault() == mix);
         });
 
+        [Fact]
+        public void Job24_TheRecentOfTheLibraryPlaylistThatPlays_ResumesIt() => Run(async () =>
+        {
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(Android.Provider.MediaStore.MusicFolder, "Run.m3u"), new[] { Song("One", "120"), Song("Two", "100") });
+            PlayerManager.Instance.Play(AlviRel.Data.MusicLibrary.MusicLibraryManager.Instance.LoadRootPlaylists().Single(), 1);
+            MediaPlayer.Pause();
+            NavigationService.Root();
+            var root = await Shown<RootView, RootViewModel>();
+            object recent = null;
+            await Until(() => (recent = root.Recents.OfType<AlviRel.Data.MusicLibrary.ILibraryCollection>().FirstOrDefault()) != null);
+            await Execute(root.ItemSelectedCommand, recent);
+            Assert.Equal(("Two", true), (MediaPlayer.CurrentItem.DisplayNameShort, MediaPlayer.IsPlaying));
+        });
+
         [Theory]
         [InlineData(false, "101")]
         [InlineData(true, "121")]
@@ -130,7 +144,10 @@ namespace AlviRel.Tests.Screens
             await Execute(eq.ResetCommand);
             eq.BoostValue = false;
             Assert.False(player.EqualizerMode);
+            await Execute(eq.Band0ValueChangedCommand, 1d);
             await Tap(T("OK"));
+            (_, player) = await Play("B"); // no EQ stored for it: flat
+            Assert.Equal((true, false, false), (MediaPlayer.EQSettings.IsLinearEQ, MediaPlayer.EQSettings.Boost, player.EqualizerMode));
         });
 
         [Theory]

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using AlviRel.Data;
+using AlviRel.ViewModel;
 using Newtonsoft.Json;
 using Xamarin.Forms;
 
@@ -7,8 +8,8 @@ namespace AlviRel.Model.WMMediaPlayer
 {
     /// <summary>
     /// The player's storage: original BPM of an item through TempoManager (the user's value, else
-    /// BPMProviderService), EQ settings per collection in Application.Properties. The player set
-    /// here is told of tempo changes.
+    /// BPMProviderService), EQ settings per collection in Application.Properties (none stored: a flat
+    /// EQ). The player set here is told of tempo changes.
     /// </summary>
     public class LegacyMediaPlayerAdapter : IWMMediaPlayerStorageAdapter
     {
@@ -24,7 +25,8 @@ namespace AlviRel.Model.WMMediaPlayer
 
         public WMEQSettings GetEQSettings(string collectionIdentifier)
         {
-            return Application.Current.Properties.TryGetValue(EQKey(collectionIdentifier), out var json) ? JsonConvert.DeserializeObject<WMEQSettings>((string)json) : null;
+            var stored = Application.Current.Properties.TryGetValue(EQKey(collectionIdentifier), out var json) ? JsonConvert.DeserializeObject<WMEQSettings>((string)json) : null;
+            return stored ?? new WMEQSettings { Frequencies = EqualizerViewModel.EQ_FREQUENCIES, Gain = new double[5] };
         }
 
         public void StoreEQSettings(string collectionIdentifier, WMEQSettings settings)
