@@ -119,14 +119,20 @@ namespace AlviRel.Services
 		}
 
 		/// <summary>
-		/// Back to the playlists screen that the adding of titles started from.
+		/// Back to the playlists screen that the adding of titles started from: the nearest one that
+		/// is not in add mode.
 		/// </summary>
 		public async void BackToPlaylists()
 		{
-			if (!await Container.PopToViewOfType(typeof(MusicMixGroupView)))
+			do
 			{
-				MusicMixGroup(new MusicMixGroupViewModel(MusicManager.Instance.Playlists));
+				if (!await Container.PopToViewOfType(typeof(MusicMixGroupView)))
+				{
+					MusicMixGroup(new MusicMixGroupViewModel(MusicManager.Instance.Playlists));
+					return;
+				}
 			}
+			while ((Container.CurrentView.BindingContext as MusicMixGroupViewModel)?.AutoAddMusicMix != null);
 		}
 	}
 }

@@ -280,14 +280,14 @@ namespace AlviRel.ViewModel
                                 y.Dispose();
                             }
                         });
-                        FilteredItems.Clear();
                     }
                     string[] searchTokens = null;
                     if (!String.IsNullOrEmpty(FilterString))
                     {
                         searchTokens = FilterString.Split(' ');
                     }
-                    FilteredItems = new List<object>();
+                    // Built apart and then shown, so that overlapping filters change no list that is shown.
+                    var newItems = new List<object>();
                     List<MusicMixFile> filteredFiles;
 
                     if (Folder.MyFolder.Type == Data.Database.Model.Folder.FolderType.MyMixxRoot)
@@ -302,7 +302,7 @@ namespace AlviRel.ViewModel
                         }).ToList();
                     }
 
-                    FilteredItems.AddRange(filteredFiles.Select((x) =>
+                    newItems.AddRange(filteredFiles.Select((x) =>
                     {
                         return new MusicMixFileTableEntryViewModel(x)
                         {
@@ -330,11 +330,12 @@ namespace AlviRel.ViewModel
 
                     foreach (MusicFolder subFolder in subfolders)
                     {
-                        FilteredItems.Add(new MusicSubFolderTableEntryViewModel(subFolder)
+                        newItems.Add(new MusicSubFolderTableEntryViewModel(subFolder)
                         {
                             Height = 60
                         });
                     }
+                    FilteredItems = newItems;
                 });
             }
             await Sort();

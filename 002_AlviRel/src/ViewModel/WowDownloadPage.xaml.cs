@@ -83,9 +83,10 @@ namespace AlviRel.ViewModel
                 string name = item.Title + ((cd > 1) ? " (" + cdText + ")" : "");
                 DateTime? validUntil = item.GetValidUntil();
 
-                Item = item;
+                // A copy: the shown name stays out of the list that DownloadListService keeps.
+                Item = Newtonsoft.Json.JsonConvert.DeserializeObject<DownloadListItem>(Newtonsoft.Json.JsonConvert.SerializeObject(item));
                 Name = name;
-                item.Title = name;
+                Item.Title = name;
                 Extension = item.AppFileExtension;
                 ValidUntil = (validUntil != null) ? new DateTimeOffset(validUntil.Value).ToUnixTimeSeconds() : 0;
                 ItemType = item.IsAdditionalDownload ? CollectionType.CDMix : CollectionType.WOWMix;

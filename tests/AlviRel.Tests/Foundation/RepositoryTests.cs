@@ -123,8 +123,8 @@ namespace AlviRel.Tests.Foundation
             var t2 = await NewTitle();
             var t3 = await NewTitle();
 
-            await TitleGroupRepository.SaveTitlesForGroup(group.Id, new List<Title> { t3, t1, t2 });
-            Assert.Equal(new[] { t3.Id, t1.Id, t2.Id }, (await TitleGroupRepository.GetTitleGroupTitles(group.Id)).Select(x => x.Id));
+            await TitleGroupRepository.SaveTitlesForGroup(group.Id, new List<Title> { t3, t1, t2, t3 }); // a title twice
+            Assert.Equal(new[] { t3.Id, t1.Id, t2.Id, t3.Id }, (await TitleGroupRepository.GetTitleGroupTitles(group.Id)).Select(x => x.Id));
 
             await TitleGroupRepository.SaveTitlesForGroup(group.Id, new List<Title> { t2 });
             Assert.Equal(t2.Id, Assert.Single(await TitleGroupRepository.GetTitleGroupTitles(group.Id)).Id);

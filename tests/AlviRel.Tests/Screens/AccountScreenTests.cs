@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using AlviRel.Data;
+using AlviRel.Data.API.Model;
 using AlviRel.Data.API.Service;
 using AlviRel.Data.Database;
 using AlviRel.Data.Database.Model;
@@ -221,6 +222,17 @@ namespace AlviRel.Tests.Screens
             Assert.Equal(new[] { "tone3s.mp3" }, MusicManager.Instance.Playlists.MusicMixWithName(backup).MusicFiles.Select(x => x.Title.TitleName));
             Assert.False(Model<RootViewModel>().ImportButtonVisible);
         }, "anna@example.com", BackUpAPlaylist);
+
+        // A CD of a download is shown and imported with its number, each time the list is shown; the
+        // download list keeps the shop's title.
+        [Fact]
+        public void ACdOfADownload_IsNamedWithItsNumber_TheListKeepsTheTitle()
+        {
+            var item = new DownloadListItem { Id = "1009", Title = "Bonus", DiscNumber = "2" };
+            var shown = new[] { new WowDownloadViewModel.DownloadItem(item), new WowDownloadViewModel.DownloadItem(item) };
+            Assert.Equal(new[] { "Bonus (CD2)", "Bonus (CD2)" }, shown.Select(x => x.Item.Title));
+            Assert.Equal("Bonus", item.Title);
+        }
 
         [Fact]
         public void HideMix_AndDeletePlaylistBackup_LeaveTheList() => Run(async () =>

@@ -132,6 +132,21 @@ namespace AlviRel.Tests.Screens
             Assert.Equal(("Zulu", 1), (MediaPlayer.CurrentItem.DisplayNameShort, MediaPlayer.Count));
         });
 
+        // An edit in a MyMixx folder raises two changes, each a filter of the screen's list: they overlap
+        // without harm and show each title once.
+        [Fact]
+        public void Job20_OverlappingFiltersOfMyMixxTracks_ShowEachTitleOnce() => Run(async () =>
+        {
+            await NewMix(Unique("Spin"), Manager.Downloads, TitleGroup.GroupType.MyMixx, Enumerable.Range(1, 300).Select(x => "Song " + x).ToArray());
+            var tracks = new MyMixxTracksViewModel(Manager.MyMixxRootFolder, null);
+            await tracks.Filter(null);
+            var count = tracks.FilteredItems.Count;
+            for (var i = 0; i < 50; i++)
+                await Task.WhenAll(tracks.Filter(null), tracks.Filter(null));
+            Assert.Equal(count, tracks.FilteredItems.Distinct().Count());
+            Assert.Equal(count, tracks.FilteredItems.Count);
+        });
+
         [Fact]
         public void Job15_Folder_NameChecked_MovedAndDeletedOnlyWhenEmpty() => Run(async () =>
         {
@@ -224,6 +239,8 @@ namespace AlviRel.Tests.Screens
         public void Job17And34_TitlesAddedFromDownloadsMyMixxAndLibrary_AMixToANewPlaylist() => Run(async () =>
         {
             var source = await NewMix(Unique("Source"), Manager.Downloads, "Bought song");
+            var favourites = await Manager.CreateEmptyMixGroup(Unique("Favourites"), Manager.Downloads);
+            var favourite = await NewMix(Unique("Favourite"), favourites, TitleGroup.GroupType.Playlist, "Favourite song");
             var mixx = await NewMix(Unique("Mixx"), Manager.Downloads, TitleGroup.GroupType.MyMixx, "Mixx song");
             Song("Library song", "120");
             var target = await NewMix(Unique("Target"), Manager.Playlists);
@@ -237,7 +254,12 @@ namespace AlviRel.Tests.Screens
             await Execute(downloads.SelectCommand, row[0]);
             await Tap(T("AddToPlaylist"), T("AddFurtherItem"));
             Assert.Same(downloads, CurrentScreen.BindingContext);
-            Assert.True(Back());
+            await Execute(downloads.SelectCommand, await Row(downloads, favourites)); // a subfolder, also in add mode
+            var inFolder = await Shown<MusicMixGroupView, MusicMixGroupViewModel>(x => x.MixGroup == favourites);
+            row = await Row(inFolder, favourite);
+            await Execute(inFolder.SelectCommand, row);
+            await Execute(inFolder.SelectCommand, row[0]);
+            await Tap(T("AddToPlaylist"), T("BackToPlaylist"));
 
             await Shown<MusicMixGroupView, MusicMixGroupViewModel>(x => x == playlists);
             await Execute((await Options(playlists, target)).AddFromMyMixxCommand);
@@ -255,7 +277,7 @@ namespace AlviRel.Tests.Screens
             await Execute(titles.ItemSelectedCommand, titles.FilteredItems[0]);
             await Tap(T("AddToPlaylist"), T("BackToPlaylist"));
             await Shown<MusicMixGroupView, MusicMixGroupViewModel>(x => x == playlists);
-            Assert.Equal(new[] { "Bought song", "Mixx song", "Library song" }, target.MusicFiles.Select(x => x.Title.TitleName));
+            Assert.Equal(new[] { "Bought song", "Favourite song", "Mixx song", "Library song" }, target.MusicFiles.Select(x => x.Title.TitleName));
 
             var album = await NewMix(Unique("Album"), Manager.Playlists, TitleGroup.GroupType.Playlist, "A"); // a whole mix, to a new playlist
             var select = await Open<MusicMixSelectView, MusicMixSelectViewModel>((await Options(playlists, album)).AddToPlaylistCommand, null);

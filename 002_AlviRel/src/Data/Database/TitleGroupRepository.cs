@@ -53,11 +53,11 @@ namespace AlviRel.Data.Database
 			}
 
 			// Save new connections
-			var newConnections = titles.Select(x => new TitleGroup.TitleGroupTitle
+			var newConnections = titles.Select((x, index) => new TitleGroup.TitleGroupTitle
 				{
 					TitleGroupId = groupId,
 					TitleId = x.Id,
-					TitleNo = titles.IndexOf(x) + 1
+					TitleNo = index + 1
 				});
 
 			await AttemptAndRetry(() =>
