@@ -1,5 +1,5 @@
 // Stands in for Acr.UserDialogs; it is not the real one. Only what the app calls: a loading
-// indicator, toasts and a text prompt. Toasts and loading messages are printed and kept in lists;
+// indicator, toasts and a text prompt. Loading messages and toasts are printed, toasts kept in a list;
 // prompt answers come from a queue that the host or a test fills (empty queue: cancelled).
 using System;
 using System.Collections.Concurrent;
@@ -81,8 +81,6 @@ namespace Acr.UserDialogs
 
         public static List<ToastConfig> Toasts { get; } = new List<ToastConfig>();
 
-        public static List<string> LoadingMessages { get; } = new List<string>();
-
         public static void Init(object activity)
         {
         }
@@ -90,8 +88,6 @@ namespace Acr.UserDialogs
         public IDisposable Loading(string title = null, Action onCancel = null, string cancelText = null, bool show = true)
         {
             Console.WriteLine("loading: " + title);
-            lock (LoadingMessages)
-                LoadingMessages.Add(title);
             return new Hide();
         }
 

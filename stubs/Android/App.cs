@@ -140,8 +140,6 @@ namespace Android.App
             ((NotificationManager)GetSystemService(NotificationService)).Notify(id, notification);
         }
 
-        public void StopSelf() => Stop(GetType());
-
         internal static void Start(Intent intent)
         {
             if (!running.TryGetValue(intent.Component, out var service))
@@ -216,12 +214,11 @@ namespace Android.Content
         public string Action { get; private set; }
         public Net.Uri Data { get; }
         public Type Component { get; }
-        public string Package { get; private set; }
         public List<string> Categories { get; } = new List<string>();
 
         public Intent SetAction(string action) { Action = action; return this; }
         public Intent AddCategory(string category) { Categories.Add(category); return this; }
-        public Intent SetPackage(string packageName) { Package = packageName; return this; }
+        public Intent SetPackage(string packageName) => this;
     }
 
     public abstract class BroadcastReceiver

@@ -28,12 +28,10 @@ namespace Android.App
         public string Id { get; }
         public string Name { get; }
         public NotificationImportance Importance { get; }
-        public bool Vibration { get; private set; } = true;
-        public Net.Uri Sound { get; private set; }
 
-        public void EnableVibration(bool vibration) => Vibration = vibration;
+        public void EnableVibration(bool vibration) { }
 
-        public void SetSound(Net.Uri sound, Media.AudioAttributes audioAttributes) => Sound = sound;
+        public void SetSound(Net.Uri sound, Media.AudioAttributes audioAttributes) { }
     }
 
     public class NotificationManager : Java.Lang.Object
@@ -150,17 +148,14 @@ namespace Android.Media
     public class MediaDescription
     {
         public string Title { get; internal set; }
-        public string Subtitle { get; internal set; }
+        public string Subtitle { get; }
     }
 
     public class MediaMetadata
     {
-        public const string MetadataKeyTitle = "android.media.metadata.TITLE";
-        public const string MetadataKeyArtist = "android.media.metadata.ARTIST";
         public const string MetadataKeyAlbum = "android.media.metadata.ALBUM";
         public const string MetadataKeyDuration = "android.media.metadata.DURATION";
         public const string MetadataKeyDisplayTitle = "android.media.metadata.DISPLAY_TITLE";
-        public const string MetadataKeyDisplaySubtitle = "android.media.metadata.DISPLAY_SUBTITLE";
 
         readonly Dictionary<string, object> values;
 
@@ -168,18 +163,8 @@ namespace Android.Media
 
         public string GetString(string key) => values.TryGetValue(key, out var value) ? value as string : null;
 
-        public long GetLong(string key) => values.TryGetValue(key, out var value) && value is long number ? number : 0;
-
-        public MediaDescription Description
-        {
-            get
-            {
-                if (!string.IsNullOrEmpty(GetString(MetadataKeyDisplayTitle)))
-                    return new MediaDescription { Title = GetString(MetadataKeyDisplayTitle), Subtitle = GetString(MetadataKeyDisplaySubtitle) };
-                var text = new[] { MetadataKeyTitle, MetadataKeyArtist, MetadataKeyAlbum }.Select(GetString).Where(x => !string.IsNullOrEmpty(x)).ToArray();
-                return new MediaDescription { Title = text.ElementAtOrDefault(0), Subtitle = text.ElementAtOrDefault(1) };
-            }
-        }
+        /// <summary>Its title is the display title (the head sets no display subtitle).</summary>
+        public MediaDescription Description => new MediaDescription { Title = GetString(MetadataKeyDisplayTitle) };
 
         public class Builder
         {
@@ -247,9 +232,8 @@ namespace Android.Media.Session
         public PendingIntent SessionActivity { get; private set; }
         public MediaMetadata Metadata { get; private set; }
         public PlaybackState PlaybackState { get; private set; }
-        public bool Released { get; private set; }
 
-        public void Release() => Released = true;
+        public void Release() { }
         public void SetFlags(MediaSessionFlags flags) => Flags = flags;
         public void SetCallback(Callback callback) => Controls = callback;
         public void SetSessionActivity(PendingIntent pi) => SessionActivity = pi;

@@ -51,9 +51,6 @@ namespace FormsPlatform
             DependencyService.RegisterSingleton<IDeserializer>(new Deserializer());
         }
 
-        /// <summary>Runs queued actions, due timers and a due ticker signal on this thread until none is left due.</summary>
-        public static void RunUntilIdle() => Pump(() => { while (Step()) { } return 0; });
-
         /// <summary>Makes this thread the main thread, calls f, pumps the queue until its task ends (or timeout, default 2 min: TimeoutException); rethrows its exception.</summary>
         public static void Run(Func<Task> f, TimeSpan? timeout = null) =>
             Pump(() => { var task = f(); Wait(task, timeout); return task; }).GetAwaiter().GetResult();

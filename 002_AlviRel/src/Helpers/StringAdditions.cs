@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
+using ManagedBass;
+using AlviRel.Data.API.Service;
 
 namespace AlviRel.Helpers
 {

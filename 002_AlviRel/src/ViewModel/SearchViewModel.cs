@@ -33,6 +33,9 @@ namespace AlviRel.ViewModel
 
         public List<MusicMixTableEntryViewModel> SearchResults { get; private set; } = new List<MusicMixTableEntryViewModel>();
 
+        // The search has no add mode, so a result's options are always there.
+        public bool OptionsEnabled => true;
+
         public bool HasZeroSearchResults
         {
             get

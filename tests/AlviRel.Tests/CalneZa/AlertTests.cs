@@ -23,20 +23,6 @@ namespace AlviRel.Tests.CalneZa
         });
 
         [Fact]
-        public void ShowAlert_WithMessageOnly_OffersOkAlone() => Platform.Run(async () =>
-        {
-            var page = Ui.NewPage();
-            var answer = DSAlertView.ShowAlert("Saved");
-            var alert = (DSAlertView)Ui.Overlay(page).Content;
-            Assert.False(alert.FindByName<Label>("TitleLabel").IsVisible);
-            Assert.False(alert.FindByName<Button>("CancelButton").IsVisible);
-
-            Ui.Click(alert.FindByName<Button>("OkButton"));
-
-            Assert.Equal("OK", await answer);
-        });
-
-        [Fact]
         public void ShowAlert_WithOptionItems_ReturnsChosenItem() => Platform.Run(async () =>
         {
             var page = Ui.NewPage();

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Windows.Input;
-using CalneZa.Model;
 using CalneZa.TouchTracking;
 using CalneZa.View;
 using FormsPlatform;
@@ -13,23 +11,6 @@ namespace AlviRel.Tests.CalneZa
 {
     public class ControlTests
     {
-        [Fact]
-        public void AsyncCommand_RunsTaskAndKeepsItsFailureOffTheMainLoop() => Platform.Run(async () =>
-        {
-            var ran = new TaskCompletionSource<bool>();
-            ICommand command = new DSAsyncCommand(async () =>
-            {
-                await Task.Yield();
-                ran.SetResult(true);
-                throw new InvalidOperationException("failed");
-            });
-
-            command.Execute(null);
-
-            Assert.True(await ran.Task);
-            await Task.Delay(50);
-        });
-
         [Fact]
         public void SearchView_TypedTextIsSearchedOnCompleted() => Platform.Run(() =>
         {

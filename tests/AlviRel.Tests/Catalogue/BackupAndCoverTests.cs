@@ -12,7 +12,7 @@ using FormsPlatform;
 using SkiaSharp;
 using Xamarin.Forms;
 using Xunit;
-using static AlviRel.Tests.Player.PlayerTests;
+using static AlviRel.Tests.Screens.Screen;
 
 namespace AlviRel.Tests.Catalogue
 {

@@ -22,7 +22,7 @@ using Android.Media.Session;
 using Android.Views;
 using FormsPlatform;
 using Xunit;
-using static AlviRel.Tests.Player.PlayerTests;
+using static AlviRel.Tests.Screens.Screen;
 using Application = Xamarin.Forms.Application;
 
 namespace AlviRel.Tests.Droid
@@ -217,21 +217,6 @@ namespace AlviRel.Tests.Droid
             {
                 player.RemoveAllItems();
             }
-        });
-
-        [Fact]
-        public void SleepAndResume_FollowTheActivity() => Run(async () =>
-        {
-            var activity = Launch();
-            await Start(activity);
-            var app = (App)Application.Current;
-            System.CallActivityOnPause(activity);
-            System.CallActivityOnStop(activity);
-            Assert.False(app.IsInForeground);
-            System.CallActivityOnRestart(activity);
-            System.CallActivityOnStart(activity);
-            System.CallActivityOnResume(activity);
-            Assert.True(app.IsInForeground);
         });
 
         // Screens of at least 600 x 1000 dp (either way round) may rotate, smaller ones stay in

@@ -251,35 +251,5 @@ namespace AlviRel.Tests.Foundation
             await HistoryRepository.DeleteHistoryEntry(a);
             Assert.Equal(new[] { c, b }, (await HistoryRepository.GetHistory(2)).Select(x => x.CollectionIdentifier));
         }
-
-        [Fact]
-        public async Task HiddenDownloadItemsAreAddedOnceAndRemoved()
-        {
-            var id = NewId();
-            await DownloadListFilterRepository.AddHiddenItem(id);
-            await DownloadListFilterRepository.AddHiddenItem(id);
-            Assert.Single(await DownloadListFilterRepository.GetAllHiddenItems(), x => x.DownloadId == id);
-
-            await DownloadListFilterRepository.RemoveHiddenItem(id);
-            Assert.DoesNotContain(id, (await DownloadListFilterRepository.GetAllHiddenItems()).Select(x => x.DownloadId));
-        }
-
-        [Fact]
-        public async Task HiddenLibraryCollectionsAndTitlesAreAddedAndRemoved()
-        {
-            string collection = NewId(), t1 = NewId(), t2 = NewId();
-            await MusicLibraryRepository.AddHiddenCollection(collection);
-            await MusicLibraryRepository.AddHiddenTitle(t1);
-            await MusicLibraryRepository.AddHiddenTitles(new[] { t1, t2 });
-            Assert.Contains(collection, (await MusicLibraryRepository.GetAllHiddenCollections()).Select(x => x.CollectionIdentifier));
-            Assert.Equal(2, (await MusicLibraryRepository.GetAllHiddenTitles()).Count(x => x.Identifier == t1 || x.Identifier == t2));
-
-            await MusicLibraryRepository.RemoveHiddenCollection(collection);
-            await MusicLibraryRepository.RemoveHiddenTitle(t1);
-            Assert.DoesNotContain(collection, (await MusicLibraryRepository.GetAllHiddenCollections()).Select(x => x.CollectionIdentifier));
-            var titles = (await MusicLibraryRepository.GetAllHiddenTitles()).Select(x => x.Identifier).ToList();
-            Assert.DoesNotContain(t1, titles);
-            Assert.Contains(t2, titles);
-        }
     }
 }

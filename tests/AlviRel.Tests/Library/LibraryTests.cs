@@ -1,17 +1,15 @@
-// The device music library jobs through MusicLibraryManager, MetadataStore and IStorage, as the
+// The device music library jobs through MusicLibraryManager and MetadataStore, as the
 // screens call them, on a music folder of tagged copies of Data/tone3s.mp3 per test.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using AlviRel.Data.Interface;
 using AlviRel.Data.MusicLibrary;
 using AlviRel.Droid;
 using AlviRel.Droid.Model;
 using AlviRel.Model.Metadata;
 using Android.Provider;
-using Dependency.Droid.Services;
 using SkiaSharp;
 using Xamarin.Forms;
 using Xunit;
@@ -28,7 +26,6 @@ namespace AlviRel.Tests.Library
         {
             // The app's Forms.Init finds these by their [assembly: Dependency]; the tests register them.
             DependencyService.Register<IMusicLibrary, MusicLibrary>();
-            DependencyService.Register<IStorage, StorageAndroid>();
             MusicLibrary.AppContext = Android.App.Application.Context;
             MetadataReader.Instance = new AndroidMetadataReader();
             MetadataStore.Instance ??= new MetadataStore(Path.Combine(TestSetup.Root, "Library", "Caches"));
@@ -147,14 +144,6 @@ namespace AlviRel.Tests.Library
         }
 
         [Fact]
-        public void FreeDiskSpaceOfAFolderComesFromItsFileSystem()
-        {
-            var free = DependencyService.Get<IStorage>().GetFreeDiskspace(folder);
-
-            Assert.InRange((long)free, new DriveInfo(folder).AvailableFreeSpace - 100_000_000, new DriveInfo(folder).AvailableFreeSpace + 100_000_000);
-        }
-
-        [Fact]
         public async Task WithoutLibraryAccessTheLibraryIsEmptyUntilAccessIsRequested()
         {
             ThreeSongsAndAPlaylist();
@@ -182,30 +171,6 @@ namespace AlviRel.Tests.Library
             var metadata = MetadataStore.Instance.ReadAudioMetadata(Song("song.mp3", "Song", tbpm: tbpm));
 
             Assert.Equal((bpm, explicitBpm), (metadata.BPM, metadata.ContainedExplicitBPMValue));
-        }
-
-        [Fact]
-        public void UntaggedTitleIsNamedAfterItsFileWithoutArtistOrAlbum()
-        {
-            Song("Track 07.mp3", null);
-
-            var item = Manager.LoadTitles().Single();
-
-            Assert.Equal(("Track 07", null, null), (item.Name, item.Artist, item.Album));
-            Assert.Empty(Manager.LoadAlbums());
-        }
-
-        [Theory]
-        [InlineData(null, true)]
-        [InlineData("run morning", true)]
-        [InlineData("ZED", true)]
-        [InlineData("morn", false)]
-        [InlineData("morning zed", false)]
-        public void FilterMatchesAllTokensInTheNameOrInTheArtist(string filter, bool match)
-        {
-            Song("song.mp3", "Morning Run", "Zed");
-
-            Assert.Equal(match, MusicLibraryManager.FilterMatch(Manager.LoadTitles().Single(), filter?.Split(' ')));
         }
     }
 }

@@ -28,7 +28,7 @@ namespace AlviRel.Tests.Screens
         static async Task ToLogin()
         {
             Model<TrialViewModel>().StartTrialCommand.Execute(null);
-            await Shows<WowLoginView>();
+            await Shown<WowLoginView>();
         }
 
         static void LogIn(string user, string password)
@@ -41,28 +41,28 @@ namespace AlviRel.Tests.Screens
         [Fact]
         public void FirstStart_ShowsTheTrialScreen_BackLeavesTheLogin() => Run(async () =>
         {
-            var trial = await Shows<TrialView>();
+            var trial = await Shown<TrialView>();
             Assert.Null(AppHost.Page.HeaderView);
             await ToLogin();
             Assert.IsType<NavigationBarView>(AppHost.Page.HeaderView);
             Assert.True(Started.GoBack());
-            Assert.Same(trial, await Shows<TrialView>());
+            Assert.Same(trial, await Shown<TrialView>());
             Assert.False(Started.GoBack());
         });
 
         [Fact]
         public void LoggedInStart_ShowsRootWithRecentsImportButtonAndMiniPlayer() => Run(async () =>
         {
-            var root = await Shows<RootView>();
+            var root = await Shown<RootView>();
             var model = Model<RootViewModel>();
             Assert.IsType<NavigationBarView>(AppHost.Page.HeaderView);
             Assert.Null(AppHost.Page.FooterView); // empty queue
             Assert.Contains(CalneZa.Ui.Descendants(root), e => e is NavigationButtonsView);
             await Until(() => model.ImportButtonVisible); // 1001 is on the download list, not here
             model.ItemSelectedCommand.Execute(await Until(() => model.Recents.OfType<MusicMix>().FirstOrDefault(m => m.Name == "Recent")));
-            await Shows<PlayerView>();
+            await Shown<PlayerView>();
             Assert.True(Started.GoBack());
-            await Shows<RootView>();
+            await Shown<RootView>();
             Assert.IsType<SlimPlayerView>(AppHost.Page.FooterView);
         }, "anna@example.com", async () => await HistoryRepository.AddHistoryEntry((await ToneMix("Recent")).Group.Id, HistoryEntryType.TitleGroup));
 
@@ -71,7 +71,7 @@ namespace AlviRel.Tests.Screens
         [Fact]
         public void LegacyData_IsMigratedAtTheStart_AMixTakesItsDownloadId() => Run(async () =>
         {
-            await Shows<RootView>();
+            await Shown<RootView>();
             var mix = await Until(() => MusicManager.Instance.Downloads.MusicMixWithIdentifier("1001"));
             Assert.Equal("Summer Mix", mix.Name);
             Assert.Equal(new[] { "1 Warm Up", "2 Cool Down" }, mix.MusicFiles.Select(x => x.Title.TitleName));
@@ -105,7 +105,7 @@ namespace AlviRel.Tests.Screens
             LogIn(user, "wrong");
             Assert.Equal(T("LoginErrorTitle"), (await ModalShows<DSAlertView>()).Title);
             Assert.True(Started.GoBack()); // the alert has no button: back (or a tap beside it) closes it
-            await Shows<WowLoginView>();
+            await Shown<WowLoginView>();
             Assert.False(API.IsAuthorized);
             if (hasMixes)
                 await MusicManager.Instance.CreateEmptyMix("Bought", MusicManager.Instance.Downloads);
@@ -115,7 +115,7 @@ namespace AlviRel.Tests.Screens
             if (next != typeof(RootView))
             {
                 ((dynamic)Current.BindingContext).LaterCommand.Execute(null);
-                await Shows<RootView>();
+                await Shown<RootView>();
             }
         });
 
@@ -129,23 +129,23 @@ namespace AlviRel.Tests.Screens
             login.RedeemCommand.Execute(null);
             Assert.Equal(T("LoginErrorTitle"), (await ModalShows<DSAlertView>()).Title);
             Started.GoBack();
-            await Shows<WowLoginView>();
+            await Shown<WowLoginView>();
             LogIn("ben@example.com", "secret2");
-            await Shows<WowAskImportView>();
+            await Shown<WowAskImportView>();
             Assert.False(new WowLoginViewModel().ShowCodeButton);
         });
 
         [Fact]
         public void AccountIcon_ShowsTheAccount_ImportLeadsToTheDownloads() => Run(async () =>
         {
-            await Shows<RootView>();
+            await Shown<RootView>();
             Header.AccountCommand.Execute(null);
             var account = await ModalShows<AccountView>();
             var labels = CalneZa.Ui.Descendants(account).OfType<Label>().Select(l => l.Text).ToArray();
             Assert.Contains("ben@example.com", labels);
             Assert.Contains("Version 1.0.0", labels);
             Assert.DoesNotContain(T("NewVersionDownload").ToUpperInvariant(), Buttons(account));
-            await Answer<AccountView>(T("ImportWowPurchases"));
+            await Tap(T("ImportWowPurchases"));
             await Until(() => Current is WowDownloadView);
             await NothingLeft(); // ben bought nothing
         }, "ben@example.com");
@@ -153,20 +153,20 @@ namespace AlviRel.Tests.Screens
         [Fact]
         public void Logout_EmptiesThePlayer_GoesToRoot_AndTheAccountIconLeadsToTheLogin() => Run(async () =>
         {
-            await Shows<RootView>();
+            await Shown<RootView>();
             PlayerManager.Instance.Play(await ToneMix("Recent"));
-            NavigationService.Instance.OpenPlayer();
-            await Shows<PlayerView>();
+            AlviRel.Services.NavigationService.Instance.OpenPlayer();
+            await Shown<PlayerView>();
             var header = Header; // the same bar after the logout
             header.AccountCommand.Execute(null);
-            await Answer<AccountView>(T("Logout"));
-            await Answer<WowDialog>(T("OK"));
-            await Shows<RootView>();
+            await Tap(T("Logout"));
+            await Tap(T("OK"));
+            await Shown<RootView>();
             Assert.False(API.IsAuthorized);
             Assert.Equal(0, WMMediaPlayer.Instance.Count);
             Assert.Null(AppHost.Page.FooterView);
             header.AccountCommand.Execute(null);
-            await Shows<WowLoginView>();
+            await Shown<WowLoginView>();
         }, "anna@example.com");
 
         static string backup;
@@ -187,9 +187,9 @@ namespace AlviRel.Tests.Screens
 
         static async Task<WowDownloadViewModel> OpenDownloads()
         {
-            await Shows<RootView>();
+            await Shown<RootView>();
             Model<RootViewModel>().ImportCommand.Execute(null);
-            await Shows<WowDownloadView>();
+            await Shown<WowDownloadView>();
             var model = Model<WowDownloadViewModel>();
             await Until(() => model.Items.Count == 3);
             return model;
@@ -200,7 +200,7 @@ namespace AlviRel.Tests.Screens
         {
             Assert.Equal(T("NoBoughtItems"), (await ModalShows<DSAlertView>()).Message);
             Started.GoBack();
-            await Shows<RootView>();
+            await Shown<RootView>();
         }
 
         [Fact]
@@ -215,7 +215,7 @@ namespace AlviRel.Tests.Screens
             Assert.True(model.CanStartDownload);
             model.StartDownloadCommand.Execute(null);
             Assert.Equal("anna@example.com", (await ModalShows<WowShopImportView>()).Title);
-            await Answer<WowDialog>(T("PlaylistImportAnyway")); // a title of the playlist is missing
+            await Tap(T("PlaylistImportAnyway")); // a title of the playlist is missing
             await NothingLeft();
             var mix = MusicManager.Instance.Downloads.MusicMixWithIdentifier("1001");
             Assert.Equal(new[] { "Warm Up", "Cool Down" }, mix.MusicFiles.Select(x => x.Title.TitleName));
@@ -242,8 +242,8 @@ namespace AlviRel.Tests.Screens
             foreach (var item in new[] { summer, model.Items[2].Single(x => x.Name == backup) })
             {
                 item.OptionsCommand.Execute(item);
-                await Answer<WowDialog>(T("DeleteFromImportList"));
-                await Answer<WowDialog>(T("DeleteFromImportList")); // confirmed
+                await Tap(T("DeleteFromImportList"));
+                await Tap(T("DeleteFromImportList")); // confirmed
                 await Until(() => model.Items.Count == 3 && !model.Items.Any(g => g.Contains(item)));
             }
             await NothingLeft();

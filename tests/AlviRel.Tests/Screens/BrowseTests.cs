@@ -20,14 +20,14 @@ using AlviRel.ViewModel.DialogViewModels;
 using AlviRel.ViewModel.NavigationViewModels;
 using SkiaSharp;
 using Xunit;
-using static AlviRel.Tests.Screens.BrowseApp;
+using static AlviRel.Tests.Screens.Screen;
 
 namespace AlviRel.Tests.Screens
 {
     public class BrowseTests
     {
         static MusicManager Manager => MusicManager.Instance;
-        static NavigationButtonsViewModel Home => (NavigationButtonsViewModel)Descendants(CurrentScreen).OfType<NavigationButtonsView>().Single().Content.BindingContext;
+        static NavigationButtonsViewModel Home => (NavigationButtonsViewModel)Descendants(Current).OfType<NavigationButtonsView>().Single().Content.BindingContext;
 
         static async Task<MusicMixGroupViewModel> Group(System.Windows.Input.ICommand command, object parameter, MusicFolder folder)
         {
@@ -52,14 +52,14 @@ namespace AlviRel.Tests.Screens
             var before = Modal;
             await Execute(command, parameter);
             await Until(() => Modal != before);
-            return (T)(await ModalOf<TView>()).BindingContext;
+            return (T)(await ModalShows<TView>()).BindingContext;
         }
 
         static async Task<MusicMixOptionsViewModel> Options(MusicMixGroupViewModel vm, MusicMix mix) => await Open<MusicMixOptionsView, MusicMixOptionsViewModel>(vm.ItemOptionsCommand, await Row(vm, mix));
 
         static async Task ChooseFolder(MusicFolder folder)
         {
-            var select = (FolderSelectViewModel)(await ModalOf<FolderSelectView>()).BindingContext;
+            var select = (FolderSelectViewModel)(await ModalShows<FolderSelectView>()).BindingContext;
             await Until(() => select.Folders != null);
             await Execute(select.SelectCommand, select.Folders.Single(x => x.MixGroup == folder));
         }
@@ -71,7 +71,7 @@ namespace AlviRel.Tests.Screens
             var mix = await NewMix(Unique("Run"), folder, "Alpha", "Beta");
             var playlists = await Playlists();
             var inFolder = await Group(playlists.SelectCommand, await Row(playlists, folder), folder);
-            Assert.Equal(folder.MyFolder.Name, CurrentScreen.Title);
+            Assert.Equal(folder.MyFolder.Name, Current.Title);
             await Execute(inFolder.FilterCommand, "beta");
             var row = await Row(inFolder, mix);
             Assert.Equal(new[] { "Beta" }, row.Select(x => x.File.Title.TitleName));
@@ -86,7 +86,7 @@ namespace AlviRel.Tests.Screens
             row = await Row(downloads, bought);
             await Execute(downloads.ExpandItemCommand, row);
             Assert.Equal(2, row.Count);
-            await ModalOf<ShortFactsView>();
+            await ModalShows<ShortFactsView>();
             await Tap(T("OK"));
             await Execute(downloads.ExpandItemCommand, row);
             await Execute(downloads.ExpandItemCommand, row);
@@ -94,7 +94,7 @@ namespace AlviRel.Tests.Screens
             await Execute(downloads.SelectCommand, row);
             await Shown<PlayerView, PlayerViewModel>();
             Assert.Equal((bought.Name, 0), (MediaPlayer.CollectionName, MediaPlayer.IndexOfCurrentItem));
-        });
+        }, Anna);
 
         [Fact]
         public void Job13And20_MyMixxTracks_SortedAssignedToAFolderRemovedAgainAndPlayed() => Run(async () =>
@@ -130,7 +130,7 @@ namespace AlviRel.Tests.Screens
             await Execute(tracks.ItemSelectedCommand, ours()[0]);
             await Shown<PlayerView, PlayerViewModel>();
             Assert.Equal(("Zulu", 1), (MediaPlayer.CurrentItem.DisplayNameShort, MediaPlayer.Count));
-        });
+        }, Anna);
 
         // An edit in a MyMixx folder raises two changes, each a filter of the screen's list: they overlap
         // without harm and show each title once.
@@ -145,7 +145,7 @@ namespace AlviRel.Tests.Screens
                 await Task.WhenAll(tracks.Filter(null), tracks.Filter(null));
             Assert.Equal(count, tracks.FilteredItems.Distinct().Count());
             Assert.Equal(count, tracks.FilteredItems.Count);
-        });
+        }, Anna);
 
         [Fact]
         public void Job15_Folder_NameChecked_MovedAndDeletedOnlyWhenEmpty() => Run(async () =>
@@ -180,7 +180,7 @@ namespace AlviRel.Tests.Screens
             }
             Assert.Equal(new[] { T("NameWrongChar"), T("DeleteFolderNotEmpty") }, UserDialogs.Toasts.Select(x => x.Message));
             await Until(() => target.SubFolders.Count == 0 && inTarget.IsEmpty);
-        });
+        }, Anna);
 
         [Fact]
         public void Job16_NoPlaylistsYet_MyPlaylistsOffersToCreateOne() => Run(async () =>
@@ -190,13 +190,13 @@ namespace AlviRel.Tests.Screens
             foreach (var mix in Manager.Playlists.MusicMixes.ToList())
                 await Manager.DeleteMusicMix(mix);
             await Execute(Home.PlaylistsCommand);
-            var offer = (NoPlaylistViewModel)(await ModalOf<NoPlaylistView>()).BindingContext;
+            var offer = (NoPlaylistViewModel)(await ModalShows<NoPlaylistView>()).BindingContext;
             var name = Unique("First");
             Prompt(name);
             await Execute(offer.CreateCommand);
             var playlists = await Shown<MusicMixGroupView, MusicMixGroupViewModel>(x => x.MixGroup == Manager.Playlists);
             Assert.Equal(name, (await Row<MusicMixTableEntryViewModel>(playlists, x => true)).Name);
-        });
+        }, Anna);
 
         [Fact]
         public void Job16_Playlist_CreatedRenamedGivenACoverMovedAndDeleted() => Run(async () =>
@@ -233,7 +233,7 @@ namespace AlviRel.Tests.Screens
             await Execute((await Options(inTarget, mix)).DeleteCommand);
             await Tap(T("DeletePlaylist"));
             await Until(() => Manager.MusicMixWithIdentifier(mix.Group.Id) == null && inTarget.IsEmpty);
-        });
+        }, Anna);
 
         [Fact]
         public void Job17And34_TitlesAddedFromDownloadsMyMixxAndLibrary_AMixToANewPlaylist() => Run(async () =>
@@ -253,7 +253,7 @@ namespace AlviRel.Tests.Screens
             await Tap(T("OK")); // the mix tutorial
             await Execute(downloads.SelectCommand, row[0]);
             await Tap(T("AddToPlaylist"), T("AddFurtherItem"));
-            Assert.Same(downloads, CurrentScreen.BindingContext);
+            Assert.Same(downloads, Current.BindingContext);
             await Execute(downloads.SelectCommand, await Row(downloads, favourites)); // a subfolder, also in add mode
             var inFolder = await Shown<MusicMixGroupView, MusicMixGroupViewModel>(x => x.MixGroup == favourites);
             row = await Row(inFolder, favourite);
@@ -270,8 +270,8 @@ namespace AlviRel.Tests.Screens
 
             await Shown<MusicMixGroupView, MusicMixGroupViewModel>(x => x == playlists);
             await Execute((await Options(playlists, target)).AddFromLibraryCommand);
-            await Until(() => CurrentScreen is MusicLibraryView);
-            var titles = (MusicLibraryTitlesViewModel)Descendants(CurrentScreen).OfType<MusicLibraryTitlesView>().Single().BindingContext;
+            await Until(() => Current is MusicLibraryView);
+            var titles = (MusicLibraryTitlesViewModel)Descendants(Current).OfType<MusicLibraryTitlesView>().Single().BindingContext;
             await Execute(titles.FilterCommand, null);
             await Until(() => titles.FilteredItems?.Count == 1);
             await Execute(titles.ItemSelectedCommand, titles.FilteredItems[0]);
@@ -286,7 +286,7 @@ namespace AlviRel.Tests.Screens
             Prompt(name);
             await Execute(select.NewMixCommand);
             await Until(() => Manager.Playlists.MusicMixWithName(name)?.MusicFiles.Count == 1);
-        });
+        }, Anna);
 
         [Fact]
         public void Job18And21_FileOptions_PauseOrderTargetBpmInRangeAndDelete() => Run(async () =>
@@ -309,7 +309,7 @@ namespace AlviRel.Tests.Screens
             {
                 await options("Two");
                 await Tap(T("SetTargetBpm"));
-                (await ModalOf<WowPrompt>()).Text = bpm;
+                (await ModalShows<WowPrompt>()).Text = bpm;
                 await Tap(T(bpm == null ? "ResetBpm" : "SetTargetBpm"));
                 await Until(() => TempoManager.Instance.GetTargetTempo(mix.Group.Id, mix.MusicFiles[1].Title.Id, null) == expected);
                 Assert.Equal(expected > 0 ? "120" : "", row.Single(x => x.File == mix.MusicFiles[1]).BPMString);
@@ -318,7 +318,7 @@ namespace AlviRel.Tests.Screens
             await options("PAUSE 5s");
             await Tap(T("Delete")); // a custom playlist loses a title at once
             await Until(() => names() == "Two,One");
-        });
+        }, Anna);
 
         [Fact]
         public void Job19_CommentsOnATitleAndOnAMix_TheTipOnce() => Run(async () =>
@@ -339,14 +339,14 @@ namespace AlviRel.Tests.Screens
             await Open<UserCommentView, object>(playlists.ItemCommentCommand, row);
             await Tap(T("DeleteComment"));
             await Until(() => !row.HasComment);
-        });
+        }, Anna);
 
         [Fact]
         public void Job23_Search_FindsMixesByTitle_OpensAndPlaysThem_EmptyGoesHome() => Run(async () =>
         {
             var token = Guid.NewGuid().ToString("N").Substring(0, 8);
             var mix = await NewMix(Unique("Evening"), Manager.Playlists, "Other", "Song " + token);
-            await Execute(((RootViewModel)CurrentScreen.BindingContext).SearchCommand);
+            await Execute(((RootViewModel)Current.BindingContext).SearchCommand);
             var search = await Shown<SearchView, SearchViewModel>();
             await Execute(search.SearchCommand, token);
             await Until(() => search.SearchResults.Count == 1);
@@ -354,7 +354,7 @@ namespace AlviRel.Tests.Screens
             Assert.Equal(new[] { "Song " + token }, result.Select(x => x.File.Title.TitleName));
             await Execute(search.ExpandItemCommand, result);
             await Shown<MusicMixGroupView, MusicMixGroupViewModel>(x => x.Mix == mix);
-            Assert.Equal(mix.Name, CurrentScreen.Title);
+            Assert.Equal(mix.Name, Current.Title);
             Assert.True(Back());
             await Shown<SearchView, SearchViewModel>();
             await Execute(search.SelectCommand, result[0]);
@@ -365,7 +365,7 @@ namespace AlviRel.Tests.Screens
             await Execute(search.SearchCommand, "");
             await Shown<RootView, RootViewModel>();
             Assert.False(Back());
-        });
+        }, Anna);
 
         [Fact]
         public void Job14_LibraryTitlesByBpmRange_InfoOnce_CancelKeepsTheRange() => Run(async () =>
@@ -373,8 +373,8 @@ namespace AlviRel.Tests.Screens
             Song("Slow", "90");
             Song("Fast", "140");
             await Execute(Home.LibraryCommand);
-            await Until(() => CurrentScreen is MusicLibraryView);
-            var titles = (MusicLibraryTitlesViewModel)Descendants(CurrentScreen).OfType<MusicLibraryTitlesView>().Single().BindingContext;
+            await Until(() => Current is MusicLibraryView);
+            var titles = (MusicLibraryTitlesViewModel)Descendants(Current).OfType<MusicLibraryTitlesView>().Single().BindingContext;
             foreach (var (choice, shown) in new[] { ("80 - 120", "Slow"), ("120 - 150", "Fast"), (T("Cancel"), "Fast"), (T("BpmAll"), "Fast,Slow") })
             {
                 await Execute(titles.BpmRangeCommand);
@@ -384,15 +384,15 @@ namespace AlviRel.Tests.Screens
                 await Until(() => string.Join(",", (titles.FilteredItems ?? new()).Select(x => x.Item.Name).OrderBy(x => x)) == shown);
             }
             Assert.Equal(T("BpmAll"), titles.BpmRangeString);
-        });
+        }, Anna);
 
         [Fact]
         public void Job21_TheOriginalBpmSetOnALibraryTitle_ComesBeforeItsTag_AlsoInThePlayer() => Run(async () =>
         {
             Song("Tagged", "128");
             await Execute(Home.LibraryCommand);
-            await Until(() => CurrentScreen is MusicLibraryView);
-            var titles = (MusicLibraryTitlesViewModel)Descendants(CurrentScreen).OfType<MusicLibraryTitlesView>().Single().BindingContext;
+            await Until(() => Current is MusicLibraryView);
+            var titles = (MusicLibraryTitlesViewModel)Descendants(Current).OfType<MusicLibraryTitlesView>().Single().BindingContext;
             await Until(() => titles.FilteredItems?.Count == 1);
             var title = titles.FilteredItems[0];
             Prompt("130");
@@ -402,6 +402,6 @@ namespace AlviRel.Tests.Screens
             await Task.Delay(100); // the dialog's work ends before the title plays
             await Execute(titles.ItemSelectedCommand, title);
             await Until(() => MediaPlayer.CurrentItem?.OriginalBPM == 130);
-        });
+        }, Anna);
     }
 }

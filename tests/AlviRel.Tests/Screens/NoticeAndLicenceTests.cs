@@ -48,10 +48,10 @@ namespace AlviRel.Tests.Screens
         [Fact]
         public void PushMessage_TheNewestIsShownOnce_InTheForegroundOnly() => Run(async () =>
         {
-            var atStart = await Answer<WowDialog>(T("OK")); // 3 s after the start
+            var atStart = (WowDialog)await Tap(T("OK")); // 3 s after the start
             Assert.Equal(("Welcome", "Your new mixes are ready."), (atStart.Title, atStart.Message));
             await Push(2);
-            Assert.Equal("News 2", (await Answer<WowDialog>(T("OK"))).Title);
+            Assert.Equal("News 2", ((WowDialog)await Tap(T("OK"))).Title);
             Assert.Equal(2, Application.Current.Properties["LastPushIdShown"]);
             await Push(2);
             Assert.Null(Modal);
@@ -60,7 +60,7 @@ namespace AlviRel.Tests.Screens
             await Push(3);
             Assert.Null(Modal);
             Started.SendResume(); // looks again
-            Assert.Equal("News 3", (await Answer<WowDialog>(T("OK"))).Title);
+            Assert.Equal("News 3", ((WowDialog)await Tap(T("OK"))).Title);
         }, "anna@example.com", () => Task.FromResult(Application.Current.Properties.Remove("LastPushIdShown")), quiet: true);
 
         [Fact]
@@ -69,14 +69,14 @@ namespace AlviRel.Tests.Screens
             var notice = await ModalShows<WowDialog>();
             Assert.Equal(("Maintenance", "Tonight from 22:00"), (notice.Title, notice.Message));
             Assert.Equal(new[] { "OK" }, Buttons(notice));
-            await Answer<WowDialog>("OK");
+            await Tap("OK");
 
-            var update = await Answer<WowDialog>(T("NewVersionDownload")); // 1.10.0 is newer than 1.9.0
+            var update = (WowDialog)await Tap(T("NewVersionDownload")); // 1.10.0 is newer than 1.9.0
             Assert.Equal(T("NewVersionMessage"), update.Message);
             Assert.Equal("https://updates.example/droid", Started.NewVersionUriString);
             await Until(() => Header.ShowUpdateBatch && Header.Updates == "U");
             Header.AccountCommand.Execute(null);
-            await Answer<AccountView>(T("NewVersionDownload").ToUpperInvariant());
+            await Tap(T("NewVersionDownload").ToUpperInvariant());
         }, "anna@example.com", () =>
         {
             AppInfo.VersionString = "1.9.0";
@@ -89,10 +89,10 @@ namespace AlviRel.Tests.Screens
         static MusicMix Gated => MusicManager.Instance.Playlists.MusicMixWithName("Gated");
 
         // A trial that ended yesterday, no account, and a playlist with one title.
-        static Task ExpiredTrial()
+        static async Task ExpiredTrialAndAPlaylist()
         {
-            Application.Current.Properties["TrialTimestamp"] = new SignedTimestamp(DateTimeOffset.Now.AddDays(-1).ToUnixTimeSeconds()).ToString();
-            return ToneMix("Gated");
+            await ExpiredTrial();
+            await ToneMix("Gated");
         }
 
         // Opens an options dialog and runs its command of this name.
@@ -118,7 +118,7 @@ namespace AlviRel.Tests.Screens
                 DialogService.Instance.ShowLibraryItemOptionsDialogAsync(MusicLibraryManager.Instance.LoadTitles().First()).FireAndForgetAsync();
             Android.Provider.MediaStore.MusicFolder = previous;
             MusicLibraryManager.Instance.Reload();
-            await Answer<WowDialog>(T("AddToPlaylist"));
+            await Tap(T("AddToPlaylist"));
         }
 
         [Theory]
@@ -128,10 +128,10 @@ namespace AlviRel.Tests.Screens
         [InlineData("Library.CollectionToPlaylist"), InlineData("Library.TitleToPlaylist")]
         public void WithoutAccess_TheActionShowsTheAccountError_AndChangesNothing(string action) => Run(async () =>
         {
-            await Shows<RootView>();
+            await Shown<RootView>();
             Assert.False(PurchaseService.Instance.Status.HasFlag(SubscriptionStatus.Access));
             CalneZa.Ui.Descendants(Current).Select(e => e.BindingContext).OfType<NavigationButtonsViewModel>().First().PlaylistsCommand.Execute(null);
-            await Shows<MusicMixGroupView>();
+            await Shown<MusicMixGroupView>();
             var group = Model<MusicMixGroupViewModel>();
             var entry = await Until(() => group.FilteredItems?.OfType<MusicMixTableEntryViewModel>().FirstOrDefault(x => x.Mix == Gated));
             var file = new MusicMixFileTableEntryViewModel(Gated.MusicFiles[0]);
@@ -147,7 +147,7 @@ namespace AlviRel.Tests.Screens
                 case ["File", var command]: await Option<MusicMixFileOptionsViewModel>(group.FileOptionsCommand, file, command); break;
                 case ["Player", _]:
                     group.SelectCommand.Execute(entry);
-                    await Shows<PlayerView>();
+                    await Shown<PlayerView>();
                     await Until(() => Model<PlayerViewModel>().MediaItems?.Any(x => x.IsPlaying) == true);
                     screen = Current;
                     Model<PlayerViewModel>().SliderPositionLongPressCommand.Execute(0.5);
@@ -157,12 +157,12 @@ namespace AlviRel.Tests.Screens
             var error = await ModalShows<WowDialog>();
             Assert.Equal((T("AccountErrorTitle"), T("AccountErrorMessage")), (error.Title, error.Message));
             Assert.Equal(new[] { T("SubscriptionShop"), T("MailSupport"), T("Cancel") }, Buttons(error));
-            await Answer<WowDialog>(T("Cancel"));
+            await Tap(T("Cancel"));
             await Task.Delay(300);
             Assert.Null(Modal);
             Assert.Same(screen, Current);
             Assert.Equal((1, null, folders), (Gated.MusicFiles.Count, Gated.Group.UserComment, MusicManager.Instance.Playlists.SubFolders.Count));
             Assert.Empty(await MusicManager.Instance.MixFileGetComments(Gated.MusicFiles[0]));
-        }, setup: ExpiredTrial);
+        }, setup: ExpiredTrialAndAPlaylist);
     }
 }

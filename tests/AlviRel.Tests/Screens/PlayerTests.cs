@@ -12,7 +12,7 @@ using AlviRel.ViewModel;
 using AlviRel.ViewModel.DialogViewModels;
 using AlviRel.ViewModel.NavigationViewModels;
 using Xunit;
-using static AlviRel.Tests.Screens.BrowseApp;
+using static AlviRel.Tests.Screens.Screen;
 
 namespace AlviRel.Tests.Screens
 {
@@ -37,20 +37,20 @@ namespace AlviRel.Tests.Screens
             var (mix, player) = await Play("First", "Second", "Third");
             Assert.Equal((mix.Name, true), (player.CollectionTitle, player.MediaItems[0].IsPlaying));
             Assert.Equal((false, "n/a"), (player.CanTimeShift, player.CurrentBPM)); // no BPM known
-            var rows = Descendants(CurrentScreen).OfType<global::CalneZa.View.DSTableItemView>(); // playing and next by name
+            var rows = Descendants(Current).OfType<global::CalneZa.View.DSTableItemView>(); // playing and next by name
             Assert.Equal(new[] { "First", "Second", "Artist - Third" }, rows.Select(r => Descendants(r).OfType<Xamarin.Forms.Label>().First(x => x.IsVisible).Text));
-            Assert.Null(Main.FooterView);
+            Assert.Null(AppHost.Page.FooterView);
 
             Assert.True(Back());
             await Shown<MusicMixGroupView, MusicMixGroupViewModel>();
-            var slim = (SlimPlayerViewModel)Assert.IsType<SlimPlayerView>(Main.FooterView).BindingContext;
+            var slim = (SlimPlayerViewModel)Assert.IsType<SlimPlayerView>(AppHost.Page.FooterView).BindingContext;
             Assert.Equal((mix.Name, "First"), (slim.Title, slim.Subtitle2));
             await Execute(slim.OpenPlayerCommand);
             await Shown<PlayerView, PlayerViewModel>();
             NavigationService.Root();
             var root = await Shown<RootView, RootViewModel>();
             await Until(() => root.Recents.FirstOrDefault() == mix);
-        });
+        }, Anna);
 
         [Fact]
         public void Job24_TheRecentOfTheLibraryPlaylistThatPlays_ResumesIt() => Run(async () =>
@@ -64,7 +64,7 @@ namespace AlviRel.Tests.Screens
             await Until(() => (recent = root.Recents.OfType<AlviRel.Data.MusicLibrary.ILibraryCollection>().FirstOrDefault()) != null);
             await Execute(root.ItemSelectedCommand, recent);
             Assert.Equal(("Two", true), (MediaPlayer.CurrentItem.DisplayNameShort, MediaPlayer.IsPlaying));
-        });
+        }, Anna);
 
         [Theory]
         [InlineData(false, "101")]
@@ -86,7 +86,7 @@ namespace AlviRel.Tests.Screens
             await Execute(player.FwdCommand);
             Assert.Equal(next, player.CurrentBPM);
             MediaPlayer.FixBPM = false;
-        });
+        }, Anna);
 
         [Fact]
         public void Job26_Transport_PlayPauseSkipQueueTapShuffleAndSinglePlay() => Run(async () =>
@@ -112,7 +112,7 @@ namespace AlviRel.Tests.Screens
             await Execute(player.SinglePlayCommand);
             await Until(() => MediaPlayer.IndexOfCurrentItem == 2, 8);
             Assert.False(MediaPlayer.IsPlaying);
-        });
+        }, Anna);
 
         [Fact]
         public void Job18_PlayerRows_MovedOrGivenAPause_TheQueueFollowsTheMix() => Run(async () =>
@@ -123,18 +123,18 @@ namespace AlviRel.Tests.Screens
             await Until(() => string.Join(",", Queue(player)) == "B,A,C");
             Assert.Equal("A", MediaPlayer.CurrentItem.DisplayNameShort);
             await Execute(player.MediaItems[2].OptionsCommand);
-            await ModalOf<MusicMixFileOptionsView>();
+            await ModalShows<MusicMixFileOptionsView>();
             await Tap(T("AppendPause"), "2s");
             await Until(() => string.Join(",", Queue(player)) == "B,A,C,PAUSE 2s");
             Assert.Equal(Queue(player), mix.MusicFiles.Select(x => x.Title.TitleName));
-        });
+        }, Anna);
 
         [Fact]
         public void Job27_Equalizer_BandsAndBoostAreKeptForTheMix_ResetClears() => Run(async () =>
         {
             var (mix, player) = await Play("A");
             await Execute(player.EqualizerCommand);
-            var eq = (EqualizerViewModel)(await ModalOf<EqualizerView>()).BindingContext;
+            var eq = (EqualizerViewModel)(await ModalShows<EqualizerView>()).BindingContext;
             await Execute(eq.Band0ValueChangedCommand, 1d);
             await Execute(eq.Band4ValueChangedCommand, 0.25d);
             eq.BoostValue = true;
@@ -148,7 +148,7 @@ namespace AlviRel.Tests.Screens
             await Tap(T("OK"));
             (_, player) = await Play("B"); // no EQ stored for it: flat
             Assert.Equal((true, false, false), (MediaPlayer.EQSettings.IsLinearEQ, MediaPlayer.EQSettings.Boost, player.EqualizerMode));
-        });
+        }, Anna);
 
         [Theory]
         [InlineData(true)]
@@ -160,12 +160,12 @@ namespace AlviRel.Tests.Screens
             if (!access)
                 return;
             player.SliderPositionLongPressCommand.Execute(0.5);
-            var view = (UserCommentViewModel)(await ModalOf<UserCommentView>()).BindingContext;
+            var view = (UserCommentViewModel)(await ModalShows<UserCommentView>()).BindingContext;
             Assert.EndsWith("\n0:01", view.Title);
             view.Comment = "breathe";
             await Tap(T("Save"), T("OK")); // CommentInfoMessage
             Assert.Equal(1, (await MusicManager.Instance.MixFileGetComments(mix.MusicFiles[0])).Single().Position);
             await Until(() => player.PositionMarkers.Count == 1);
-        }, access);
+        }, access ? Anna : null, access ? null : ExpiredTrial);
     }
 }
