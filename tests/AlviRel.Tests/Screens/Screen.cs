@@ -92,6 +92,10 @@ namespace AlviRel.Tests.Screens
             try
             {
                 await AlviRel.Data.MusicLibrary.MusicLibraryManager.Instance.RequestLibraryAccessAsync();
+                // The first screen's own work in the background (the recents) ends before the test
+                // changes the catalogue that it reads.
+                await Until(() => Current != null && Idle);
+                await Task.Delay(500);
                 await test();
                 await Until(() => Idle);
                 // The work the App posts (recents, and notices and pushes 3 s after the start) ends with it.
