@@ -212,7 +212,8 @@ namespace AlviRel.Data
 				Identifier = title.Id,
 				DisplayName = string.IsNullOrEmpty(title.Artist) ? title.TitleName : title.Artist + " - " + title.TitleName,
 				DisplayNameShort = title.TitleName,
-				BaseDuration = title.Duration
+				BaseDuration = title.Duration,
+				OriginalBPM = OriginalBpm(file.SourceUri, title.Id)
 			};
 			var targetTempo = TempoRepository.GetTargetTempo(collectionIdentifier, title.Id).Result;
 			if (targetTempo > 0)
@@ -229,8 +230,18 @@ namespace AlviRel.Data
 				Identifier = libraryItem.Identifier,
 				DisplayName = string.IsNullOrEmpty(libraryItem.Artist) ? libraryItem.Name : libraryItem.Artist + " - " + libraryItem.Name,
 				DisplayNameShort = libraryItem.Name,
-				BaseDuration = libraryItem.Duration
+				BaseDuration = libraryItem.Duration,
+				OriginalBPM = OriginalBpm(libraryItem.ItemUri, libraryItem.Identifier)
 			};
+		}
+
+		/// <summary>
+		/// The original BPM by TempoManager's rule (the user's value, else the tag), so that an item's target
+		/// BPM holds when it plays at once; it is fetched off the main thread, which may be the one waiting.
+		/// </summary>
+		static int OriginalBpm(Uri source, string identifier)
+		{
+			return Math.Max(Task.Run(() => TempoManager.Instance.GetFileTempoAsync(source, identifier, isFreeContent: true)).Result, 0);
 		}
 	}
 }

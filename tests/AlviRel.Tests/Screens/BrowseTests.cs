@@ -291,7 +291,7 @@ namespace AlviRel.Tests.Screens
         [Fact]
         public void Job18And21_FileOptions_PauseOrderTargetBpmInRangeAndDelete() => Run(async () =>
         {
-            var mix = await NewMix(Unique("Edit"), Manager.Playlists, "One", "Two");
+            var mix = await NewMix(Unique("Edit"), Manager.Playlists, "One", Song("Two", "100"));
             var playlists = await Playlists();
             var row = await Row(playlists, mix);
             await Execute(playlists.ExpandItemCommand, row);
@@ -305,19 +305,22 @@ namespace AlviRel.Tests.Screens
             await Execute(playlists.MoveFileUpCommand, row[2]);
             await Until(() => names() == "PAUSE 5s,Two,One");
 
-            foreach (var (bpm, expected) in new[] { ("120", 120), ("180", 120), ("abc", 120), (null, 0) })
+            foreach (var (bpm, expected) in new[] { ("120", 120), ("180", 120), ("abc", 120), (null, 100), ("125", 125) }) // a reset gives the tag's BPM
             {
                 await options("Two");
                 await Tap(T("SetTargetBpm"));
                 (await ModalShows<WowPrompt>()).Text = bpm;
                 await Tap(T(bpm == null ? "ResetBpm" : "SetTargetBpm"));
-                await Until(() => TempoManager.Instance.GetTargetTempo(mix.Group.Id, mix.MusicFiles[1].Title.Id, null) == expected);
-                Assert.Equal(expected > 0 ? "120" : "", row.Single(x => x.File == mix.MusicFiles[1]).BPMString);
+                await Until(() => row.Single(x => x.File == mix.MusicFiles[1]).BPMString == $"{expected}");
             }
 
             await options("PAUSE 5s");
             await Tap(T("Delete")); // a custom playlist loses a title at once
             await Until(() => names() == "Two,One");
+
+            await Execute(playlists.SelectCommand, row.Single(x => x.File.Title.TitleName == "Two")); // the mix plays at the title's target BPM
+            await Shown<PlayerView, PlayerViewModel>();
+            Assert.Equal((125, 1.25), (MediaPlayer.TargetBPM, MediaPlayer.CurrentItem.Tempo));
         }, Anna);
 
         [Fact]
