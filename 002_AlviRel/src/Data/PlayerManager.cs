@@ -7,6 +7,7 @@ using AlviRel.Data.Database.Model;
 using AlviRel.Data.Model;
 using AlviRel.Data.MusicLibrary;
 using AlviRel.Model.WMMediaPlayer;
+using AlviRel.Services;
 using CalneZa.Model;
 
 namespace AlviRel.Data
@@ -236,12 +237,14 @@ namespace AlviRel.Data
 		}
 
 		/// <summary>
-		/// The original BPM by TempoManager's rule (the user's value, else the tag), so that an item's target
-		/// BPM holds when it plays at once; it is fetched off the main thread, which may be the one waiting.
+		/// The original BPM by TempoManager's rule (the user's value, else BPMProviderService's), known before
+		/// the item plays so that its target BPM holds. Read at once, not through the BPM queue, whose work
+		/// may wait for the main thread.
 		/// </summary>
 		static int OriginalBpm(Uri source, string identifier)
 		{
-			return Math.Max(Task.Run(() => TempoManager.Instance.GetFileTempoAsync(source, identifier, isFreeContent: true)).Result, 0);
+			var stored = TempoRepository.GetFileTempo(identifier).Result;
+			return stored > 0 ? stored : Math.Max(BPMProviderService.Instance.BpmForTrack(source, identifier), 0);
 		}
 	}
 }
