@@ -67,5 +67,8 @@ namespace Android.Media
             using (var file = TagLib.File.Create(path))
                 return file.Tag.Pictures.FirstOrDefault()?.Data.Data;
         }
+
+        /// <summary>Lets go of the file; the retriever can't be used afterwards.</summary>
+        public void Release() => path = null;
     }
 }

@@ -47,7 +47,7 @@ namespace AlviRel.Droid.Model
                                 var bpm = tag.GetTextAsString(bv);
 
                                 bpmNum = bpm != null ? this.ConvertStringToInt(bpm) : 0;
-                                isBpmNumValid = bpm != null;
+                                isBpmNumValid = bpm?.Length > 0 && char.IsDigit(bpm[0]);
                             }
 
                             metadata = new AudioFileMetadata()
@@ -110,11 +110,18 @@ namespace AlviRel.Droid.Model
                     try
                     {
                         MediaMetadataRetriever retriever = new MediaMetadataRetriever();
-                        retriever.SetDataSource(uri.FullPath());
+                        try
+                        {
+                            retriever.SetDataSource(uri.FullPath());
 
-                        byte[] data = retriever.GetEmbeddedPicture();
+                            byte[] data = retriever.GetEmbeddedPicture();
 
-                        return this.ResizedPreviewImage(data);
+                            return this.ResizedPreviewImage(data);
+                        }
+                        finally
+                        {
+                            retriever.Release();
+                        }
                     }
                     catch (Exception e)
                     {
@@ -188,7 +195,7 @@ namespace AlviRel.Droid.Model
                     var width = (double)bitmap.Width;
                     var ratio = width / height;
 
-                    var newBitmap = Bitmap.CreateScaledBitmap(bitmap, dimension, (int)((double)dimension / ratio), true);
+                    var newBitmap = ratio >= 1 ? Bitmap.CreateScaledBitmap(bitmap, dimension, (int)((double)dimension / ratio), true) : Bitmap.CreateScaledBitmap(bitmap, (int)(dimension * ratio), dimension, true);
 
                     using (MemoryStream ms = new MemoryStream())
                     {

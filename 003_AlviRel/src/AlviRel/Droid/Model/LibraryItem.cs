@@ -140,14 +140,16 @@ namespace AlviRel.Droid.Model
                                 ex.LogException();
                             }
                         }
-
-                        try
+                        else
                         {
-                            _itemUri = new Uri(result);
-                        }
-                        catch (Exception ex)
-                        {
-                            ex.LogException();
+                            try
+                            {
+                                _itemUri = new Uri(result);
+                            }
+                            catch (Exception ex)
+                            {
+                                ex.LogException();
+                            }
                         }
                     }
                 }

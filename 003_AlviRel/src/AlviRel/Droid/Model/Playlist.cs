@@ -152,10 +152,9 @@ namespace AlviRel.Droid.Model
                         try
                         {
                             Android.Net.Uri uri = Android.Net.Uri.Parse("content://com.google.android.music.MusicContent/playlists/" + Id.ToString() + "/members");
-                            string selection = "_data LIKE '%mp3' OR _data LIKE '%m4a'";
-                            ICursor c = MusicLibrary.AppContext.ContentResolver.Query(uri, new[] { "SourceId", "hasLocal" }, selection, null, "play_order");
+                            ICursor c = MusicLibrary.AppContext.ContentResolver.Query(uri, new[] { "SourceId", "hasLocal" }, null, null, "play_order");
 
-                            if (c != null && c.MoveToFirst())
+                            while (_firstItem == null && c != null && c.MoveToNext())
                             {
                                 long id = c.GetLong(0);
                                 int hasLocal = c.GetInt(1);
