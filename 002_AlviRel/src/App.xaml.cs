@@ -309,7 +309,7 @@ namespace AlviRel
             try
             {
                 var versionUriString = "https://updates.example/player/version.json";
-                var webClient = new WebClient();
+                using var webClient = new WebClient();
                 var response = await webClient.DownloadStringTaskAsync(versionUriString);
                 if (response != null)
                 {
@@ -352,7 +352,7 @@ namespace AlviRel
             try
             {
                 var versionUriString = "https://updates.example/player/startupMessage.json";
-                var webClient = new WebClient();
+                using var webClient = new WebClient();
                 var response = await webClient.DownloadStringTaskAsync(versionUriString);
                 if (response != null)
                 {

@@ -146,8 +146,8 @@ namespace AlviRel.Data
 						canvas.DrawText(number, imageInfo.Width - 32 - textBounds.Width - textBounds.Left, imageInfo.Height + 12 - textBounds.Height, paint);
 					}
 
-					var image = SKImage.FromBitmap(surface);
-					var data = image.Encode();
+					using var image = SKImage.FromBitmap(surface);
+					using var data = image.Encode();
 					var bytes = data.ToArray();
 
 					return ImageSource.FromStream(() => new MemoryStream(bytes));
@@ -183,8 +183,8 @@ namespace AlviRel.Data
 					canvas.DrawBitmap(resizedLoadedBitmap, (imageInfo.Width - scaledWidth) / 2f, (imageInfo.Height - scaledHeight) / 2f);
 
 
-				var image = SKImage.FromBitmap(cpBitmap);
-				var data = image.Encode(SKEncodedImageFormat.Jpeg, 75);
+				using var image = SKImage.FromBitmap(cpBitmap);
+				using var data = image.Encode(SKEncodedImageFormat.Jpeg, 75);
 				var bytes = data.ToArray();
 				return bytes;
 			}

@@ -85,7 +85,7 @@ namespace AlviRel.Services
                     var length = Bass.ChannelBytes2Seconds(stream, Bass.ChannelGetLength(stream));
                     var startOffsetSecondsToIgnore = 20.0;
                     var startBackSeconds = 30.0;
-                    var bpmValue = length > 30.0 ? BassFx.BPMDecodeGet(stream, startOffsetSecondsToIgnore, startBackSeconds, MakeLong(70,170), BassFlags.Byte, null, IntPtr.Zero) : 0f;
+                    var bpmValue = length > 30.0 ? BassFx.BPMDecodeGet(stream, startOffsetSecondsToIgnore, startBackSeconds, MakeLong(70,170), BassFlags.Default, null, IntPtr.Zero) : 0f;
 
                     Bass.StreamFree(stream);
 

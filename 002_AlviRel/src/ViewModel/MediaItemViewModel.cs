@@ -270,7 +270,7 @@ namespace AlviRel.ViewModel
                 }
                 int curIndex = mix.MusicFiles.IndexOf(CorrespondingMixFile);
                 // The last item cannot move down, so nothing happens for it.
-                if (curIndex < mix.MusicFiles.Count - 1)
+                if (curIndex >= 0 && curIndex < mix.MusicFiles.Count - 1)
                 {
                     await mix.MoveMusicMixFile(curIndex, curIndex + 1, true);
                 }

@@ -88,6 +88,7 @@ namespace AlviRel.ViewModel {
             UpdateUI();
             OnPropertyChanged(nameof(AudioFileSource));
 
+            _timerShouldFire = true;
             Device.StartTimer(TimeSpan.FromSeconds(1), () => {
                 //Used for updating the Position and remaining slide
                 if (!_timerShouldFire) {
@@ -149,8 +150,9 @@ namespace AlviRel.ViewModel {
             _isDragging = false;
             if (WMMediaPlayer.WMMediaPlayer.Instance.CurrentItem != null) {
                 var fraction = (double)newValue;
-                if (fraction > (WMMediaPlayer.WMMediaPlayer.Instance.CurrentItem.CurrentDuration - 5)) {
-                    fraction -= 5;
+                var duration = WMMediaPlayer.WMMediaPlayer.Instance.CurrentItem.CurrentDuration;
+                if (fraction * duration > duration - 5) {
+                    fraction = Math.Max(0, fraction - 5 / duration);
                 }
                 WMMediaPlayer.WMMediaPlayer.Instance.CurrentItem.CurrentPosition = WMMediaPlayer.WMMediaPlayer.Instance.CurrentItem.CurrentDuration * fraction;
                 OnPropertyChanged(nameof(Progress));
@@ -205,7 +207,7 @@ namespace AlviRel.ViewModel {
             OnPropertyChanged(nameof(CurrentBPM));
         }
         private void BpmTapped(int value) {
-            if (value > 60 && value < 180) {
+            if (value >= 60 && value <= 180) {
                 WMMediaPlayer.WMMediaPlayer.Instance.TargetBPM = value;
             }
             OnPropertyChanged(nameof(CurrentBPM));

@@ -130,6 +130,7 @@ namespace AlviRel.ViewModel
             bool noPurchases = false;
             bool connectionError = false;
             DownloadListItem[] downloads = await DownloadListService.Instance.GetDownloadsAsync();
+            connectionError = downloads == null;
 
             if (downloads != null)
             {
@@ -192,7 +193,7 @@ namespace AlviRel.ViewModel
             Items.Add(playlists);
             await loading.Dismiss();
 
-            if (Items.Count == 0 || Items.Count == 3 && Items[0].Count == 0 && Items[1].Count == 0 && Items[2].Count == 0)
+            if (Items.All(x => x.Count == 0))
             {
                 if (noPurchases)
                 {
@@ -217,9 +218,9 @@ namespace AlviRel.ViewModel
         {
             get
             {
-                int c = Items.Count > 1 ? Items[0].Count(x => x.IsSelected) : 0;
+                int c = Items.Count > 0 ? Items[0].Count(x => x.IsSelected) : 0;
                 int l = Items.Count > 1 ? Items[1].Count(x => x.IsSelected) : 0;
-                int p = Items.Count > 1 ? Items[2].Count(x => x.IsSelected) : 0;
+                int p = Items.Count > 2 ? Items[2].Count(x => x.IsSelected) : 0;
 
                 return c > 0 || l > 0 || p > 0;
             }
@@ -267,7 +268,7 @@ namespace AlviRel.ViewModel
             var progressView = await WowShopImportView.Show(API.UserEmail, null);
 
             int current = 0;
-            int count = downloadItems.Count(x => x.ItemType == CollectionType.WOWMix);
+            int count = downloadItems.Count();
 
             string importOf = StringAdditions.Translate("Import");
             string ofString = StringAdditions.Translate("ImportOf");

@@ -69,7 +69,7 @@ namespace AlviRel.ViewModel
 				{
 					// Check if user is CD only user
 					var lastCustomerActionResponse = await PurchaseService.Instance.LastCustomerAction();
-					bool userIsCdUser = lastCustomerActionResponse?.LastAction.Equals("order-physical") ?? false;
+					bool userIsCdUser = lastCustomerActionResponse?.LastAction?.Equals("order-physical") ?? false;
 
 					await loading.Dismiss();
 

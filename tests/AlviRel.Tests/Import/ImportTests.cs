@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using AlviRel.Data;
 using AlviRel.Data.API.Exceptions;
+using AlviRel.Data.API.Model;
 using AlviRel.Data.API.Service;
 using AlviRel.Data.Database;
 using AlviRel.Data.Database.Model;
@@ -76,6 +77,9 @@ namespace AlviRel.Tests.Import
             DependencyService.RegisterSingleton<IStorage>(new LittleSpace());
             await Assert.ThrowsAsync<DiskSpaceException>(() => MusicMixImporter.ImportFromApi(item, null, CancellationToken.None));
             DependencyService.Register<IStorage, StorageAndroid>();
+            var noFile = new DownloadListItem { Id = "1002", DownloadToken = "anna-winter-mix" }; // the server has no file for it: 404
+            await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => MusicMixImporter.ImportFromApi(noFile, null, CancellationToken.None));
+            Assert.Null(await DownloadListService.Instance.DownloadItem(noFile.DownloadToken));
             Assert.Null(Manager.MusicMixWithIdentifier("1001"));
             Assert.Empty(Directory.GetFiles(Path.Combine(FileSystemLocations.DocumentsDirectory, "dlTemp")));
 

@@ -98,6 +98,7 @@ namespace AlviRel.Tests.Screens
         [Theory]
         [InlineData("anna@example.com", "secret1", false, typeof(WowPreviewDownloadsMessageView))] // "order-physical"
         [InlineData("ben@example.com", "secret2", false, typeof(WowAskImportView))]
+        [InlineData("cara@example.com", "secret3", false, typeof(WowAskImportView))] // no order yet
         [InlineData("anna@example.com", "secret1", true, typeof(RootView))] // mixes already downloaded
         public void Login_WrongPasswordAlerts_ThenGoesOnByTheLastOrder(string user, string password, bool hasMixes, Type next) => Run(async () =>
         {
@@ -167,6 +168,10 @@ namespace AlviRel.Tests.Screens
             Assert.Null(AppHost.Page.FooterView);
             header.AccountCommand.Execute(null);
             await Shown<WowLoginView>();
+
+            var pushTokens = Path.Combine(Shop.DataDirectory, "push-tokens.json");
+            Assert.True((await LoginService.Instance.Login("ben@example.com", "secret2")).IsSuccess);
+            await Until(() => File.Exists(pushTokens) && File.ReadAllText(pushTokens).Contains("ben@example.com")); // the next account's device gets its messages
         }, "anna@example.com");
 
         static string backup;

@@ -321,6 +321,12 @@ namespace AlviRel.Tests.Screens
             await Execute(playlists.SelectCommand, row.Single(x => x.File.Title.TitleName == "Two")); // the mix plays at the title's target BPM
             await Shown<PlayerView, PlayerViewModel>();
             Assert.Equal((125, 1.25), (MediaPlayer.TargetBPM, MediaPlayer.CurrentItem.Tempo));
+
+            var loose = mix.MusicFiles[1];
+            await mix.RemoveMusicMixFileAsync(loose); // as the player's row of a title its mix no longer holds
+            _ = AlviRel.Services.DialogService.Instance.ShowMusicMixFileOptionsDialogAsync(loose);
+            await Execute(((MusicMixFileOptionsViewModel)(await ModalShows<MusicMixFileOptionsView>()).BindingContext).CancelCommand);
+            await Until(() => Modal == null);
         }, Anna);
 
         [Fact]

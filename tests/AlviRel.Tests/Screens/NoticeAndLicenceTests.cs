@@ -50,6 +50,7 @@ namespace AlviRel.Tests.Screens
         {
             var atStart = (WowDialog)await Tap(T("OK")); // 3 s after the start
             Assert.Equal(("Welcome", "Your new mixes are ready."), (atStart.Title, atStart.Message));
+            await atStart.Dismiss(); // a second dismiss of a closed dialog does nothing
             await Push(2);
             Assert.Equal("News 2", ((WowDialog)await Tap(T("OK"))).Title);
             Assert.Equal(2, Application.Current.Properties["LastPushIdShown"]);

@@ -146,6 +146,15 @@ namespace AlviRel.Tests.Screens
             Assert.False(player.EqualizerMode);
             await Execute(eq.Band0ValueChangedCommand, 1d);
             await Tap(T("OK"));
+            Header.SearchCommand.Execute(null);
+            await Shown<SearchView>();
+            Assert.True(Back());
+            await Shown<PlayerView>();
+            MediaPlayer.Pause();
+            await Task.Delay(500);
+            var ticks = 0;
+            player.PropertyChanged += (s, e) => ticks += e.PropertyName == nameof(player.Position) ? 1 : 0;
+            await Until(() => ticks >= 2, 5); // back on the player, its position is shown each second again
             (_, player) = await Play("B"); // no EQ stored for it: flat
             Assert.Equal((true, false, false), (MediaPlayer.EQSettings.IsLinearEQ, MediaPlayer.EQSettings.Boost, player.EqualizerMode));
         }, Anna);

@@ -22,17 +22,35 @@ namespace AlviRel.Data.API
             protected override WebResponse GetWebResponse(WebRequest request)
             {
                 TempFile = Path.GetTempFileName();
-                var res = base.GetWebResponse(request);
-                SetupWithResponse(res);
-                return res;
+                try
+                {
+                    var res = base.GetWebResponse(request);
+                    SetupWithResponse(res);
+                    return res;
+                }
+                catch (Exception e)
+                {
+                    File.Delete(TempFile);
+                    DownloadFinishedTcs.TrySetException(e);
+                    throw;
+                }
             }
 
             protected override WebResponse GetWebResponse(WebRequest request, IAsyncResult result)
             {
                 TempFile = Path.GetTempFileName();
-                var res = base.GetWebResponse(request, result);
-                SetupWithResponse(res);
-                return res;
+                try
+                {
+                    var res = base.GetWebResponse(request, result);
+                    SetupWithResponse(res);
+                    return res;
+                }
+                catch (Exception e)
+                {
+                    File.Delete(TempFile);
+                    DownloadFinishedTcs.TrySetException(e);
+                    throw;
+                }
             }
 
             private void SetupWithResponse(WebResponse response)

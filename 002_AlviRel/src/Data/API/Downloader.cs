@@ -62,32 +62,29 @@ namespace AlviRel.Data.API
                         request.Content = new FormUrlEncodedContent(postData);
                         using (HttpResponseMessage response = await hc.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, CancellationToken))
                         {
-                            var contentLength = response.Content.Headers.First(h => h.Key.Equals("Content-Length")).Value.First();
-                            var totalLength = contentLength != null ? int.Parse(contentLength) : 0;
-                            if (totalLength > (int)0)
+                            response.EnsureSuccessStatusCode();
+                            var totalLength = (int)(response.Content.Headers.ContentLength ?? 0);
+                            if (DiskSpace < (ulong)(totalLength * 2L))
+                                throw new DiskSpaceException();
+                            using (Stream contentStream = await response.Content.ReadAsStreamAsync())
+                            using(FileStream fileStream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None, (int)(131072), true))
                             {
-                                if (DiskSpace < (ulong)(totalLength * 2L))
-                                    throw new DiskSpaceException();
-                                using (Stream contentStream = await response.Content.ReadAsStreamAsync())
-                                using(FileStream fileStream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None, (int)(131072), true))
+                                byte[] buffer = new byte[65536];
+                                int totalRead = 0;
+                                while (true)
                                 {
-                                    byte[] buffer = new byte[65536];
-                                    int totalRead = 0;
-                                    while (true)
+                                    int read = await contentStream.ReadAsync(buffer, 0, buffer.Length, CancellationToken);
+                                    if (CancellationToken.IsCancellationRequested || read == 0)
                                     {
-                                        int read = await contentStream.ReadAsync(buffer, 0, buffer.Length, CancellationToken);
-                                        if (CancellationToken.IsCancellationRequested || read == 0)
-                                        {
-                                            break;
-                                        }
-                                        totalRead += read;
-                                        await fileStream.WriteAsync(buffer, 0, read).ConfigureAwait(false);
-                                        if (ProgressHandler == null)
-                                        {
-                                            continue;
-                                        }
-                                        ProgressHandler.Report((double)totalRead / (double)totalLength);
+                                        break;
                                     }
+                                    totalRead += read;
+                                    await fileStream.WriteAsync(buffer, 0, read).ConfigureAwait(false);
+                                    if (ProgressHandler == null || totalLength == 0)
+                                    {
+                                        continue;
+                                    }
+                                    ProgressHandler.Report((double)totalRead / (double)totalLength);
                                 }
                             }
                         }
@@ -180,6 +177,8 @@ namespace AlviRel.Data.API
                     this.ProgressHandler?.Report(baseCalculation);
                 };
                 await webClient.DownloadFileTaskAsync(downloadUri, filename);
+                if (downloadException != null)
+                    throw downloadException;
             }
             catch (WowException e)
             {

@@ -59,11 +59,11 @@ namespace AlviRel.Model.WMMediaPlayer
 
                     if (Source.IsFile)
                     {
-                        _silanceAnalyzeStream = ManagedBass.Bass.CreateStream(Source.FullPath(), 0, 0, BassFlags.Unicode | BassFlags.Decode | BassFlags.Prescan);
+                        _silanceAnalyzeStream = ManagedBass.Bass.CreateStream(Source.FullPath(), 0, 0, BassFlags.Unicode | BassFlags.Decode | BassFlags.Prescan | BassFlags.Float);
                     }
                     else
                     {
-                        _silanceAnalyzeStream = BassHelpers.StreamCreateUrlSL(Source.AbsoluteUri, 0, BassFlags.Unicode | BassFlags.Decode | BassFlags.Prescan, null, IntPtr.Zero);
+                        _silanceAnalyzeStream = BassHelpers.StreamCreateUrlSL(Source.AbsoluteUri, 0, BassFlags.Unicode | BassFlags.Decode | BassFlags.Prescan | BassFlags.Float, null, IntPtr.Zero);
                     }
 
                     if (_silanceAnalyzeStream != 0)
@@ -110,9 +110,12 @@ namespace AlviRel.Model.WMMediaPlayer
                                 }
                             }
 
-                            if (IsPrepared && ManagedBass.Bass.ChannelGetPosition(DecodeStreamHandle) == 0)
+                            lock (_lock)
                             {
-                                ManagedBass.Bass.ChannelSetPosition(DecodeStreamHandle, ManagedBass.Bass.ChannelSeconds2Bytes(DecodeStreamHandle, SecondsCutFromStart));
+                                if (IsPrepared && ManagedBass.Bass.ChannelGetPosition(DecodeStreamHandle) == 0)
+                                {
+                                    ManagedBass.Bass.ChannelSetPosition(DecodeStreamHandle, ManagedBass.Bass.ChannelSeconds2Bytes(DecodeStreamHandle, SecondsCutFromStart));
+                                }
                             }
                         }
                     }
@@ -357,7 +360,7 @@ namespace AlviRel.Model.WMMediaPlayer
                 {
                     if (IsPrepared)
                     {
-                        BassMix.ChannelSetPosition(TempoStreamHandle, ManagedBass.Bass.ChannelSeconds2Bytes(TempoStreamHandle, (value + SecondsCutFromStart) * Tempo));
+                        BassMix.ChannelSetPosition(TempoStreamHandle, ManagedBass.Bass.ChannelSeconds2Bytes(TempoStreamHandle, value * Tempo + SecondsCutFromStart));
                     }
                 }
             }

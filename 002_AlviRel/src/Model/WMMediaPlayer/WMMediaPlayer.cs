@@ -108,17 +108,19 @@ namespace AlviRel.Model.WMMediaPlayer {
 				if(Instance.CrossfadeDuration < 0.1 || Instance._mediaItems.Count < 2) {
 					int len = Instance.CurrentItem.ReadIntoBuffer(Buffer, Length);
 					if(len < 0) {
-						var lastItem = Instance.CurrentItem;
-						Instance.CurrentItem = Instance.NextItem;
-						if(Instance.CurrentItem == lastItem) {
-							Instance.CurrentItem.Rewind();
+						lock (Instance._itemsLock) {
+							var lastItem = Instance.CurrentItem;
+							Instance.CurrentItem = Instance.NextItem;
+							if(Instance.CurrentItem == lastItem) {
+								Instance.CurrentItem.Rewind();
+							}
+							Device.BeginInvokeOnMainThread(() => {
+								Instance.PrepareItems();
+								Instance.RaiseSongChangedEvent(lastItem, Instance.CurrentItem);
+								if(Instance.CurrentItem == Instance._mediaItems[0]) Instance.Pause();
+								else if(Instance.SinglePlayMode) Instance.Pause();
+							});
 						}
-						Device.BeginInvokeOnMainThread(() => {
-							Instance.PrepareItems();
-							Instance.RaiseSongChangedEvent(lastItem, Instance.CurrentItem);
-							if(Instance.CurrentItem == Instance._mediaItems[0]) Instance.Pause();
-							else if(Instance.SinglePlayMode) Instance.Pause();
-						});
 					} else {
 						result = len;
 					}
@@ -218,6 +220,8 @@ namespace AlviRel.Model.WMMediaPlayer {
 
 		public IWMArtworkSource CollectionArtwork { get; set; }
 		private List<WMMediaItem> _mediaItems = new List<WMMediaItem>();
+		// Held where the list or the current item changes: the audio thread moves on to the next item.
+		private readonly object _itemsLock = new object();
 		private double _lastRemainingTime = double.MaxValue;
 
 		private bool _itemTransactionActive = false;
@@ -230,9 +234,11 @@ namespace AlviRel.Model.WMMediaPlayer {
 		}
 
 		public void AddItem(WMMediaItem item) {
-			if (ShuffleMode)
-				_originalMediaItems.Add(item);
-			_mediaItems.Add(item);
+			lock (_itemsLock) {
+				if (ShuffleMode)
+					_originalMediaItems.Add(item);
+				_mediaItems.Add(item);
+			}
 			if (item.OriginalBPM == 0 && item.ShouldCalculateMissingBPM) {
 				TaskUtilities.FireAndForgetAsync(LoadOriginalBPMFromStorageAsync(item));
 			}
@@ -241,9 +247,11 @@ namespace AlviRel.Model.WMMediaPlayer {
 			}
 		}
 		public void Insert(int index, WMMediaItem item) {
-			if (ShuffleMode)
-				_originalMediaItems.Insert(index, item);
-			_mediaItems.Insert(index, item);
+			lock (_itemsLock) {
+				if (ShuffleMode)
+					_originalMediaItems.Insert(index, item);
+				_mediaItems.Insert(index, item);
+			}
 			if (item.OriginalBPM == 0 && item.ShouldCalculateMissingBPM) {
 				TaskUtilities.FireAndForgetAsync(LoadOriginalBPMFromStorageAsync(item));
 			}
@@ -252,11 +260,13 @@ namespace AlviRel.Model.WMMediaPlayer {
 			}
 		}
 		public void Remove(WMMediaItem item) {
-			if(ShuffleMode) {
-				_originalMediaItems.Remove(item);
-				_mediaItems.Remove(item);
-			} else {
-				_mediaItems.Remove(item);
+			lock (_itemsLock) {
+				if(ShuffleMode) {
+					_originalMediaItems.Remove(item);
+					_mediaItems.Remove(item);
+				} else {
+					_mediaItems.Remove(item);
+				}
 			}
 			if (CurrentItem == item) {
 				Pause();
@@ -273,12 +283,14 @@ namespace AlviRel.Model.WMMediaPlayer {
 				Pause();
 				CurrentItem = null;
 			}
-			foreach (var item in items) {
-				if (ShuffleMode) {
-					_originalMediaItems.Remove(item);
-					_mediaItems.Remove(item);
-				} else {
-					_mediaItems.Remove(item);
+			lock (_itemsLock) {
+				foreach (var item in items) {
+					if (ShuffleMode) {
+						_originalMediaItems.Remove(item);
+						_mediaItems.Remove(item);
+					} else {
+						_mediaItems.Remove(item);
+					}
 				}
 			}
 			if (!_itemTransactionActive) {
@@ -287,9 +299,11 @@ namespace AlviRel.Model.WMMediaPlayer {
 			PrepareItems();
 		}
 		public void MoveItem(int fromIndex, int toIndex) {
-			var item = _mediaItems[fromIndex];
-			_mediaItems.Remove(item);
-			_mediaItems.Insert(toIndex, item);
+			lock (_itemsLock) {
+				var item = _mediaItems[fromIndex];
+				_mediaItems.Remove(item);
+				_mediaItems.Insert(toIndex, item);
+			}
 			if (!_itemTransactionActive) {
 				Device.BeginInvokeOnMainThread(RaiseItemsChangedEvent);
 			}
@@ -302,8 +316,10 @@ namespace AlviRel.Model.WMMediaPlayer {
 			if (IsPlaying) {
 				Pause();
 			}
-			CurrentItem = null;
-			_mediaItems.Clear();
+			lock (_itemsLock) {
+				CurrentItem = null;
+				_mediaItems.Clear();
+			}
 			LastValidBaseBpm = 0;
 			LastValidBpmDelta = 0;
 			if (!_itemTransactionActive) {
@@ -612,17 +628,19 @@ namespace AlviRel.Model.WMMediaPlayer {
 				return _originalMediaItems != null;
 			}
 			set {
-				if (_originalMediaItems == null && value == true) {
-					_originalMediaItems = _mediaItems;
-					_mediaItems = _originalMediaItems.Select(x => new { value = x, order = _shuffleRandom.Next() }).OrderBy(x => x.order).Select(x => x.value).ToList();
-					var curItem = CurrentItem;
-					if (curItem != null) {
-						_mediaItems.Remove(CurrentItem);
-						_mediaItems.Insert(0, curItem);
+				lock (_itemsLock) {
+					if (_originalMediaItems == null && value == true) {
+						_originalMediaItems = _mediaItems;
+						_mediaItems = _originalMediaItems.Select(x => new { value = x, order = _shuffleRandom.Next() }).OrderBy(x => x.order).Select(x => x.value).ToList();
+						var curItem = CurrentItem;
+						if (curItem != null) {
+							_mediaItems.Remove(CurrentItem);
+							_mediaItems.Insert(0, curItem);
+						}
+					} else if(_originalMediaItems != null && value == false) {
+						_mediaItems = _originalMediaItems;
+						_originalMediaItems = null;
 					}
-				} else if(_originalMediaItems != null && value == false) {
-					_mediaItems = _originalMediaItems;
-					_originalMediaItems = null;
 				}
 				PrepareItems();
 				Device.BeginInvokeOnMainThread(RaiseItemsChangedEvent);

@@ -39,7 +39,7 @@ namespace AlviRel.Model.WMMediaPlayer {
 			if (PlayedSamples + len > total) {
 				len = (int)(total - PlayedSamples);
 			}
-			if (len == 0) {
+			if (len <= 0) {
 				return -1;
 			}
 			var actualBytes = (int)len * 4;

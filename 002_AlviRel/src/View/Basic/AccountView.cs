@@ -170,7 +170,7 @@ namespace AlviRel.View.Basic
 
         public async Task Dismiss()
         {
-            await this.NavigationPage?.DismissModalView(this, true);
+            await (this.NavigationPage?.DismissModalView(this, true) ?? Task.CompletedTask);
         }
     }
 }

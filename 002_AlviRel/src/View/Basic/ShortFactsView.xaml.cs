@@ -124,7 +124,7 @@ namespace AlviRel.View.Basic
 
         public async Task Dismiss()
         {
-            await NavigationPage?.DismissModalView(this, animated: true);
+            await (NavigationPage?.DismissModalView(this, animated: true) ?? Task.CompletedTask);
         }
     }
 }

@@ -184,7 +184,7 @@ namespace AlviRel.View.Basic
 
         public async Task Dismiss()
         {
-            await NavigationPage?.DismissModalView(this, true);
+            await (NavigationPage?.DismissModalView(this, true) ?? Task.CompletedTask);
         }
 
         public string Result

@@ -175,7 +175,7 @@ namespace AlviRel.View.Basic
 
         public async Task Dismiss()
         {
-            await NavigationPage?.DismissModalView(this, true);
+            await (NavigationPage?.DismissModalView(this, true) ?? Task.CompletedTask);
         }
 
         private void TextEntry_Completed(object sender, EventArgs e)

@@ -21,8 +21,8 @@ namespace AlviRel.View.Basic
             {
                 Title = title
             };
-            await page?.PushModalView(downloadView, true, false);
-            page.DismissModalOnTapOutside = false;
+            await (page?.PushModalView(downloadView, true, false) ?? Task.CompletedTask);
+            page?.DismissModalOnTapOutside = false;
 
             return downloadView;
         }
@@ -156,7 +156,7 @@ namespace AlviRel.View.Basic
             {
                 StopPulsingAnimation();
 
-                await NavigationPage?.DismissModalView(this, true);
+                await (NavigationPage?.DismissModalView(this, true) ?? Task.CompletedTask);
             });
         }
     }

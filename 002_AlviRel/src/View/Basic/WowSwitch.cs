@@ -113,7 +113,7 @@ namespace AlviRel.View.Basic
 			var width = (int)(Width * DPI_SCALE);
 			var height = (int)(Height * DPI_SCALE);
 
-			var bitmap = new SKBitmap(width, height, false);
+			using var bitmap = new SKBitmap(width, height, false);
 			using (var canvas = new SKCanvas(bitmap))
 			{
 				canvas.Clear();
@@ -166,8 +166,8 @@ namespace AlviRel.View.Basic
 					(float)Height, (float)Height,
 					outlinePaint);
 
-				var image = SKImage.FromBitmap(bitmap);
-				var data = image.Encode();
+				using var image = SKImage.FromBitmap(bitmap);
+				using var data = image.Encode();
 				var bytes = data.ToArray();
 				var imgSource = ImageSource.FromStream(() => new MemoryStream(bytes));
 				_backgroundView.Source = imgSource;

@@ -34,7 +34,7 @@ namespace AlviRel.ViewModel.CommonDataTemplates
                     { 
                         if (Count > 0)
                         {
-                            this.LoadChildren();
+                            this.LoadChildren(HighlightedTokens);
                         }
 
                         // some props

@@ -21,10 +21,8 @@ namespace AlviRel.ViewModel.DialogViewModels
         {
             File = file;
             RealParentMix = ParentMix = MusicManager.Instance.MusicMixForFile(file);
-            if (ParentMix == null)
-                return;
 
-            if (ParentMix.Group.Type == TitleGroup.GroupType.FolderPrivateTitleGroup)
+            if (ParentMix?.Group.Type == TitleGroup.GroupType.FolderPrivateTitleGroup)
             {
                 var tmpTitle = MusicManager.Instance.SearchMyMixxFiles(null).FirstOrDefault(x => x.Title.Id == file.Title.Id);
                 if(tmpTitle != null)
@@ -66,7 +64,7 @@ namespace AlviRel.ViewModel.DialogViewModels
 
             Duration = File.Title.Duration;
 
-            var tempo = TempoManager.Instance.GetTargetTempo(ParentMix.Group.Id, File.Title.Id, File.SourceUri);
+            var tempo = TempoManager.Instance.GetTargetTempo(ParentMix?.Group.Id, File.Title.Id, File.SourceUri);
             BpmString = tempo > 0 ? tempo.ToString() : null;
 
             if (!string.IsNullOrEmpty(File.Title.Genre) || !string.IsNullOrEmpty(File.Title.Info))
@@ -122,7 +120,7 @@ namespace AlviRel.ViewModel.DialogViewModels
         public bool CanAddToPlaylist => File.Title.Type != TitleType.Silence;
         public bool CanChangeTargetBpm => ParentMix != null && RealParentMix?.Group.Type != TitleGroup.GroupType.FolderPrivateTitleGroup && File.Title.Type != TitleType.Silence;
         public bool CanAddPause => ShowCollectionOptions && RealParentMix?.Group.Type != TitleGroup.GroupType.FolderPrivateTitleGroup && File.Title.Type != TitleType.Silence;
-        public bool CanDelete => ShowCollectionOptions && RealParentMix.Group.Type != TitleGroup.GroupType.FolderPrivateTitleGroup && (ParentMix.Group.Type != TitleGroup.GroupType.Playlist || File.Title.Type == TitleType.Silence);
+        public bool CanDelete => ShowCollectionOptions && RealParentMix?.Group.Type != TitleGroup.GroupType.FolderPrivateTitleGroup && (ParentMix?.Group.Type != TitleGroup.GroupType.Playlist || File.Title.Type == TitleType.Silence);
         public bool CanRemoveFromFolder => ShowCollectionOptions && RealParentMix?.Group.Type == TitleGroup.GroupType.FolderPrivateTitleGroup;
         public bool CanComment => File.Title.Type != TitleType.Silence;
         public string NumberOfFoldersMessage { get; set; } = null;

@@ -194,7 +194,7 @@ namespace AlviRel.ViewModel.NavigationViewModels
                     {
                         NavigationService.Instance.Pop();
                     }
-                    else if (e.Type == MusicManager.MusicMixesChangeType.Added) 
+                    else if (e.Type == MusicManager.MusicMixesChangeType.Added || e.Type == MusicManager.MusicMixesChangeType.Removed)
                     {
                         TaskUtilities.FireAndForgetAsync(Filter(FilterString));
                     }

@@ -148,8 +148,8 @@ namespace AlviRel.Data.API.Service
                     request.Content = new FormUrlEncodedContent(postData);
                     using (HttpResponseMessage response = await hc.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
                     {
-                        var contentLength = response.Content.Headers.First(h => h.Key.Equals("Content-Length")).Value.First();
-                        var totalLength = contentLength != null ? int.Parse(contentLength) : 0;
+                        response.EnsureSuccessStatusCode();
+                        var totalLength = (int)(response.Content.Headers.ContentLength ?? 0);
 
                         using (Stream contentStream = await response.Content.ReadAsStreamAsync(), fileStream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None, (int)(128 * 1024), true))
                         {

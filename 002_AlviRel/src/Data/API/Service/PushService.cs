@@ -53,6 +53,7 @@ namespace AlviRel.Data.API.Service
 
         void LoginChanged(object sender, EventArgs e)
         {
+            DidSyncToken = false;
             if (DialogService.Instance.DidAskPushNotifications())
             {
                 TaskUtilities.FireAndForgetAsync(RegisterPushNotificationsIfNecessary());
