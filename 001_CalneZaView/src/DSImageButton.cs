@@ -1,8 +1,9 @@
 /*
  * Turns an image into a tappable button: a touch effect feeds every touch event into one handler,
  * which dims the image to half opacity while pressed and restores it when the touch is released,
- * cancelled or exits. A release that follows a press raises Clicked and then runs Command with
- * CommandParameter. The _didPress field carries the press between separate touch events.
+ * cancelled or exits. A release that follows a press, with no cancel or exit between, raises
+ * Clicked and then runs Command with CommandParameter. The _didPress field carries the press
+ * between separate touch events.
  */
 using System;
 using System.Windows.Input;
@@ -17,7 +18,8 @@ namespace CalneZa.View
         public static readonly BindableProperty CommandProperty = BindableProperty.Create(propertyName: "Command", returnType: typeof(ICommand), declaringType: typeof(DSImageButton), defaultValue: default(ICommand), defaultBindingMode: BindingMode.OneWay);
         public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(propertyName: "CommandParameter", returnType: typeof(object), declaringType: typeof(DSImageButton), defaultValue: default(object), defaultBindingMode: BindingMode.TwoWay);
         /// <summary>
-        /// Set on every Pressed event and cleared only after a Released event has raised the click.
+        /// Set on every Pressed event and cleared by Cancelled, Exited or a Released event that has
+        /// raised the click.
         /// </summary>
         bool _didPress;
 
@@ -76,8 +78,9 @@ namespace CalneZa.View
                 _didPress = true;
                 return;
             }
-            // Only Released completes a click; Cancelled and Exited restore opacity but raise
-            // nothing.
+            // Only Released completes a click; Cancelled and Exited end the press and raise nothing.
+            if (args.Type == TouchActionType.Cancelled || args.Type == TouchActionType.Exited)
+                _didPress = false;
             if (args.Type == TouchActionType.Released && _didPress)
             {
                 Clicked?.Invoke(this, null);

@@ -42,6 +42,8 @@ namespace CalneZa.View
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 BackgroundColor = Color.Transparent,
                 TextColor = Color.Black,
+                // The property's default, which no change callback brings to the entry.
+                FontSize = (double)FontSizeProperty.DefaultValue,
             };
             TextEntry.TextChanged += TextEntry_TextChanged;
             TextEntry.Completed += TextEntry_Completed;
@@ -82,7 +84,9 @@ namespace CalneZa.View
             // Also fires when Text or Clear sets the entry, so button visibility and Text follow
             // every change, not only typing.
             ClearButton.IsVisible = !string.IsNullOrEmpty(e.NewTextValue);
-            Text = e.NewTextValue;
+            // Stored as a renderer stores typed text: a two-way binding passes it on, and a one-way
+            // binding stays in place, where the setter's SetValue would remove it.
+            ((IElementController)this).SetValueFromRenderer(TextProperty, e.NewTextValue);
         }
         private void TextEntry_Completed(object sender, System.EventArgs e)
         {
@@ -123,13 +127,14 @@ namespace CalneZa.View
                 TextEntry.Text = value;
             }
         }
-        public static readonly BindableProperty TextProperty = BindableProperty.Create("Text", typeof(string), typeof(DSSearchView), "", BindingMode.OneWay,null,TextPropertyChanged);
+        public static readonly BindableProperty TextProperty = BindableProperty.Create("Text", typeof(string), typeof(DSSearchView), "", BindingMode.TwoWay,null,TextPropertyChanged);
         /// <summary>
-        /// Routes bound values through the setter so the entry shows them.
+        /// Shows bound values in the entry, around the setter, whose SetValue would remove a
+        /// one-way binding.
         /// </summary>
         public static void TextPropertyChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            (bindable as DSSearchView).Text = newValue as string;
+            (bindable as DSSearchView).TextEntry.Text = newValue as string;
         }
         public string FontFamily
         {
@@ -140,12 +145,12 @@ namespace CalneZa.View
             set
             {
                 SetValue(FontFamilyProperty, value);
-                // Values reach the entry only through this setter; the property registers no
-                // change callback.
+                // Values set through the property (markup, bindings) reach here by its change
+                // callback.
                 TextEntry.FontFamily = value;
             }
         }
-        public static readonly BindableProperty FontFamilyProperty = BindableProperty.Create("FontFamily", typeof(string), typeof(DSSearchView), null, BindingMode.TwoWay);
+        public static readonly BindableProperty FontFamilyProperty = BindableProperty.Create("FontFamily", typeof(string), typeof(DSSearchView), null, BindingMode.TwoWay, null, (bindable, oldValue, newValue) => (bindable as DSSearchView).FontFamily = newValue as string);
 
         public double FontSize
         {
@@ -159,7 +164,7 @@ namespace CalneZa.View
                 TextEntry.FontSize = value;
             }
         }
-        public static readonly BindableProperty FontSizeProperty = BindableProperty.Create("FontSize", typeof(double), typeof(DSSearchView), 15.0, BindingMode.TwoWay);
+        public static readonly BindableProperty FontSizeProperty = BindableProperty.Create("FontSize", typeof(double), typeof(DSSearchView), 15.0, BindingMode.TwoWay, null, (bindable, oldValue, newValue) => (bindable as DSSearchView).FontSize = (double)newValue);
 
         /// <summary>
         /// Passes focus to the inner entry, which receives the keyboard input.
@@ -192,7 +197,8 @@ namespace CalneZa.View
                 
                 // The bytes are copied out so the stream factory can create a fresh stream each
                 // time the image loads, even after the bitmap is disposed.
-                SKData data = SKImage.FromBitmap(bitmap).Encode();
+                using SKImage image = SKImage.FromBitmap(bitmap);
+                using SKData data = image.Encode();
                 byte[] bytes = data.ToArray();
 
                 var imageSource = ImageSource.FromStream(() => new MemoryStream(bytes));
@@ -210,7 +216,8 @@ namespace CalneZa.View
                 temp.DrawLine(30, 30, 70, 70, stroke);
                 temp.DrawLine(30, 70, 70, 30, stroke);
 
-                SKData data = SKImage.FromBitmap(bitmap).Encode();
+                using SKImage image = SKImage.FromBitmap(bitmap);
+                using SKData data = image.Encode();
                 byte[] bytes = data.ToArray();
 
                 var imageSource = ImageSource.FromStream(() => new MemoryStream(bytes));

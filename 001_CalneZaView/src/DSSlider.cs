@@ -2,7 +2,8 @@
  * Draws a horizontal slider from two 2 pixel track lines and a 20 pixel rounded knob placed
  * absolutely, with Value as a fraction from 0 to 1 of the width. A pan moves only a private seek
  * fraction, so the knob follows the finger while the track keeps showing Value. On release
- * UserValueChangedCommand receives the seek fraction; the drag itself never changes Value.
+ * UserValueChangedCommand receives the seek fraction; a cancelled drag reports nothing. The drag
+ * itself never changes Value.
  * LayoutSubviews recomputes all three bounds and runs on size changes, Value changes and every pan
  * step.
  */
@@ -59,10 +60,10 @@ namespace CalneZa.View
                     SetSliderSeekValueX(_startX + e.TotalX);
                     LayoutSubviews();
                 }
-                else if (e.StatusType == GestureStatus.Completed)
+                else if (e.StatusType == GestureStatus.Completed || e.StatusType == GestureStatus.Canceled)
                 {
                     _isDragging = false;
-                    if(UserValueChangedCommand != null)
+                    if(e.StatusType == GestureStatus.Completed && UserValueChangedCommand != null)
                     {
                         // Receives -1 if the gesture ended without any Running update.
                         UserValueChangedCommand.Execute(_seekValue);
@@ -129,7 +130,7 @@ namespace CalneZa.View
             }
         }
         /// <summary>
-        /// True from pan Started until Completed.
+        /// True from pan Started until Completed or Canceled.
         /// </summary>
         public bool IsDragging
         {
@@ -168,12 +169,12 @@ namespace CalneZa.View
             set
             {
                 SetValue(MinimumTrackColorProperty, value);
-                // Bound values reach the line only through this setter, as the property has no
-                // change callback; only ThumbColor routes changes back through its setter.
+                // Bound values reach the line through this setter, as each colour's change
+                // callback routes changes back through its setter.
                 _minLine.BackgroundColor = value;
             }
         }
-        public static readonly BindableProperty MinimumTrackColorProperty = BindableProperty.Create("MinimumTrackColor", typeof(Xamarin.Forms.Color), typeof(DSSlider), null, BindingMode.TwoWay);
+        public static readonly BindableProperty MinimumTrackColorProperty = BindableProperty.Create("MinimumTrackColor", typeof(Xamarin.Forms.Color), typeof(DSSlider), null, BindingMode.TwoWay, propertyChanged: (bindable, oldValue, newValue) => (bindable as DSSlider).MinimumTrackColor = (Xamarin.Forms.Color)newValue);
 
         public Xamarin.Forms.Color MaximumTrackColor
         {
@@ -187,7 +188,7 @@ namespace CalneZa.View
                 _maxLine.BackgroundColor = value;
             }
         }
-        public static readonly BindableProperty MaximumTrackColorProperty = BindableProperty.Create("MaximumTrackColor", typeof(Xamarin.Forms.Color), typeof(DSSlider), null, BindingMode.TwoWay);
+        public static readonly BindableProperty MaximumTrackColorProperty = BindableProperty.Create("MaximumTrackColor", typeof(Xamarin.Forms.Color), typeof(DSSlider), null, BindingMode.TwoWay, propertyChanged: (bindable, oldValue, newValue) => (bindable as DSSlider).MaximumTrackColor = (Xamarin.Forms.Color)newValue);
 
         public Xamarin.Forms.Color ThumbColor
         {
@@ -226,6 +227,6 @@ namespace CalneZa.View
                 _knob.BorderColor = value;
             }
         }
-        public static readonly BindableProperty ThumbOutlineColorProperty = BindableProperty.Create("ThumbOutlineColor", typeof(Xamarin.Forms.Color), typeof(DSSlider), null, BindingMode.TwoWay);
+        public static readonly BindableProperty ThumbOutlineColorProperty = BindableProperty.Create("ThumbOutlineColor", typeof(Xamarin.Forms.Color), typeof(DSSlider), null, BindingMode.TwoWay, propertyChanged: (bindable, oldValue, newValue) => (bindable as DSSlider).ThumbOutlineColor = (Xamarin.Forms.Color)newValue);
     }
 }

@@ -3,9 +3,10 @@
  * AbsoluteLayout, with Value read as a fraction where 1 puts the knob at the top and 0 at the
  * bottom. A pan gesture moves only a private seek value. Each Running update turns the finger's Y
  * position into a clamped fraction and re-lays out the knob; on Completed the seek value is passed
- * to UserValueChangedCommand and then dropped. The drag never writes Value, so the knob returns to
- * Value's position unless the command or a binding sets it. LayoutSubviews alone positions the
- * children and runs on size changes, Value changes and gesture steps.
+ * to UserValueChangedCommand and then dropped, on Canceled only dropped. The drag never writes
+ * Value, so the knob returns to Value's position unless the command or a binding sets it.
+ * LayoutSubviews alone positions the children and runs on size changes, Value changes and gesture
+ * steps.
  */
 using System;
 using System.Windows.Input;
@@ -21,8 +22,8 @@ namespace CalneZa.View
     {
         public DSVerticalSlider()
         {
-            // Track and knob colours are assigned through the properties because only their CLR
-            // setters copy the colour onto these children.
+            // Track and knob colours are assigned through the properties, whose CLR setters copy the
+            // colour onto these children, so each child must exist first.
             _minLine = new BoxView();
             MinimumTrackColor = Color.White;
             Children.Add(_minLine);
@@ -60,11 +61,12 @@ namespace CalneZa.View
                     SetSliderSeekValueY(_startY + e.TotalY);
                     LayoutSubviews();
                 }
-                else if (e.StatusType == GestureStatus.Completed)
+                else if (e.StatusType == GestureStatus.Completed || e.StatusType == GestureStatus.Canceled)
                 {
                     _isDragging = false;
                     // If the gesture ends without any Running update, the command receives -1.
-                    UserValueChangedCommand?.Execute(_seekValue);
+                    if (e.StatusType == GestureStatus.Completed)
+                        UserValueChangedCommand?.Execute(_seekValue);
                     _seekValue = -1;
                     // With the seek value cleared, the knob is placed from Value again.
                     LayoutSubviews();
@@ -115,7 +117,7 @@ namespace CalneZa.View
                 defaultValue: null,
                 defaultBindingMode: BindingMode.OneWay,
                 validateValue: null,
-                propertyChanged: null,
+                propertyChanged: (bindable, oldValue, newValue) => (bindable as DSVerticalSlider).MinimumTrackColor = (Color)newValue,
                 propertyChanging: null
             );
 
@@ -127,7 +129,7 @@ namespace CalneZa.View
                 defaultValue: null,
                 defaultBindingMode: BindingMode.OneWay,
                 validateValue: null,
-                propertyChanged: null,
+                propertyChanged: (bindable, oldValue, newValue) => (bindable as DSVerticalSlider).MaximumTrackColor = (Color)newValue,
                 propertyChanging: null
             );
 
@@ -151,7 +153,7 @@ namespace CalneZa.View
                 defaultValue: null,
                 defaultBindingMode: BindingMode.OneWay,
                 validateValue: null,
-                propertyChanged: null,
+                propertyChanged: (bindable, oldValue, newValue) => (bindable as DSVerticalSlider).ThumbOutlineColor = (Color)newValue,
                 propertyChanging: null
             );
 
@@ -186,7 +188,7 @@ namespace CalneZa.View
         }
 
         /// <summary>
-        /// True from the pan's Started state until its Completed state.
+        /// True from the pan's Started state until its Completed or Canceled state.
         /// </summary>
         public bool IsDragging
         {
@@ -225,8 +227,7 @@ namespace CalneZa.View
             set
             {
                 SetValue(MinimumTrackColorProperty, value);
-                // Only this setter colours the track, as the bindable property has no change
-                // callback.
+                // Bound or styled values reach here through the property's change callback.
                 _minLine.BackgroundColor = value;
             }
         }
@@ -300,13 +301,13 @@ namespace CalneZa.View
 
         public void LayoutSubviews()
         {
-            // Tracks are 2 wide, centred, and split at Height*Value from the top; e.g. Height 200
-            // and Value 0.7 give _maxLine y 0 to 140 and _minLine y 140 to 200.
+            // Tracks are 2 wide, centred, and split at Height*(1-Value) from the top, where the knob
+            // sits; e.g. Height 200 and Value 0.7 give _maxLine y 0 to 60 and _minLine y 60 to 200.
             AbsoluteLayout.SetLayoutBounds(_minLine,
-                            new Rectangle(Width / 2 -1, Height * (Value), 2, Height - Height * Value)
+                            new Rectangle(Width / 2 -1, Height - Height * Value, 2, Height * (Value))
                        );
             AbsoluteLayout.SetLayoutBounds(_maxLine,
-                            new Rectangle(Width / 2 -1, 0, 2, Height * (Value))
+                            new Rectangle(Width / 2 -1, 0, 2, Height - Height * Value)
                        );
             // During a drag the seek value takes precedence over Value.
             double val = (_seekValue >= 0.0 ? _seekValue : Value);

@@ -37,8 +37,8 @@ namespace CalneZa.View
 
         protected override SizeRequest OnMeasure(double widthConstraint, double heightConstraint)
         {
-            // Width is at least the constraint, widened to the widest child; the height constraint
-            // is replaced by the summed height.
+            // Width is at least a bounded constraint, widened to the widest child; the height
+            // constraint is replaced by the summed height.
             Size size = new Size(widthConstraint, heightConstraint);
 
             //We can determine the 'preferred size' of our layout only be examining the children.
@@ -67,7 +67,7 @@ namespace CalneZa.View
             if (requestedHeight > 0)
                 requestedHeight -= Spacing;
 
-            size.Width = (widthConstraint > largestW ? widthConstraint : largestW);
+            size.Width = (widthConstraint > largestW && !Double.IsPositiveInfinity(widthConstraint) ? widthConstraint : largestW);
             size.Height = requestedHeight;
 
             SizeRequest request = new SizeRequest(size);
@@ -100,7 +100,7 @@ namespace CalneZa.View
 
                         // The child starts below its top margin, and its width loses both side
                         // margins.
-                        child.Layout(new Rectangle(x + child.Margin.Left, dy + child.Margin.Top, width - (x + child.Margin.Left) - child.Margin.Right, childHeight));
+                        child.Layout(new Rectangle(x + child.Margin.Left, dy + child.Margin.Top, width - child.Margin.Left - child.Margin.Right, childHeight));
 
                         //Add the spacing at the end
                         dy += childHeight + Spacing + ((View)child).Margin.Top + ((View)child).Margin.Bottom;
@@ -133,7 +133,7 @@ namespace CalneZa.View
 
                         // The child's bottom edge sits its bottom margin above the current floor
                         // dy.
-                        child.Layout(new Rectangle(x + child.Margin.Left, dy - childHeight - child.Margin.Bottom, width - (x + child.Margin.Left) - child.Margin.Right, childHeight));
+                        child.Layout(new Rectangle(x + child.Margin.Left, dy - childHeight - child.Margin.Bottom, width - child.Margin.Left - child.Margin.Right, childHeight));
                         dy -= childHeight + Spacing + ((View)child).Margin.Top + ((View)child).Margin.Bottom;
                     }
                 }
@@ -155,10 +155,10 @@ namespace CalneZa.View
                 }
             }
 
-            // The gap dbe-dts, minus the Fill children's margins, is divided by their count and
-            // then reduced by count times Spacing; e.g. dts 100, dbe 400, no margins, two Fill
-            // children, Spacing 6: 300/2 - 12 = 138 each.
-            double dcwf = ((dbe - dts) - totalCenterMargins) / dcc - dcc * Spacing;
+            // The gap dbe-dts, minus the Fill children's margins and the Spacing between them, is
+            // divided by their count; e.g. dts 100, dbe 400, no margins, two Fill children,
+            // Spacing 6: (300 - 6)/2 = 147 each.
+            double dcwf = ((dbe - dts) - totalCenterMargins - (dcc - 1) * Spacing) / dcc;
             dy = dts;
             foreach (View child in Children)
             {
@@ -168,7 +168,7 @@ namespace CalneZa.View
                     {
                         // Fill children are placed one after another from the end of the top
                         // group, each dcwf high.
-                        child.Layout(new Rectangle(x + child.Margin.Left, dy + child.Margin.Top, width - (x + child.Margin.Left) - child.Margin.Right, dcwf));
+                        child.Layout(new Rectangle(x + child.Margin.Left, dy + child.Margin.Top, width - child.Margin.Left - child.Margin.Right, dcwf));
                         dy += dcwf + Spacing + child.Margin.Top + child.Margin.Bottom;
                     }
                 }

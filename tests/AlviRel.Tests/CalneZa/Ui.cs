@@ -40,18 +40,28 @@ namespace AlviRel.Tests.CalneZa
                 effect.OnTouchAction(element, new TouchActionEventArgs(type, new Point(5, 5)));
         }
 
-        // Lays the view out as the platform would (a renderer enables each element it draws; only then
-        // does Xamarin.Forms lay children out), then sends one drag of the given totals.
-        public static void Pan(Layout layout, Rectangle bounds, double totalX, double totalY)
+        // Lays the view out as the platform would: a renderer enables each element it draws; only then
+        // does Xamarin.Forms lay children out.
+        public static void Lay(Layout layout, Rectangle bounds)
         {
             foreach (var element in Descendants(layout).OfType<VisualElement>().Prepend(layout))
                 element.IsPlatformEnabled = true;
             layout.Layout(bounds);
+        }
+
+        // Lays the view out, then sends one drag of the given totals, which the platform completes or
+        // (e.g. when a scrolling parent takes the touch over) cancels.
+        public static void Pan(Layout layout, Rectangle bounds, double totalX, double totalY, bool cancel = false)
+        {
+            Lay(layout, bounds);
             var pan = (IPanGestureController)layout.GestureRecognizers.OfType<PanGestureRecognizer>().Single();
             const int id = 1;
             pan.SendPanStarted(layout, id);
             pan.SendPan(layout, totalX, totalY, id);
-            pan.SendPanCompleted(layout, id);
+            if (cancel)
+                pan.SendPanCanceled(layout, id);
+            else
+                pan.SendPanCompleted(layout, id);
         }
 
         public static Task<DSNavigationContainer.NavigationEventArgs> NextNavigation(DSNavigationContainer container)
