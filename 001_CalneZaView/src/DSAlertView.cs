@@ -59,7 +59,7 @@ namespace CalneZa.View
 			};
 
 			page?.PushModalView(alert, true, false);
-			page.DismissModalOnTapOutside = true;
+			page?.DismissModalOnTapOutside = true;
 			return tcs.Task;
 		}
 
@@ -69,6 +69,14 @@ namespace CalneZa.View
 		public static Task<string> ShowAlert(string message)
 		{
 			return ShowAlert(null, message, "OK", null);
+		}
+
+		/// <summary>
+		/// Shows a titled message with an OK button.
+		/// </summary>
+		public static Task<string> ShowAlert(string title, string message)
+		{
+			return ShowAlert(title, message, "OK", null);
 		}
 
 		public static Task<DSOptionItem> ShowAlert(string title, string message, DSNavigationPage page = null, params DSOptionItem[] optionItems)
@@ -100,7 +108,7 @@ namespace CalneZa.View
 			};
 
 			page?.PushModalView(alert, true, false);
-			page.DismissModalOnTapOutside = true;
+			page?.DismissModalOnTapOutside = true;
 			return tcs.Task;
 		}
 

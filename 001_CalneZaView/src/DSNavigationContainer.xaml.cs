@@ -417,7 +417,6 @@ namespace CalneZa.View
 			finally
 			{
 				UiSemaphore.Release();
-				InvokeNavigationEvent(null, CurrentView);
 			}
 		}
 
@@ -484,6 +483,7 @@ namespace CalneZa.View
 			catch (Exception e)
 			{
 				Console.WriteLine(e);
+				return false;
 			}
 			finally
 			{
@@ -653,7 +653,7 @@ namespace CalneZa.View
 
 		private void DrawBackImage()
 		{
-			var bitmap = new SKBitmap(60, 140);
+			using var bitmap = new SKBitmap(60, 140);
 			using (var canvas = new SKCanvas(bitmap))
 			{
 				using (var paint = new SKPaint
@@ -666,8 +666,8 @@ namespace CalneZa.View
 					canvas.DrawLine(new SKPoint(55, 20), new SKPoint(5, 70), paint);
 					canvas.DrawLine(new SKPoint(5, 70), new SKPoint(55, 120), paint);
 				}
-				var image = SKImage.FromBitmap(bitmap);
-				var data = image.Encode();
+				using var image = SKImage.FromBitmap(bitmap);
+				using var data = image.Encode();
 				byte[] bytes = data.ToArray();
 				var imageSource = ImageSource.FromStream(() => new MemoryStream(bytes));
 				BackImage.Source = imageSource;
@@ -678,7 +678,7 @@ namespace CalneZa.View
 
 		private void DrawOptionsImage()
 		{
-			var bitmap = new SKBitmap(160, 200);
+			using var bitmap = new SKBitmap(160, 200);
 			using (var canvas = new SKCanvas(bitmap))
 			{
 				using (var paint = new SKPaint
@@ -692,8 +692,8 @@ namespace CalneZa.View
 					canvas.DrawCircle(80, 100, 16, paint);
 					canvas.DrawCircle(120, 100, 16, paint);
 				}
-				var image = SKImage.FromBitmap(bitmap);
-				var data = image.Encode();
+				using var image = SKImage.FromBitmap(bitmap);
+				using var data = image.Encode();
 				byte[] bytes = data.ToArray();
 				var imageSource = ImageSource.FromStream(() => new MemoryStream(bytes));
 				DefaultOptionsImage = imageSource;

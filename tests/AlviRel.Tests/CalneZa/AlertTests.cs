@@ -23,6 +23,20 @@ namespace AlviRel.Tests.CalneZa
         });
 
         [Fact]
+        public void ShowAlert_TitleAndMessage_HasOkButton() => Platform.Run(async () =>
+        {
+            var page = Ui.NewPage();
+            var answer = DSAlertView.ShowAlert("Login failed", "Check name and password");
+            var alert = (DSAlertView)Ui.Overlay(page).Content;
+            Assert.True(alert.FindByName<StackLayout>("DefaultButtonStackLayout").IsVisible);
+
+            Ui.Click(alert.FindByName<Button>("OkButton"));
+
+            Assert.Equal<object>("OK", await answer);
+            Assert.False(page.HasModalView);
+        });
+
+        [Fact]
         public void ShowAlert_WithOptionItems_ReturnsChosenItem() => Platform.Run(async () =>
         {
             var page = Ui.NewPage();

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using CalneZa.Model;
 using CalneZa.View;
@@ -57,11 +58,37 @@ namespace AlviRel.Tests.CalneZa
             container.NavigationEvent += (sender, e) => events++;
 
             container.Pop(false);
+            container.PopToRoot(false);
 
             Assert.Same(root, container.CurrentView);
             Assert.False(container.CanGoBack);
             Assert.True(root.IsAppeared);
             Assert.Equal(0, events);
+            return Task.CompletedTask;
+        });
+
+        [Fact]
+        public void PopToRoot_DropsTheViewsAboveRootWithOneEvent() => Platform.Run(() =>
+        {
+            var container = Ui.NewPage().Container;
+            var root = new DSNavigationView();
+            var middle = new DSNavigationView();
+            var top = new DSNavigationView();
+            container.Push(root, false);
+            container.Push(middle, false);
+            container.Push(top, false);
+            var events = new List<DSNavigationContainer.NavigationEventArgs>();
+            container.NavigationEvent += (sender, e) => events.Add(e);
+
+            container.PopToRoot(false);
+
+            Assert.Same(root, container.CurrentView);
+            Assert.False(container.CanGoBack);
+            Assert.Null(middle.NavigationContainer);
+            Assert.False(top.IsAppeared);
+            var e = Assert.Single(events);
+            Assert.Same(top, e.PreviousView);
+            Assert.Same(root, e.CurrentView);
             return Task.CompletedTask;
         });
 
