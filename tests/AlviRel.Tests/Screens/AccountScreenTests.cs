@@ -105,7 +105,7 @@ namespace AlviRel.Tests.Screens
             await ToLogin();
             LogIn(user, "wrong");
             Assert.Equal(T("LoginErrorTitle"), (await ModalShows<DSAlertView>()).Title);
-            Assert.True(Started.GoBack()); // the alert has no button: back (or a tap beside it) closes it
+            Assert.True(Started.GoBack()); // back (or a tap beside it) closes the alert, as its OK does
             await Shown<WowLoginView>();
             Assert.False(API.IsAuthorized);
             if (hasMixes)
