@@ -42,20 +42,20 @@ namespace CalneZa.View
 				AttachedObject = tcs,
 			};
 
-			alert.OnOK = async (DSAlertView arg1, object arg2) =>
+			alert.OnOK = async (DSAlertView view, object attachedObject) =>
 			{
-				await arg1.Dismiss();
+				await view.Dismiss();
 			};
 
-			alert.OnCancel = async (DSAlertView arg1, object arg2) =>
+			alert.OnCancel = async (DSAlertView view, object attachedObject) =>
 			{
-				await arg1.Dismiss();
+				await view.Dismiss();
 			};
 
-			alert.OnDismissed = (DSAlertView arg1, object arg2) =>
+			alert.OnDismissed = (DSAlertView view, object attachedObject) =>
 			{
-				var completionSource = arg2 as TaskCompletionSource<string>;
-				completionSource?.SetResult(arg1.ResultString);
+				var completionSource = attachedObject as TaskCompletionSource<string>;
+				completionSource?.SetResult(view.ResultString);
 			};
 
 			page?.PushModalView(alert, true, false);
@@ -96,15 +96,15 @@ namespace CalneZa.View
 
 			alert.SetOptionItems(optionItems);
 
-			alert.OnOptionsResult = async (DSAlertView arg1, DSOptionItem arg2, object arg3) =>
+			alert.OnOptionsResult = async (DSAlertView view, DSOptionItem item, object attachedObject) =>
 			{
-				await arg1.Dismiss();
+				await view.Dismiss();
 			};
 
-			alert.OnDismissed = (DSAlertView arg1, object arg2) =>
+			alert.OnDismissed = (DSAlertView view, object attachedObject) =>
 			{
-				var completionSource = arg2 as TaskCompletionSource<DSOptionItem>;
-				completionSource?.SetResult(arg1.ResultItem);
+				var completionSource = attachedObject as TaskCompletionSource<DSOptionItem>;
+				completionSource?.SetResult(view.ResultItem);
 			};
 
 			page?.PushModalView(alert, true, false);
@@ -120,8 +120,7 @@ namespace CalneZa.View
 		/// <param name="optionItems">Option items.</param>
 		async public static Task ShowOptionsAlertAsync(string title, params DSOptionItem[] optionItems)
 		{
-			var options = new List<DSOptionItem>(optionItems);
-			var result = await DSAlertView.ShowAlert(null, title, null, options.ToArray());
+			var result = await DSAlertView.ShowAlert(null, title, null, optionItems);
 
 			if (result != null && result.Selected != null)
 			{
@@ -129,7 +128,7 @@ namespace CalneZa.View
 			}
             else if (result != null && result.Command != null)
             {
-                result.Command.Execute((object)result);
+                result.Command.Execute(result);
             }
 		}
 

@@ -84,7 +84,7 @@ namespace CalneZa.View
             if (args.Type == TouchActionType.Released && _didPress)
             {
                 Clicked?.Invoke(this, null);
-                Command?.Execute(CommandParameter ?? null);
+                Command?.Execute(CommandParameter);
                 _didPress = false;
             }
         }

@@ -37,7 +37,7 @@ namespace CalneZa.View
 				{
 					foreach (System.Collections.IEnumerable grouping in ItemsSource)
 					{
-						if ((object)grouping == arg)
+						if (grouping == arg)
 						{
 							ScrollTo(grouping, ScrollToPosition.Start, false);
 							break;

@@ -586,11 +586,11 @@ namespace CalneZa.View
 					if (animated && StatusBarAnimationsEnabled)
 					{
 						TitleImage.Opacity = 0;
-						var myAnimation = new Animation(
+						var statusBarAnimation = new Animation(
 							value => StatusBarRowDefinition.Height = value,
 							StatusBarRowDefinition.Height.Value,
 							CurrentView.StatusBarHeight, Easing.Linear);
-						myAnimation.Commit(this, "StatusBarAnimation", 16, 200, null, (d, b) =>
+						statusBarAnimation.Commit(this, "StatusBarAnimation", 16, 200, null, (d, b) =>
 						{
 							TitleImage.FadeTo(1, 100);
 						});
@@ -669,8 +669,7 @@ namespace CalneZa.View
 				using var image = SKImage.FromBitmap(bitmap);
 				using var data = image.Encode();
 				byte[] bytes = data.ToArray();
-				var imageSource = ImageSource.FromStream(() => new MemoryStream(bytes));
-				BackImage.Source = imageSource;
+				BackImage.Source = ImageSource.FromStream(() => new MemoryStream(bytes));
 			}
 		}
 

@@ -124,7 +124,6 @@ namespace CalneZa.View
             try
             {
                 var currentView = this.CurrentModalView;
-                var nextView = view;
 
                 if (ModalStack.Contains(view))
                 {
@@ -152,12 +151,12 @@ namespace CalneZa.View
 
                 if (currentView != null)
                 {
-                    nextView.Opacity = 0;
+                    view.Opacity = 0;
                 }
-                await FadeModal(currentView, nextView, animated);
+                await FadeModal(currentView, view, animated);
 
                 (currentView as DSNavigationView)?.OnDisappear();
-                (nextView as DSNavigationView)?.OnAppear();
+                (view as DSNavigationView)?.OnAppear();
             }
             catch (Exception ex)
             {
@@ -189,16 +188,16 @@ namespace CalneZa.View
                 }
                 await FadeModal(currentView, nextView, animated);
 
-                if (currentView is DSNavigationView d1)
+                if (currentView is DSNavigationView currentNavigationView)
                 {
-                    d1.OnDisappear();
-                    d1.OnDetach();
-                    d1.NavigationPage = null;
+                    currentNavigationView.OnDisappear();
+                    currentNavigationView.OnDetach();
+                    currentNavigationView.NavigationPage = null;
                 }
-                if (nextView is DSNavigationView d2)
+                if (nextView is DSNavigationView nextNavigationView)
                 {
-                    d2.NavigationPage = this;
-                    d2.OnAppear();
+                    nextNavigationView.NavigationPage = this;
+                    nextNavigationView.OnAppear();
                 }
             }
             catch (Exception ex)

@@ -183,17 +183,17 @@ namespace CalneZa.View
             // Draws on a transparent 100 by 100 bitmap; the image scales it down to fit its 30
             // wide slot.
             using (SKBitmap bitmap = new SKBitmap(100, 100, false))
-            using (SKCanvas temp = new SKCanvas(bitmap))
+            using (SKCanvas canvas = new SKCanvas(bitmap))
             using (SKPaint stroke = new SKPaint { Color = new SKColor(128, 128, 128), StrokeWidth = 7 })
             using (SKPaint fill = new SKPaint { Color = new SKColor(255, 255, 255), StrokeWidth = 7 })
             {
-                temp.Clear();
+                canvas.Clear();
                 // With the paint's default fill style, a gray disk of radius 25 covered by a white
                 // disk of radius 18 leaves a 7 pixel ring; the line toward the corner forms the
                 // handle.
-                temp.DrawCircle(45, 45, 25, stroke);
-                temp.DrawLine(60, 60, 80, 80, stroke);
-                temp.DrawCircle(45, 45, 18, fill);
+                canvas.DrawCircle(45, 45, 25, stroke);
+                canvas.DrawLine(60, 60, 80, 80, stroke);
+                canvas.DrawCircle(45, 45, 18, fill);
                 
                 // The bytes are copied out so the stream factory can create a fresh stream each
                 // time the image loads, even after the bitmap is disposed.
@@ -201,27 +201,25 @@ namespace CalneZa.View
                 using SKData data = image.Encode();
                 byte[] bytes = data.ToArray();
 
-                var imageSource = ImageSource.FromStream(() => new MemoryStream(bytes));
-                SearchImage.Source = imageSource;
+                SearchImage.Source = ImageSource.FromStream(() => new MemoryStream(bytes));
             }
         }
         private void DrawClearImage()
         {
             using (SKBitmap bitmap = new SKBitmap(100, 100, false))
-            using (SKCanvas temp = new SKCanvas(bitmap))
+            using (SKCanvas canvas = new SKCanvas(bitmap))
             using (SKPaint stroke = new SKPaint { Color = new SKColor(64, 64, 64), StrokeWidth = 7 })
             {
-                temp.Clear();
+                canvas.Clear();
                 // Two crossing diagonals form the clear mark.
-                temp.DrawLine(30, 30, 70, 70, stroke);
-                temp.DrawLine(30, 70, 70, 30, stroke);
+                canvas.DrawLine(30, 30, 70, 70, stroke);
+                canvas.DrawLine(30, 70, 70, 30, stroke);
 
                 using SKImage image = SKImage.FromBitmap(bitmap);
                 using SKData data = image.Encode();
                 byte[] bytes = data.ToArray();
 
-                var imageSource = ImageSource.FromStream(() => new MemoryStream(bytes));
-                ClearButton.Source = imageSource;
+                ClearButton.Source = ImageSource.FromStream(() => new MemoryStream(bytes));
             }
         }
     }

@@ -194,7 +194,7 @@ namespace CalneZa.View
                 item.NavigationPage = NavigationPage;
                 // The button height follows the first grid row, while FillAndExpand shares the
                 // strip's width among all tabs.
-                var b = new Button
+                var button = new Button
                 {
                     Text = item.Title,
                     HeightRequest = MainGrid.RowDefinitions[0].Height.Value,
@@ -205,18 +205,18 @@ namespace CalneZa.View
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     CornerRadius = 0
                 };
-                b.Clicked += Tab_Clicked;
-                TabsLayout.Children.Add(b);
+                button.Clicked += Tab_Clicked;
+                TabsLayout.Children.Add(button);
 
                 // One marker box per tab, sized by the second grid row, at the same index as its
                 // button.
-                BoxView v = new BoxView
+                BoxView marker = new BoxView
                 {
                     HeightRequest = MainGrid.RowDefinitions[1].Height.Value,
                     VerticalOptions = LayoutOptions.Fill,
                     HorizontalOptions = LayoutOptions.FillAndExpand
                 };
-                BlocksLayout.Children.Add(v);
+                BlocksLayout.Children.Add(marker);
             }
             // The first item is selected, then UpdateUI highlights its marker.
             CurrentView = items[0];
@@ -230,8 +230,8 @@ namespace CalneZa.View
         {
             for (var i = 0; i < TabsLayout.Children.Count; i++)
             {
-                var data = TabsLayout.Children[i] as Button;
-                if (data == null)
+                var button = TabsLayout.Children[i] as Button;
+                if (button == null)
                     continue;
             }
         }
@@ -240,11 +240,11 @@ namespace CalneZa.View
             ResizeScrollButtons();
             for (var i = 0; i < BlocksLayout.Children.Count; i++)
             {
-                var data = BlocksLayout.Children[i] as BoxView;
+                var marker = BlocksLayout.Children[i] as BoxView;
                 // Only markers whose view equals CurrentView get the selected colour; a view
                 // listed twice lights both of its markers.
-                if (data != null)
-                    data.BackgroundColor = Views[i] == CurrentView ? BarSelectedBackgroundColor : Color.Transparent;
+                if (marker != null)
+                    marker.BackgroundColor = Views[i] == CurrentView ? BarSelectedBackgroundColor : Color.Transparent;
             }
         }
         private void Tab_Clicked(object sender, EventArgs e)

@@ -70,8 +70,7 @@ namespace CalneZa.View
             size.Width = (widthConstraint > largestW && !Double.IsPositiveInfinity(widthConstraint) ? widthConstraint : largestW);
             size.Height = requestedHeight;
 
-            SizeRequest request = new SizeRequest(size);
-            return request;
+            return new SizeRequest(size);
         }
 
         protected override void LayoutChildren(double x, double y, double width, double height)
@@ -103,12 +102,12 @@ namespace CalneZa.View
                         child.Layout(new Rectangle(x + child.Margin.Left, dy + child.Margin.Top, width - child.Margin.Left - child.Margin.Right, childHeight));
 
                         //Add the spacing at the end
-                        dy += childHeight + Spacing + ((View)child).Margin.Top + ((View)child).Margin.Bottom;
+                        dy += childHeight + Spacing + child.Margin.Top + child.Margin.Bottom;
                     }
                 }
             }
-            // dts marks where the top group ends, including one trailing Spacing.
-            double dts = dy;
+            // topGroupEnd marks where the top group ends, including one trailing Spacing.
+            double topGroupEnd = dy;
 
             dy = y + height;
             // Walking backwards makes the last End child the lowest, so End children keep their
@@ -134,32 +133,32 @@ namespace CalneZa.View
                         // The child's bottom edge sits its bottom margin above the current floor
                         // dy.
                         child.Layout(new Rectangle(x + child.Margin.Left, dy - childHeight - child.Margin.Bottom, width - child.Margin.Left - child.Margin.Right, childHeight));
-                        dy -= childHeight + Spacing + ((View)child).Margin.Top + ((View)child).Margin.Bottom;
+                        dy -= childHeight + Spacing + child.Margin.Top + child.Margin.Bottom;
                     }
                 }
             }
-            // dbe marks the top of the bottom group, less one trailing Spacing.
-            double dbe = dy;
+            // bottomGroupStart marks the top of the bottom group, less one trailing Spacing.
+            double bottomGroupStart = dy;
 
-            int dcc = 0;//Number of Fill items
-            double totalCenterMargins = 0;
+            int fillCount = 0;//Number of Fill items
+            double totalFillMargins = 0;
             foreach (View child in Children)
             {
                 if (child.IsVisible)
                 {
                     if (child.VerticalOptions.Equals(LayoutOptions.Fill))
                     {
-                        dcc++;
-                        totalCenterMargins += ((View)child).Margin.Top + ((View)child).Margin.Bottom;
+                        fillCount++;
+                        totalFillMargins += child.Margin.Top + child.Margin.Bottom;
                     }
                 }
             }
 
-            // The gap dbe-dts, minus the Fill children's margins and the Spacing between them, is
-            // divided by their count; e.g. dts 100, dbe 400, no margins, two Fill children,
-            // Spacing 6: (300 - 6)/2 = 147 each.
-            double dcwf = ((dbe - dts) - totalCenterMargins - (dcc - 1) * Spacing) / dcc;
-            dy = dts;
+            // The gap bottomGroupStart-topGroupEnd, minus the Fill children's margins and the
+            // Spacing between them, is divided by their count; e.g. topGroupEnd 100,
+            // bottomGroupStart 400, no margins, two Fill children, Spacing 6: (300 - 6)/2 = 147 each.
+            double fillHeight = ((bottomGroupStart - topGroupEnd) - totalFillMargins - (fillCount - 1) * Spacing) / fillCount;
+            dy = topGroupEnd;
             foreach (View child in Children)
             {
                 if (child.IsVisible)
@@ -167,9 +166,9 @@ namespace CalneZa.View
                     if (child.VerticalOptions.Equals(LayoutOptions.Fill))
                     {
                         // Fill children are placed one after another from the end of the top
-                        // group, each dcwf high.
-                        child.Layout(new Rectangle(x + child.Margin.Left, dy + child.Margin.Top, width - child.Margin.Left - child.Margin.Right, dcwf));
-                        dy += dcwf + Spacing + child.Margin.Top + child.Margin.Bottom;
+                        // group, each fillHeight high.
+                        child.Layout(new Rectangle(x + child.Margin.Left, dy + child.Margin.Top, width - child.Margin.Left - child.Margin.Right, fillHeight));
+                        dy += fillHeight + Spacing + child.Margin.Top + child.Margin.Bottom;
                     }
                 }
             }
