@@ -27,7 +27,7 @@ namespace AlviRel.View.Basic
             await DSAlertView.DefaultNavigationPage.PushModalView(alert);
             DSAlertView.DefaultNavigationPage.DismissModalOnTapOutside = false;
 
-            var res = await tcs.Task;
+            await tcs.Task;
         }
         public ShortFactsView(string message, ShortFactsEntry[] entries)
         {

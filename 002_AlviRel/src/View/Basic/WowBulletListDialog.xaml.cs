@@ -24,7 +24,7 @@ namespace AlviRel.View.Basic
             await DSAlertView.DefaultNavigationPage.PushModalView(alert, true, false);
 
             DSAlertView.DefaultNavigationPage.DismissModalOnTapOutside = false;
-            bool result = await tcs.Task;
+            await tcs.Task;
         }
 
         public WowBulletListDialog(string title, string message, string[] bulletPoints)

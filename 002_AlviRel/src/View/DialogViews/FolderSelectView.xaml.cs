@@ -22,8 +22,7 @@ namespace AlviRel.View.DialogViews
 
             await DSAlertView.DefaultNavigationPage.PushModalView(folderSelect, true, false);
             DSAlertView.DefaultNavigationPage.DismissModalOnTapOutside = false;
-            var playlist = await source.Task;
-            return playlist;
+            return await source.Task;
         }
 
         public FolderSelectView()

@@ -18,8 +18,7 @@ namespace AlviRel.View.DialogViews
             await DSAlertView.DefaultNavigationPage.PushModalView (view, true, false);
             DSAlertView.DefaultNavigationPage.DismissModalOnTapOutside = false;
 
-            var selectedItem = await tcs.Task;
-            return selectedItem;
+            return await tcs.Task;
         }
 
         public MusicMixSelectView()
