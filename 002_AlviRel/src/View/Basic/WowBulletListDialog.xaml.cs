@@ -44,7 +44,7 @@ namespace AlviRel.View.Basic
                         BackgroundColor = Color.Transparent,
                     };
 
-                     var bullet1 = new Label {
+                     var bulletLabel = new Label {
                             WidthRequest= 25,
                             MinimumWidthRequest= 25,
                             HeightRequest= 30,
@@ -58,7 +58,7 @@ namespace AlviRel.View.Basic
                             TextColor = Color.White,
                             BackgroundColor = Color.Transparent,
                         };
-                    layout.Children.Add(bullet1);
+                    layout.Children.Add(bulletLabel);
 
                     var label = new Label {
                         VerticalOptions = LayoutOptions.Start,
