@@ -83,7 +83,7 @@ namespace AlviRel.View.Basic
             }
         }
 
-        public new string[] Actions
+        public string[] Actions
         {
             get { return this._actions; }
             set
