@@ -28,7 +28,7 @@ namespace AlviRel.View
 
             TitleImage = ImageSource.FromFile("headphones");
 
-            if (Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == Device.Android)
             {
                 TitleLabel.Text = "MusicLibraryAccess_Android".Translate();
             }

@@ -15,7 +15,7 @@ namespace AlviRel.View
         {
             InitializeComponent();
 
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                MusicLibraryLabel.Text = "MusicLibraryIOS".Translate();
             } else
