@@ -56,7 +56,7 @@ namespace AlviRel.Services
                 else
                     welcomeView = new WelcomeSplashView();
 
-                welcomeView.ShouldDissappear += (a, b) => {
+                welcomeView.ShouldDisappear += (a, b) => {
                     Device.BeginInvokeOnMainThread(async () =>
                     {
                         await mainPage.DismissModalView(welcomeView);

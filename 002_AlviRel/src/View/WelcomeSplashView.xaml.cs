@@ -1,5 +1,5 @@
 /*
- * Two splash views, narrow and wide, share a base that raises ShouldDissappear 1.5 seconds after
+ * Two splash views, narrow and wide, share a base that raises ShouldDisappear 1.5 seconds after
  * each appearance so that a subscriber can remove the splash.
  */
 using System;
@@ -20,7 +20,7 @@ namespace AlviRel.View
 
   public class WelcomeSplashViewBase : DSNavigationView
   {
-    public event EventHandler ShouldDissappear;
+    public event EventHandler ShouldDisappear;
 
     public override void OnAppear()
     {
@@ -28,7 +28,7 @@ namespace AlviRel.View
 
       // Fires once per OnAppear call, with null event args; if nothing is subscribed when the
       // delay ends, the signal is lost.
-      Task.Delay(1500).ContinueWith (t => ShouldDissappear?.Invoke(this, null));
+      Task.Delay(1500).ContinueWith (t => ShouldDisappear?.Invoke(this, null));
     }
   }
 
