@@ -28,8 +28,8 @@ namespace AlviRel.Services
             public bool UserCancelled { get; set; }
         }
 
-        private static readonly Lazy<DialogService> _sharedDialognService = new Lazy<DialogService>(() => { return new DialogService(); });
-        public static DialogService Instance => _sharedDialognService.Value;
+        private static readonly Lazy<DialogService> _sharedDialogService = new Lazy<DialogService>(() => { return new DialogService(); });
+        public static DialogService Instance => _sharedDialogService.Value;
 
         public DialogService()
         {
