@@ -99,11 +99,11 @@ namespace AlviRel.Services
 
             if (!MusicManager.ValidateMixName(nameResult.Text))
             {
-                ToastConfig infoConfig3 = new ToastConfig(StringAdditions.Translate("NameWrongChar"));
-                infoConfig3.SetBackgroundColor(System.Drawing.Color.FromArgb(119, 0, 0, 0));
-                infoConfig3.SetMessageTextColor(System.Drawing.Color.White);
-                infoConfig3.SetPosition(ToastPosition.Bottom);
-                UserDialogs.Instance.Toast(infoConfig3);
+                ToastConfig infoConfig = new ToastConfig(StringAdditions.Translate("NameWrongChar"));
+                infoConfig.SetBackgroundColor(System.Drawing.Color.FromArgb(119, 0, 0, 0));
+                infoConfig.SetMessageTextColor(System.Drawing.Color.White);
+                infoConfig.SetPosition(ToastPosition.Bottom);
+                UserDialogs.Instance.Toast(infoConfig);
                 return null;
             }
 
@@ -138,11 +138,11 @@ namespace AlviRel.Services
                     }
                     else
                     {
-                        ToastConfig infoConfig3 = new ToastConfig(StringAdditions.Translate("DeleteFolderNotEmpty"));
-                        infoConfig3.SetBackgroundColor(System.Drawing.Color.FromArgb(119, 0, 0, 0));
-                        infoConfig3.SetMessageTextColor(System.Drawing.Color.White);
-                        infoConfig3.SetPosition(ToastPosition.Bottom);
-                        UserDialogs.Instance.Toast(infoConfig3);
+                        ToastConfig infoConfig = new ToastConfig(StringAdditions.Translate("DeleteFolderNotEmpty"));
+                        infoConfig.SetBackgroundColor(System.Drawing.Color.FromArgb(119, 0, 0, 0));
+                        infoConfig.SetMessageTextColor(System.Drawing.Color.White);
+                        infoConfig.SetPosition(ToastPosition.Bottom);
+                        UserDialogs.Instance.Toast(infoConfig);
                     }
                 }
             }
@@ -254,11 +254,11 @@ namespace AlviRel.Services
 
             if (!MusicManager.ValidateMixName(nameResult.Text))
             {
-                ToastConfig infoConfig3 = new ToastConfig(StringAdditions.Translate("NameWrongChar"));
-                infoConfig3.SetBackgroundColor(System.Drawing.Color.FromArgb(119, 0, 0, 0));
-                infoConfig3.SetMessageTextColor(System.Drawing.Color.White);
-                infoConfig3.SetPosition(ToastPosition.Bottom);
-                UserDialogs.Instance.Toast(infoConfig3);
+                ToastConfig infoConfig = new ToastConfig(StringAdditions.Translate("NameWrongChar"));
+                infoConfig.SetBackgroundColor(System.Drawing.Color.FromArgb(119, 0, 0, 0));
+                infoConfig.SetMessageTextColor(System.Drawing.Color.White);
+                infoConfig.SetPosition(ToastPosition.Bottom);
+                UserDialogs.Instance.Toast(infoConfig);
                 return null;
             }
 
