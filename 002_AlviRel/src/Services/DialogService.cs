@@ -869,12 +869,12 @@ namespace AlviRel.Services
         {
             if (!Application.Current.Properties.ContainsKey("VersionInformationShown") || !Application.Current.Properties["VersionInformationShown"].Equals(AppInfo.VersionString))
             {
-                var relaseNote = ReleaseNotesHelper.GetReleaseNote(VersionTracking.CurrentVersion);
-                if (relaseNote != null && relaseNote.Changes?.Length > 0)
+                var releaseNote = ReleaseNotesHelper.GetReleaseNote(VersionTracking.CurrentVersion);
+                if (releaseNote != null && releaseNote.Changes?.Length > 0)
                 {
-                    var headline = relaseNote.Headline;
-                    var first = relaseNote.Changes?.First();
-                    var next = relaseNote.Changes?.Length > 1 ? relaseNote.Changes?.Skip(1).ToArray() : null;
+                    var headline = releaseNote.Headline;
+                    var first = releaseNote.Changes?.First();
+                    var next = releaseNote.Changes?.Length > 1 ? releaseNote.Changes?.Skip(1).ToArray() : null;
                     await WowBulletListDialog.ShowAsync(headline, first, next);
 
                     Application.Current.Properties["VersionInformationShown"] = AppInfo.VersionString;
