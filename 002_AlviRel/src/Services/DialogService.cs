@@ -751,9 +751,9 @@ namespace AlviRel.Services
         public async Task ShowLogoutDialogAsync()
         {
             var logoutMessage = StringAdditions.Translate("LogoutMessage");
-            var message = StringAdditions.Translate("OK");
+            var ok = StringAdditions.Translate("OK");
 
-            var result = await WowDialog.ShowActionsAlertAsync(null, logoutMessage, new string[] { message }, (OnPlatform<string>)Application.Current.Resources["BookBoldFont"], (OnPlatform<string>)Application.Current.Resources["BookFont"], false);
+            var result = await WowDialog.ShowActionsAlertAsync(null, logoutMessage, new string[] { ok }, (OnPlatform<string>)Application.Current.Resources["BookBoldFont"], (OnPlatform<string>)Application.Current.Resources["BookFont"], false);
         }
 
         public async Task ShowPromoInfoDialogAsync()
@@ -836,8 +836,8 @@ namespace AlviRel.Services
             if (Application.Current.Properties.ContainsKey("PlaybackInfoShown"))
                 return;
 
-            var message = StringAdditions.Translate("OK");
-            var result = await WowDialog.ShowActionsAlertAsync(null, StringAdditions.Translate("PlaybackInfo"), new string[] { message }, (OnPlatform<string>)Application.Current.Resources["BookBoldFont"], (OnPlatform<string>)Application.Current.Resources["BookFont"], false);
+            var ok = StringAdditions.Translate("OK");
+            var result = await WowDialog.ShowActionsAlertAsync(null, StringAdditions.Translate("PlaybackInfo"), new string[] { ok }, (OnPlatform<string>)Application.Current.Resources["BookBoldFont"], (OnPlatform<string>)Application.Current.Resources["BookFont"], false);
 
             Application.Current.Properties["PlaybackInfoShown"] = true;
             await Application.Current.SavePropertiesAsync();
