@@ -115,8 +115,7 @@ namespace AlviRel.Services
                 return null;
             }
 
-            var mixGroup = await MusicManager.Instance.CreateEmptyMixGroup(nameResult.Text, parentGroup);
-            return mixGroup;
+            return await MusicManager.Instance.CreateEmptyMixGroup(nameResult.Text, parentGroup);
         }
 
         public async Task ShowMusicMixFolderOptionsDialogAsync(MusicFolder mixGroup)
@@ -271,8 +270,7 @@ namespace AlviRel.Services
                     return null;
             }
 
-            var mixGroup = await MusicManager.Instance.CreateEmptyMix(nameResult.Text, parentGroup);
-            return mixGroup;
+            return await MusicManager.Instance.CreateEmptyMix(nameResult.Text, parentGroup);
         }
 
         public async Task ShowMusicMixMoveDialogAsync(MusicMix mix)
@@ -727,8 +725,7 @@ namespace AlviRel.Services
                 {
                     using (UserDialogs.Instance.Loading(""))
                     {
-                        bool result2 = await PlaylistBackupService.Instance.RemovePlaylistFromShopApiWithPlaylistKey(playlistKey);
-                        return result2;
+                        return await PlaylistBackupService.Instance.RemovePlaylistFromShopApiWithPlaylistKey(playlistKey);
                     }
                 }
             }
@@ -894,7 +891,7 @@ namespace AlviRel.Services
                     if (Application.Current.Properties.ContainsKey("LastPushIdShown") && Application.Current.Properties["LastPushIdShown"].Equals(messageItem.Id))
                         return;
 
-                    var result = await WowDialog.ShowActionsAlertAsync(messageItem.Subject, messageItem.Body, new string[] { StringAdditions.Translate("OK") }, (OnPlatform<string>)Application.Current.Resources["BookBoldFont"], (OnPlatform<string>)Application.Current.Resources["BookFont"], false); ;
+                    var result = await WowDialog.ShowActionsAlertAsync(messageItem.Subject, messageItem.Body, new string[] { StringAdditions.Translate("OK") }, (OnPlatform<string>)Application.Current.Resources["BookBoldFont"], (OnPlatform<string>)Application.Current.Resources["BookFont"], false);
                     Application.Current.Properties["LastPushIdShown"] = messageItem.Id;
                     await Application.Current.SavePropertiesAsync();
                 }
