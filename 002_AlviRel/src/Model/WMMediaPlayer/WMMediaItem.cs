@@ -55,23 +55,23 @@ namespace AlviRel.Model.WMMediaPlayer
             {
                 return Task.Run(() =>
                 {
-                    int _silanceAnalyzeStream = 0;
+                    int silenceAnalyzeStream = 0;
 
                     if (Source.IsFile)
                     {
-                        _silanceAnalyzeStream = ManagedBass.Bass.CreateStream(Source.FullPath(), 0, 0, BassFlags.Unicode | BassFlags.Decode | BassFlags.Prescan | BassFlags.Float);
+                        silenceAnalyzeStream = ManagedBass.Bass.CreateStream(Source.FullPath(), 0, 0, BassFlags.Unicode | BassFlags.Decode | BassFlags.Prescan | BassFlags.Float);
                     }
                     else
                     {
-                        _silanceAnalyzeStream = BassHelpers.StreamCreateUrlSL(Source.AbsoluteUri, 0, BassFlags.Unicode | BassFlags.Decode | BassFlags.Prescan | BassFlags.Float, null, IntPtr.Zero);
+                        silenceAnalyzeStream = BassHelpers.StreamCreateUrlSL(Source.AbsoluteUri, 0, BassFlags.Unicode | BassFlags.Decode | BassFlags.Prescan | BassFlags.Float, null, IntPtr.Zero);
                     }
 
-                    if (_silanceAnalyzeStream != 0)
+                    if (silenceAnalyzeStream != 0)
                     {
                         int bufferSize = 32000;
-                        long analyzeLength = ManagedBass.Bass.ChannelGetLength(_silanceAnalyzeStream);
+                        long analyzeLength = ManagedBass.Bass.ChannelGetLength(silenceAnalyzeStream);
                         long analyzeSamples = analyzeLength / 4 / 2;
-                        double analyzeSeconds = ManagedBass.Bass.ChannelBytes2Seconds(_silanceAnalyzeStream, analyzeLength);
+                        double analyzeSeconds = ManagedBass.Bass.ChannelBytes2Seconds(silenceAnalyzeStream, analyzeLength);
 
                         double startGap = 0;                        
 
@@ -84,27 +84,27 @@ namespace AlviRel.Model.WMMediaPlayer
                         if (analyzeSeconds > 60)
                         {
 							float[] data = new float[bufferSize];
-							int read = ManagedBass.Bass.ChannelGetData(_silanceAnalyzeStream, data, bufferSize * 4);
+							int read = ManagedBass.Bass.ChannelGetData(silenceAnalyzeStream, data, bufferSize * 4);
 							for (int i = 0; i < data.Length - 4; i += 4)
                             {
                                 var abs = Math.Abs(data[i]) + Math.Abs(data[i + 1]) + Math.Abs(data[i + 2]) + Math.Abs(data[i + 3]);
                                 if (abs > 0.1)
                                 {
-                                    FirstSoundPositionInBaseStream = ManagedBass.Bass.ChannelBytes2Seconds(_silanceAnalyzeStream, i * 4) + startGap;
+                                    FirstSoundPositionInBaseStream = ManagedBass.Bass.ChannelBytes2Seconds(silenceAnalyzeStream, i * 4) + startGap;
                                     SecondsCutFromStart = FirstSoundPositionInBaseStream;
                                     break;
                                 }
 							}
 
 							data = new float[bufferSize];
-							bool setPosition = ManagedBass.Bass.ChannelSetPosition(_silanceAnalyzeStream, analyzeLength - bufferSize * 4);
-							read = ManagedBass.Bass.ChannelGetData(_silanceAnalyzeStream, data, bufferSize * 4);
+							bool setPosition = ManagedBass.Bass.ChannelSetPosition(silenceAnalyzeStream, analyzeLength - bufferSize * 4);
+							read = ManagedBass.Bass.ChannelGetData(silenceAnalyzeStream, data, bufferSize * 4);
 							for (int i = data.Length - 4; i >= 4; i -= 4)
                             {
                                 var abs = Math.Abs(data[i]) + Math.Abs(data[i + 1]) + Math.Abs(data[i + 2]) + Math.Abs(data[i + 3]);
                                 if (abs > 0.25)
                                 {
-                                    LastSoundPositionInBaseStream = ManagedBass.Bass.ChannelBytes2Seconds(_silanceAnalyzeStream, analyzeLength - (data.Length - i) * 4) - startGap;
+                                    LastSoundPositionInBaseStream = ManagedBass.Bass.ChannelBytes2Seconds(silenceAnalyzeStream, analyzeLength - (data.Length - i) * 4) - startGap;
                                     SecondsCutFromEnd = analyzeSeconds - LastSoundPositionInBaseStream;
                                     break;
                                 }
@@ -120,7 +120,7 @@ namespace AlviRel.Model.WMMediaPlayer
                         }
                     }
 
-                    ManagedBass.Bass.StreamFree(_silanceAnalyzeStream);
+                    ManagedBass.Bass.StreamFree(silenceAnalyzeStream);
                 });
             });
         }
