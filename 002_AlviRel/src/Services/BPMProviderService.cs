@@ -129,8 +129,7 @@ namespace AlviRel.Services
 
             if (uri == null)
             {
-                var metadataValue = this.BPMDatabase.GetBpm(itemIdentifier);
-                return metadataValue;
+                return this.BPMDatabase.GetBpm(itemIdentifier);
             }
             else return this.BpmForTrack(uri, itemIdentifier, true);
 
