@@ -81,7 +81,7 @@ namespace AlviRel.Droid
             {
                 // The log folder is set under public Documents only at API 28 and below; any
                 // exception is swallowed so log setup never stops startup.
-                if((int)Build.VERSION.SdkInt <= 28)
+                if(Build.VERSION.SdkInt <= BuildVersionCodes.P)
                 {
                     ExceptionHandler.LogDirectory = Path.Combine(Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDocuments).AbsolutePath, "WOW! Player Logs");
                 }

@@ -175,7 +175,7 @@ namespace AlviRel.Droid
 
 				// Notification channels was introduced in Android 8 - the support library does not handle this so we
 				// need to take different steps based upon the version of Android we are operating on
-				if ((int)Build.VERSION.SdkInt >= 26)
+				if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
 				{
 					// Create a notification channel to be able to issue the playback notification
 					var channel = new NotificationChannel(NotificationChannelId, "Music Playback", NotificationImportance.Low);
@@ -361,7 +361,7 @@ namespace AlviRel.Droid
 
 			// On API 26 and later the builder must name the channel created in OnCreate, otherwise
 			// the notification is not shown.
-			if ((int)Build.VERSION.SdkInt >= 26)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
 			{
 				builder = new Notification.Builder(GlobalContext, WowApplication.NotificationChannelId);
 			}
@@ -462,7 +462,7 @@ namespace AlviRel.Droid
 
 			// From API 26 a background start needs StartForegroundService, after which Android
 			// expects the service to call StartForeground promptly.
-			if ((int)Build.VERSION.SdkInt >= 26)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
 			{
 				this.StartForegroundService(intent);
 			}
