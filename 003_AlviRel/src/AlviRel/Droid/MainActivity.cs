@@ -38,7 +38,7 @@ namespace AlviRel.Droid
     [IntentFilter(new[] { Intent.ActionView },
         Categories = new[] { Intent.CategoryDefault, Intent.CategoryBrowsable },
         DataScheme = "wow-download")]
-    public class MainActivity : global::Xamarin.Forms.Platform.Android.FormsAppCompatActivity
+    public class MainActivity : Xamarin.Forms.Platform.Android.FormsAppCompatActivity
     {
         // Kept so HandleUrl can call ImportUri on the same App instance that LoadApplication
         // received.
@@ -272,10 +272,9 @@ namespace AlviRel.Droid
             }
 
             System.Console.WriteLine("Final App dir: " + appDir);
-            var libraryDir = FilesDir;
 
             FileSystemLocations.DocumentsDirectory = appDir;
-            FileSystemLocations.LibraryDirectory = libraryDir.AbsolutePath;
+            FileSystemLocations.LibraryDirectory = FilesDir.AbsolutePath;
             _didInitPaths = true;
         }
 

@@ -127,9 +127,7 @@ namespace AlviRel.Droid
 			/// </summary>
 			public override bool OnMediaButtonEvent(Intent mediaButtonIntent)
 			{
-				var result = base.OnMediaButtonEvent(mediaButtonIntent);
-
-				return result;
+				return base.OnMediaButtonEvent(mediaButtonIntent);
 			}
 		}
 
@@ -447,12 +445,9 @@ namespace AlviRel.Droid
 		{
 			// The mask is fixed whatever the queue holds; the callbacks do their own bounds checks
 			// when an action arrives.
-			long actions = 0;
 
 			// Always allow play/pause as a compatibility action
-			actions = (long)(PlaybackStateActions.Pause | PlaybackStateActions.Play | PlaybackStateActions.SkipToPrevious | PlaybackStateActions.SkipToNext);
-
-			return actions;
+			return (long)(PlaybackStateActions.Pause | PlaybackStateActions.Play | PlaybackStateActions.SkipToPrevious | PlaybackStateActions.SkipToNext);
 		}
 
 		void StartPlaybackForegroundService()

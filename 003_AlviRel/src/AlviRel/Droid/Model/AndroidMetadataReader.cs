@@ -195,7 +195,7 @@ namespace AlviRel.Droid.Model
                     var width = (double)bitmap.Width;
                     var ratio = width / height;
 
-                    var newBitmap = ratio >= 1 ? Bitmap.CreateScaledBitmap(bitmap, dimension, (int)((double)dimension / ratio), true) : Bitmap.CreateScaledBitmap(bitmap, (int)(dimension * ratio), dimension, true);
+                    var newBitmap = ratio >= 1 ? Bitmap.CreateScaledBitmap(bitmap, dimension, (int)(dimension / ratio), true) : Bitmap.CreateScaledBitmap(bitmap, (int)(dimension * ratio), dimension, true);
 
                     using (MemoryStream ms = new MemoryStream())
                     {

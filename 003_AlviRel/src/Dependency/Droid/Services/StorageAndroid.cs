@@ -19,9 +19,8 @@ namespace Dependency.Droid.Services
                 path = Android.App.Application.Context.GetExternalFilesDir(null).AbsolutePath;
 
             StatFs stat = new StatFs(path);
-            var freeBlocks = stat.BlockSizeLong * stat.AvailableBlocksLong;
 
-            return (ulong)freeBlocks;
+            return (ulong)(stat.BlockSizeLong * stat.AvailableBlocksLong);
         }
     }
 }
