@@ -137,7 +137,7 @@ namespace AlviRel.Droid
 		/// <summary>
 		/// Xamarin calls this constructor when Java creates the managed peer through JNI.
 		/// </summary>
-		public WowApplication(IntPtr handle, JniHandleOwnership ownerShip) : base(handle, ownerShip)
+		public WowApplication(IntPtr handle, JniHandleOwnership ownership) : base(handle, ownership)
 		{
 		}
 
