@@ -202,9 +202,9 @@ namespace AlviRel.Droid.Model
 
                     if (c != null && c.MoveToFirst())
                     {
-                        string a = c.GetString(0);
-                        if (!string.IsNullOrWhiteSpace(a) && !a.Equals("<unknown>"))
-                            _album = a;
+                        string album = c.GetString(0);
+                        if (!string.IsNullOrWhiteSpace(album) && !album.Equals("<unknown>"))
+                            _album = album;
                     }
 
                     if (c != null)
@@ -230,9 +230,9 @@ namespace AlviRel.Droid.Model
 
                     if (c != null && c.MoveToFirst())
                     {
-                        string a = c.GetString(0);
-                        if (!string.IsNullOrWhiteSpace(a) && !a.Equals("<unknown>"))
-                            _artist = a;
+                        string artist = c.GetString(0);
+                        if (!string.IsNullOrWhiteSpace(artist) && !artist.Equals("<unknown>"))
+                            _artist = artist;
                     }
 
                     if (c != null)
