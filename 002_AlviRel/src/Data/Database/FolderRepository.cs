@@ -19,8 +19,7 @@ namespace AlviRel.Data.Database
 
             var folderSubFolders = await AttemptAndRetry(() => conn.Table<FolderSubFolder>().ToListAsync()).ConfigureAwait(false);
             var ids = folderSubFolders.Select(x => x.FolderId);
-            var rootFolders = await AttemptAndRetry(() => conn.Table<Folder>().Where(x => !ids.Contains(x.Id)).ToListAsync()).ConfigureAwait(false);
-            return rootFolders;
+            return await AttemptAndRetry(() => conn.Table<Folder>().Where(x => !ids.Contains(x.Id)).ToListAsync()).ConfigureAwait(false);
         }
 
         public static async Task<IEnumerable<Folder>> GetRootFoldersWithType(FolderType type)
@@ -29,8 +28,7 @@ namespace AlviRel.Data.Database
 
             var folderSubFolders = await AttemptAndRetry(() => conn.Table<FolderSubFolder>().ToListAsync()).ConfigureAwait(false);
             var ids = folderSubFolders.Select(x => x.FolderId);
-            var rootFolders = await AttemptAndRetry(() => conn.Table<Folder>().Where(x => !ids.Contains(x.Id) && x.Type == type).ToListAsync()).ConfigureAwait(false);
-            return rootFolders;
+            return await AttemptAndRetry(() => conn.Table<Folder>().Where(x => !ids.Contains(x.Id) && x.Type == type).ToListAsync()).ConfigureAwait(false);
         }
 
         public static async Task SaveFolder(Folder folder)
@@ -119,8 +117,7 @@ namespace AlviRel.Data.Database
             var conn = await GetDatabaseConnection().ConfigureAwait(false);
             var connections = await AttemptAndRetry(() => conn.Table<FolderTitleGroup>().Where(x => x.FolderId == folderId).ToListAsync()).ConfigureAwait(false);
             var ids = connections.Select(x => x.TitleGroupId);
-            var groups = await AttemptAndRetry(() => conn.Table<TitleGroup>().Where(x => ids.Contains(x.Id)).ToListAsync()).ConfigureAwait(false);
-            return groups;
+            return await AttemptAndRetry(() => conn.Table<TitleGroup>().Where(x => ids.Contains(x.Id)).ToListAsync()).ConfigureAwait(false);
         }
 
         public static async Task<IEnumerable<Folder>> GetSubFolders(Guid parentFolderId)
@@ -129,8 +126,7 @@ namespace AlviRel.Data.Database
             var subFolders = await AttemptAndRetry(() => db.Table<FolderSubFolder>().Where(x => x.ParentFolderId == parentFolderId).ToListAsync()).ConfigureAwait(false);
             var ids = subFolders.Select(x => x.FolderId);
 
-            var folders = await AttemptAndRetry(() => db.Table<Folder>().Where(x => ids.Contains(x.Id)).ToListAsync()).ConfigureAwait(false);
-            return folders;
+            return await AttemptAndRetry(() => db.Table<Folder>().Where(x => ids.Contains(x.Id)).ToListAsync()).ConfigureAwait(false);
         }
 
         public static async Task<IEnumerable<TitleGroup>> GetTitleGroupsWithoutFolder()
@@ -138,8 +134,7 @@ namespace AlviRel.Data.Database
             var db = await GetDatabaseConnection().ConfigureAwait(false);
             var connections = await AttemptAndRetry(() => db.Table<FolderTitleGroup>().ToListAsync()).ConfigureAwait(false);
             var allConnectedTitleGroupIds = connections.Select(x => x.TitleGroupId).Distinct();
-            var titleGroups = await AttemptAndRetry(() => db.Table<TitleGroup>().Where(x => !allConnectedTitleGroupIds.Contains(x.Id)).ToListAsync()).ConfigureAwait(false);
-            return titleGroups;
+            return await AttemptAndRetry(() => db.Table<TitleGroup>().Where(x => !allConnectedTitleGroupIds.Contains(x.Id)).ToListAsync()).ConfigureAwait(false);
         }
     }
 }

@@ -15,8 +15,7 @@ namespace AlviRel.Data.Database
 	{
 		public static async Task<IEnumerable<MusicLibraryHiddenCollection>> GetAllHiddenCollections()
 		{
-			var db = await GetDatabaseConnection().ConfigureAwait(false);
-			var conn = db;
+			var conn = await GetDatabaseConnection().ConfigureAwait(false);
 			return await AttemptAndRetry(() =>
 				conn.Table<MusicLibraryHiddenCollection>()
 					.ToListAsync()
@@ -25,8 +24,7 @@ namespace AlviRel.Data.Database
 		
 		public static async Task AddHiddenCollection(string collectionId)
 		{
-			var db = await GetDatabaseConnection().ConfigureAwait(false);
-			var conn = db;
+			var conn = await GetDatabaseConnection().ConfigureAwait(false);
 			await AttemptAndRetry(() =>
 				conn.InsertOrReplaceAsync(new MusicLibraryHiddenCollection { CollectionIdentifier = collectionId })
 			).ConfigureAwait(false);
@@ -34,8 +32,7 @@ namespace AlviRel.Data.Database
 		
 		public static async Task RemoveHiddenCollection(string collectionId)
 		{
-			var db = await GetDatabaseConnection().ConfigureAwait(false);
-			var conn = db;
+			var conn = await GetDatabaseConnection().ConfigureAwait(false);
 			await AttemptAndRetry(() =>
 				conn.DeleteAsync(new MusicLibraryHiddenCollection { CollectionIdentifier = collectionId })
 			).ConfigureAwait(false);
@@ -43,8 +40,7 @@ namespace AlviRel.Data.Database
 		
 		public static async Task<IEnumerable<MusicLibraryHiddenTitle>> GetAllHiddenTitles()
 		{
-			var db = await GetDatabaseConnection().ConfigureAwait(false);
-			var conn = db;
+			var conn = await GetDatabaseConnection().ConfigureAwait(false);
 			return await AttemptAndRetry(() =>
 				conn.Table<MusicLibraryHiddenTitle>()
 					.ToListAsync()
@@ -53,8 +49,7 @@ namespace AlviRel.Data.Database
 		
 		public static async Task AddHiddenTitle(string id)
 		{
-			var db = await GetDatabaseConnection().ConfigureAwait(false);
-			var conn = db;
+			var conn = await GetDatabaseConnection().ConfigureAwait(false);
 			await AttemptAndRetry(() =>
 				conn.InsertOrReplaceAsync(new MusicLibraryHiddenTitle { Identifier = id })
 			).ConfigureAwait(false);
@@ -62,8 +57,7 @@ namespace AlviRel.Data.Database
 		
 		public static async Task AddHiddenTitles(string[] ids)
 		{
-			var db = await GetDatabaseConnection().ConfigureAwait(false);
-			var conn = db;
+			var conn = await GetDatabaseConnection().ConfigureAwait(false);
 			foreach (var connection in ids
 				.Select(x => new MusicLibraryHiddenTitle { Identifier = x }))
 			{
@@ -75,8 +69,7 @@ namespace AlviRel.Data.Database
 		
 		public static async Task RemoveHiddenTitle(string id)
 		{
-			var db = await GetDatabaseConnection().ConfigureAwait(false);
-			var conn = db;
+			var conn = await GetDatabaseConnection().ConfigureAwait(false);
 			await AttemptAndRetry(() =>
 				conn.DeleteAsync(new MusicLibraryHiddenTitle { Identifier = id })
 			).ConfigureAwait(false);

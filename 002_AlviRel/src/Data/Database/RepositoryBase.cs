@@ -109,7 +109,7 @@ namespace AlviRel.Data.Database
 		{
 			return Policy.Handle<SQLiteException>().WaitAndRetryAsync(
 				numRetries,
-				pollyRetryAttempt)
+				RetryDelay)
 			.ExecuteAsync(action);
 		}
 		
@@ -117,11 +117,11 @@ namespace AlviRel.Data.Database
 		{
 			return Policy.Handle<SQLiteException>().WaitAndRetryAsync(
 				numRetries,
-				pollyRetryAttempt)
+				RetryDelay)
 			.ExecuteAsync(action);
 		}
 
-		private static TimeSpan pollyRetryAttempt(int attemptNumber)
+		private static TimeSpan RetryDelay(int attemptNumber)
 		{
 			return TimeSpan.FromMilliseconds(Math.Pow(2, attemptNumber));
 		}

@@ -10,8 +10,7 @@ namespace AlviRel.Data.Database
 	{
 		public static async Task<string[]> GetFileTempoIdentifiers()
 		{
-			var db = await GetDatabaseConnection().ConfigureAwait(false);
-			var conn = db;
+			var conn = await GetDatabaseConnection().ConfigureAwait(false);
 			var result = await AttemptAndRetry(() =>
 				conn.Table<FileTempoEntry>().ToListAsync()
 			).ConfigureAwait(false);
@@ -20,8 +19,7 @@ namespace AlviRel.Data.Database
 		
 		public static async Task<int> GetFileTempo(string identifier)
 		{
-			var db = await GetDatabaseConnection().ConfigureAwait(false);
-			var conn = db;
+			var conn = await GetDatabaseConnection().ConfigureAwait(false);
 			var result = await AttemptAndRetry(() =>
 				conn.Table<FileTempoEntry>().Where(x => x.ItemIdentifier.Equals(identifier))
 					.ToListAsync()
@@ -38,8 +36,7 @@ namespace AlviRel.Data.Database
 		{
 			if (identifier != null && bpm > 0)
 			{
-				var db = await GetDatabaseConnection().ConfigureAwait(false);
-				var conn = db;
+				var conn = await GetDatabaseConnection().ConfigureAwait(false);
 				await AttemptAndRetry(() =>
 					conn.InsertOrReplaceAsync(new FileTempoEntry { ItemIdentifier = identifier, FileBpm = bpm })
 				).ConfigureAwait(false);
@@ -48,8 +45,7 @@ namespace AlviRel.Data.Database
 		
 		public static async Task<int> GetTargetTempo(string collectionIdentifier, string itemIdentifier)
 		{
-			var db = await GetDatabaseConnection().ConfigureAwait(false);
-			var conn = db;
+			var conn = await GetDatabaseConnection().ConfigureAwait(false);
 			var result = await AttemptAndRetry(() =>
 				conn.Table<TargetTempoEntry>().Where(x => x.CollectionIdentifier == collectionIdentifier
 					&& x.ItemIdentifier.Equals(itemIdentifier))
@@ -67,8 +63,7 @@ namespace AlviRel.Data.Database
 		{
 			if (itemIdentifier != null)
 			{
-				var db = await GetDatabaseConnection().ConfigureAwait(false);
-				var conn = db;
+				var conn = await GetDatabaseConnection().ConfigureAwait(false);
 				
 				// Delete existing value if any
 				var result = await AttemptAndRetry(() =>

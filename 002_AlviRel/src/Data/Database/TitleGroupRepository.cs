@@ -14,8 +14,7 @@ namespace AlviRel.Data.Database
 	{
 		public static async Task<IEnumerable<TitleGroup>> GetAll()
 		{
-			var db = await GetDatabaseConnection().ConfigureAwait(false);
-			var conn = db;
+			var conn = await GetDatabaseConnection().ConfigureAwait(false);
 			return await AttemptAndRetry(() =>
 				conn.Table<TitleGroup>()
 					.ToListAsync()

@@ -13,12 +13,10 @@ namespace AlviRel.Data.Database
         {
             var conn = await GetDatabaseConnection().ConfigureAwait(false);
 
-            var titles = await AttemptAndRetry(() =>
+            return await AttemptAndRetry(() =>
             {
                 return conn.Table<Title>().ToListAsync();
             }).ConfigureAwait(false);
-
-            return titles;
         }
         
         public static async Task<Title> GetTitleWithIdentifier(string identifier)
@@ -57,8 +55,7 @@ namespace AlviRel.Data.Database
                 matches = matches.Where(x => Math.Abs(x.Duration - duration) < 1).ToArray();
             }
 
-            var result = matches.FirstOrDefault();
-            return result;
+            return matches.FirstOrDefault();
         }
 
         public static async Task SaveTitles(IEnumerable<Title> titles)
@@ -97,7 +94,7 @@ namespace AlviRel.Data.Database
                     Type = TitleType.Silence
                 };
 
-                await AlviRel.Data.Database.TitleRepository.SaveTitles(new Title[] { result });
+                await SaveTitles(new Title[] { result });
             }
 
             return result;
@@ -163,12 +160,10 @@ namespace AlviRel.Data.Database
         {
             var conn = await GetDatabaseConnection().ConfigureAwait(false);
 
-            var comments = await AttemptAndRetry(() =>
+            return await AttemptAndRetry(() =>
             {
                 return conn.Table<TitleUserComment>().Where(x => x.TitleId.Equals(identifier)).OrderBy(x => x.Position).ToArrayAsync();
             }).ConfigureAwait(false);
-
-            return comments;
         }
 
         public static async Task SetTitleUserComment(string titleId, string comment, int? seconds = null)
