@@ -30,9 +30,9 @@ namespace AlviRel.Data.API
         public Downloader(CancellationToken cancellationToken)
         {
             CancellationToken = cancellationToken;
-            Directory.CreateDirectory(Downloader.TmpPath);
-            IStorage st = DependencyService.Get<IStorage>();
-            DiskSpace = st.GetFreeDiskspace(Downloader.TmpPath);
+            Directory.CreateDirectory(TmpPath);
+            IStorage storage = DependencyService.Get<IStorage>();
+            DiskSpace = storage.GetFreeDiskspace(TmpPath);
         }
         public async Task<String> StartDownloadFromApiAsync(string DownloadToken)
         {
@@ -67,7 +67,7 @@ namespace AlviRel.Data.API
                             if (DiskSpace < (ulong)(totalLength * 2L))
                                 throw new DiskSpaceException();
                             using (Stream contentStream = await response.Content.ReadAsStreamAsync())
-                            using(FileStream fileStream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None, (int)(131072), true))
+                            using(FileStream fileStream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None, 131072, true))
                             {
                                 byte[] buffer = new byte[65536];
                                 int totalRead = 0;
@@ -227,11 +227,11 @@ namespace AlviRel.Data.API
                             {
                                 Guid guid = Guid.NewGuid();
                                 string filePath = Path.Combine(destinationDir, Path.Combine(destinationDir, guid + "." + ext));
-                                using (Stream stream2 = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, false))
+                                using (Stream fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, false))
                                 {
                                     using (Stream stream = entry.Open())
                                     {
-                                        stream.CopyTo(stream2);
+                                        stream.CopyTo(fileStream);
                                     }
                                 }
                                 var hashname = MusicManager.GetHashIdentifierForFile(filePath);

@@ -73,8 +73,6 @@ namespace AlviRel.Data.API.Service
                 using (var webClient = new GZipWebClient())
                 {
 
-                    var home = ApiString + methodName;
-
                     webClient.Headers.Add(HttpRequestHeader.ContentType,
                     "application/x-www-form-urlencoded");
 
@@ -151,7 +149,7 @@ namespace AlviRel.Data.API.Service
                         response.EnsureSuccessStatusCode();
                         var totalLength = (int)(response.Content.Headers.ContentLength ?? 0);
 
-                        using (Stream contentStream = await response.Content.ReadAsStreamAsync(), fileStream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None, (int)(128 * 1024), true))
+                        using (Stream contentStream = await response.Content.ReadAsStreamAsync(), fileStream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true))
                         {
                             var buffer = new byte[64 * 1024];
                             int totalRead = 0;
