@@ -20,7 +20,7 @@ namespace AlviRel.Data.API.Service
         public DownloadListItem[] Downloads { get; set; }
         public DownloadListService()
         {
-            LoginService.Instance.LoginChanged += async (a, b) =>
+            LoginService.Instance.LoginChanged += async (sender, e) =>
             {
                 await Init();
             };
@@ -36,8 +36,7 @@ namespace AlviRel.Data.API.Service
                     if (query?.IsSuccess == true)
                     {
                         UnfilteredDownloads = query.Downloads;
-                        var items = await FilterHiddenItems(UnfilteredDownloads).ConfigureAwait(false);
-                        Downloads = items;
+                        Downloads = await FilterHiddenItems(UnfilteredDownloads).ConfigureAwait(false);
                         DataChanged?.Invoke(this, null);
                     }
                 }
@@ -56,9 +55,7 @@ namespace AlviRel.Data.API.Service
             requestParams["token"] = AccessToken;
             requestParams["dl-token"] = downloadToken;
 
-            var result = await SendPostDownloadRequestAsync("download-get", requestParams, cancellationToken, progress);
-            
-            return result;
+            return await SendPostDownloadRequestAsync("download-get", requestParams, cancellationToken, progress);
         }
 
         #region Download Info/List
@@ -79,8 +76,7 @@ namespace AlviRel.Data.API.Service
             await DownloadListFilterRepository.AddHiddenItem(item.Id);
             if (UnfilteredDownloads != null)
             {
-                var items = await FilterHiddenItems(UnfilteredDownloads).ConfigureAwait(false);
-                Downloads = items;
+                Downloads = await FilterHiddenItems(UnfilteredDownloads).ConfigureAwait(false);
                 DataChanged?.Invoke(this, null);
             }
         }
@@ -89,8 +85,7 @@ namespace AlviRel.Data.API.Service
             await DownloadListFilterRepository.RemoveHiddenItem(item.Id);
             if (UnfilteredDownloads != null)
             {
-                var items = await FilterHiddenItems(UnfilteredDownloads).ConfigureAwait(false);
-                Downloads = items;
+                Downloads = await FilterHiddenItems(UnfilteredDownloads).ConfigureAwait(false);
                 DataChanged?.Invoke(this, null);
             }
         }
@@ -116,8 +111,7 @@ namespace AlviRel.Data.API.Service
         {
             if (allItems == null)
                 return null;
-            var hiddenItems = await DownloadListFilterRepository.GetAllHiddenItems();
-            var hidden = hiddenItems;
+            var hidden = await DownloadListFilterRepository.GetAllHiddenItems();
             return allItems.Where(x => !hidden.Any(y => y.DownloadId?.Equals(x.Id) == true)).ToArray();
         }
         #endregion

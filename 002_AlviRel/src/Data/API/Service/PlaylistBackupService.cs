@@ -119,14 +119,14 @@ namespace AlviRel.Data.API.Service
             return false;
         }
 
-        public async Task<bool> RemovePlaylistFromShopApiWithPlaylistKey(PlaylistBackupService.PlaylistKey playlistKey, PlaylistBackupService.PlaylistImageKey coverKey = null)
+        public async Task<bool> RemovePlaylistFromShopApiWithPlaylistKey(PlaylistKey playlistKey, PlaylistImageKey coverKey = null)
         {
             try
             {
                 if (IsAuthorized)
                 {
                     // get image key if not passed
-                    coverKey = coverKey ?? (await GetKeysFromShopApi<PlaylistBackupService.PlaylistImageKey>())?.Where(x => x.PlaylistId == playlistKey.Id).FirstOrDefault();
+                    coverKey = coverKey ?? (await GetKeysFromShopApi<PlaylistImageKey>())?.Where(x => x.PlaylistId == playlistKey.Id).FirstOrDefault();
 
                     var plResponse = await Put(playlistKey.ToString(), null);
                     var itemsResponse = await Put(GetItemsKey(playlistKey.Id), null);
@@ -151,11 +151,10 @@ namespace AlviRel.Data.API.Service
 
         public async Task<bool> RemovePlaylistFromShopApi(MusicMix playlist)
         {
-            var success = await RemovePlaylistFromShopApiWithPlaylistKey(GetPlaylistKey(playlist.Group), GetCoverImageKey(playlist.Group));
-            return success;
+            return await RemovePlaylistFromShopApiWithPlaylistKey(GetPlaylistKey(playlist.Group), GetCoverImageKey(playlist.Group));
         }
 
-        public async Task<(TitleGroup group, Title[] items, byte[] coverImageData)> LoadPlaylistFromShopApi(PlaylistBackupService.PlaylistKey key)
+        public async Task<(TitleGroup group, Title[] items, byte[] coverImageData)> LoadPlaylistFromShopApi(PlaylistKey key)
         {
             TitleGroup group = null;
             Title[] items = null;
@@ -207,9 +206,9 @@ namespace AlviRel.Data.API.Service
             return (group, items, coverImageData);
         }
 
-        public Task<IEnumerable<PlaylistBackupService.PlaylistKey>> GetPlaylistsFromShopApi()
+        public Task<IEnumerable<PlaylistKey>> GetPlaylistsFromShopApi()
         {
-            return GetKeysFromShopApi<PlaylistBackupService.PlaylistKey>();
+            return GetKeysFromShopApi<PlaylistKey>();
         }
 
         private string GetPlaylistKeyString(TitleGroup playlist)
@@ -217,9 +216,9 @@ namespace AlviRel.Data.API.Service
             return GetPlaylistKey(playlist).ToString();
         }
 
-        private PlaylistBackupService.PlaylistKey GetPlaylistKey(TitleGroup playlist)
+        private PlaylistKey GetPlaylistKey(TitleGroup playlist)
         {
-            return new PlaylistBackupService.PlaylistKey { Id = playlist.Id, Name = playlist.Name };
+            return new PlaylistKey { Id = playlist.Id, Name = playlist.Name };
         }
 
         private string GetItemsKey(string playlistId)
@@ -227,13 +226,13 @@ namespace AlviRel.Data.API.Service
             return playlistId + "_Items";
         }
 
-        private PlaylistBackupService.PlaylistImageKey GetCoverImageKey(TitleGroup playlist)
+        private PlaylistImageKey GetCoverImageKey(TitleGroup playlist)
         {
             if (string.IsNullOrEmpty(playlist?.ImageName))
             {
                 return null;
             }
-            return new PlaylistBackupService.PlaylistImageKey { PlaylistId = playlist.Id, ImageName = playlist.ImageName };
+            return new PlaylistImageKey { PlaylistId = playlist.Id, ImageName = playlist.ImageName };
         }
 
         #endregion
