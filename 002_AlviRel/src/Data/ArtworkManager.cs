@@ -31,11 +31,11 @@ namespace AlviRel.Data
 
 		public static ImageSource GetMusicMixArtwork(MusicMix mix)
 		{
-			ImageSource arting = ImageSource.FromFile("cover");
+			ImageSource artwork = ImageSource.FromFile("cover");
 
 			if (mix.Group.Type == TitleGroup.GroupType.FolderPrivateTitleGroup)
 			{
-				arting = ImageSource.FromFile("wowfolder");
+				artwork = ImageSource.FromFile("wowfolder");
 				// set folder title cover if title is available in Wow Music
 				var firstMusicFile = mix.MusicFiles.Count > 0 ? mix.MusicFiles[0] : null;
 				MusicMixFile wowEntryForLocalTitle = null;
@@ -55,7 +55,7 @@ namespace AlviRel.Data
 			if (mix.Group.Type == TitleGroup.GroupType.CustomPlaylist)
 				return RenderCustomPlaylistArtwork(mix);
 
-			return arting;
+			return artwork;
 		}
 
 		/// <summary>
@@ -185,8 +185,7 @@ namespace AlviRel.Data
 
 				using var image = SKImage.FromBitmap(cpBitmap);
 				using var data = image.Encode(SKEncodedImageFormat.Jpeg, 75);
-				var bytes = data.ToArray();
-				return bytes;
+				return data.ToArray();
 			}
 		}
 	}
