@@ -72,12 +72,12 @@ namespace AlviRel.Data.Model
             {
                 await MusicManager.Instance.DeleteMusicMix(m, false);
             }
-            bool d = mixes.Any();
+            bool removed = mixes.Any();
             foreach (var f in SubFolders)
             {
-                d = d | await f.CleanMixes();
+                removed = removed | await f.CleanMixes();
             }
-            return d;
+            return removed;
         }
 
         #region Change Mixes
@@ -121,10 +121,10 @@ namespace AlviRel.Data.Model
             }
         }
 
-        public async Task RemoveSubFolder(MusicFolder mixGroup, bool autosave = true)
+        public async Task RemoveSubFolder(MusicFolder folder, bool autosave = true)
         {
             _ = SubFolders; //Init
-            _subFolders.Remove(mixGroup);
+            _subFolders.Remove(folder);
             if (autosave)
             {
                 await MusicManager.Instance.SaveMusicFolder(this);
@@ -353,7 +353,7 @@ namespace AlviRel.Data.Model
         #region Mix Mixes
         public bool HasPrivateMusicMix()
         {
-            return Task.Run(async () => { bool result = await HasPrivateMusicMixAsync(); return result; }).GetAwaiter().GetResult();
+            return Task.Run(() => HasPrivateMusicMixAsync()).GetAwaiter().GetResult();
         }
 
         public async Task<bool> HasPrivateMusicMixAsync()
