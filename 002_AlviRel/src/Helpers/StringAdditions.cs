@@ -103,21 +103,21 @@ namespace AlviRel.Helpers
 
 			try
 			{
-				var arr1 = new List<string>(s1.Split('.'));
-				var arr2 = new List<string>(s2.Split('.'));
+				var parts1 = new List<string>(s1.Split('.'));
+				var parts2 = new List<string>(s2.Split('.'));
 
 				// normalize the arrays to same amount of items
-				while (arr1.Count < arr2.Count)
-					arr1.Add("0");
-				while (arr2.Count < arr1.Count)
-					arr2.Add("0");
+				while (parts1.Count < parts2.Count)
+					parts1.Add("0");
+				while (parts2.Count < parts1.Count)
+					parts2.Add("0");
 
 				// try comparing items as int
-				for (var i = 0; i < arr1.Count; ++i)
+				for (var i = 0; i < parts1.Count; ++i)
 				{
 					int a, b;
 					// if at this element items are still equal, continue comparing
-					if (Int32.TryParse(arr1[i], out a) && Int32.TryParse(arr2[i], out b))
+					if (Int32.TryParse(parts1[i], out a) && Int32.TryParse(parts2[i], out b))
 					{
 						if (a.CompareTo(b) == 0)
 							continue;
