@@ -29,7 +29,7 @@ namespace AlviRel.ViewModel
         public string Updates { get; set; }
         public bool HasNewVersion;
 
-        public bool ShowUpdateBatch => !string.IsNullOrEmpty(Updates);
+        public bool ShowUpdateBadge => !string.IsNullOrEmpty(Updates);
 
         public NavigationBarViewModel()
         {
@@ -43,7 +43,7 @@ namespace AlviRel.ViewModel
                 HasNewVersion = true;
                 Updates = "U";
                 OnPropertyChanged(nameof(Updates));
-                OnPropertyChanged(nameof(ShowUpdateBatch));
+                OnPropertyChanged(nameof(ShowUpdateBadge));
             };
 
             DownloadListService.Instance.DataChanged += UpdateDownloadBadge;
@@ -71,7 +71,7 @@ namespace AlviRel.ViewModel
                     Updates = downloadsCount > 0 ? downloadsCount.ToString() : string.Empty;
 
                     OnPropertyChanged(nameof(Updates));
-                    OnPropertyChanged(nameof(ShowUpdateBatch));
+                    OnPropertyChanged(nameof(ShowUpdateBadge));
                 });
             }
         }

@@ -75,7 +75,7 @@ namespace AlviRel.Tests.Screens
             var update = (WowDialog)await Tap(T("NewVersionDownload")); // 1.10.0 is newer than 1.9.0
             Assert.Equal(T("NewVersionMessage"), update.Message);
             Assert.Equal("https://updates.example/droid", Started.NewVersionUriString);
-            await Until(() => Header.ShowUpdateBatch && Header.Updates == "U");
+            await Until(() => Header.ShowUpdateBadge && Header.Updates == "U");
             Header.AccountCommand.Execute(null);
             await Tap(T("NewVersionDownload").ToUpperInvariant());
         }, "anna@example.com", () =>
