@@ -385,8 +385,8 @@ namespace AlviRel.ViewModel
                 {
                     sort.Sort((m1, m2) =>
                    {
-                       object obj1 = null;
-                       object obj2 = null;
+                       object key1 = null;
+                       object key2 = null;
                        var f1 = m1 as MusicMixFileTableEntryViewModel;
                        var f2 = m2 as MusicMixFileTableEntryViewModel;
                        var folder1 = m1 as MusicSubFolderTableEntryViewModel;
@@ -397,28 +397,28 @@ namespace AlviRel.ViewModel
                            switch (SortOrder)
                            {
                                case MyMixxSortOrder.ArtistAsc:
-                                   obj1 = f1.File.Title.Artist;
-                                   obj2 = f2.File.Title.Artist;
+                                   key1 = f1.File.Title.Artist;
+                                   key2 = f2.File.Title.Artist;
                                    break;
                                case MyMixxSortOrder.ArtistDesc:
-                                   obj1 = f2.File.Title.Artist;
-                                   obj2 = f1.File.Title.Artist;
+                                   key1 = f2.File.Title.Artist;
+                                   key2 = f1.File.Title.Artist;
                                    break;
                                case MyMixxSortOrder.TitleAsc:
-                                   obj1 = f1.File.Title.TitleName;
-                                   obj2 = f2.File.Title.TitleName;
+                                   key1 = f1.File.Title.TitleName;
+                                   key2 = f2.File.Title.TitleName;
                                    break;
                                case MyMixxSortOrder.TitleDesc:
-                                   obj1 = f2.File.Title.TitleName;
-                                   obj2 = f1.File.Title.TitleName;
+                                   key1 = f2.File.Title.TitleName;
+                                   key2 = f1.File.Title.TitleName;
                                    break;
                                case MyMixxSortOrder.BpmAsc:
-                                   obj1 = f1.File.Title.BPM;
-                                   obj2 = f2.File.Title.BPM;
+                                   key1 = f1.File.Title.BPM;
+                                   key2 = f2.File.Title.BPM;
                                    break;
                                case MyMixxSortOrder.BpmDesc:
-                                   obj1 = f2.File.Title.BPM;
-                                   obj2 = f1.File.Title.BPM;
+                                   key1 = f2.File.Title.BPM;
+                                   key2 = f1.File.Title.BPM;
                                    break;
                                default:
                                    break;
@@ -437,37 +437,37 @@ namespace AlviRel.ViewModel
                        {
                            if (SortOrder == MyMixxSortOrder.TitleDesc)
                            {
-                               obj1 = folder2.Name;
-                               obj2 = folder1.Name;
+                               key1 = folder2.Name;
+                               key2 = folder1.Name;
                            }
                            else
                            {
-                               obj1 = folder1.Name;
-                               obj2 = folder2.Name;
+                               key1 = folder1.Name;
+                               key2 = folder2.Name;
                            }
                        }
-                   if (obj1 == null && obj2 == null)
+                   if (key1 == null && key2 == null)
                        {
                            return 0;
                        }
-                       else if (obj1 == null && obj2 != null)
+                       else if (key1 == null && key2 != null)
                        {
                            return -1;
                        }
-                       else if (obj1 != null && obj2 == null)
+                       else if (key1 != null && key2 == null)
                        {
                            return 1;
                        }
-                   if (obj1 is int && obj2 is int)
+                   if (key1 is int && key2 is int)
                        {
-                           int o1 = (int)obj1;
-                           int o2 = (int)obj2;
+                           int o1 = (int)key1;
+                           int o2 = (int)key2;
                            return o1.CompareTo(o2);
                        }
-                       if (obj1 is string && obj2 is string)
+                       if (key1 is string && key2 is string)
                        {
-                           string s1 = (string)obj1;
-                           string s2 = (string)obj2;
+                           string s1 = (string)key1;
+                           string s2 = (string)key2;
                            int res = s1.CompareTo(s2);
                            if (res == 0)
                            {

@@ -266,37 +266,35 @@ namespace AlviRel.ViewModel.NavigationViewModels
 
                     foreach (var x in subfolders)
                     {
-                        var viewModel = new MusicSubFolderTableEntryViewModel(x);
-
-                        newItems.Add(viewModel);
+                        newItems.Add(new MusicSubFolderTableEntryViewModel(x));
                     }
 
                     // sortieren
 
                     newItems.Sort((x, y) =>
                     {
-                        var string1 = string.Empty;
-                        var string2 = string.Empty;
+                        var xName = string.Empty;
+                        var yName = string.Empty;
 
-                        if (x is MusicMixTableEntryViewModel vm1)
+                        if (x is MusicMixTableEntryViewModel xMix)
                         {
-                            string1 = vm1.Name;
+                            xName = xMix.Name;
                         }
-                        else if (x is MusicSubFolderTableEntryViewModel sfvm1)
+                        else if (x is MusicSubFolderTableEntryViewModel xFolder)
                         {
-                            string1 = sfvm1.Name;
-                        }
-
-                        if (y is MusicMixTableEntryViewModel vm2)
-                        {
-                            string2 = vm2.Name;
-                        }
-                        else if (y is MusicSubFolderTableEntryViewModel sfvm2)
-                        {
-                            string2 = sfvm2.Name;
+                            xName = xFolder.Name;
                         }
 
-                        return string1.ToLowerInvariant().CompareTo(string2.ToLowerInvariant());
+                        if (y is MusicMixTableEntryViewModel yMix)
+                        {
+                            yName = yMix.Name;
+                        }
+                        else if (y is MusicSubFolderTableEntryViewModel yFolder)
+                        {
+                            yName = yFolder.Name;
+                        }
+
+                        return xName.ToLowerInvariant().CompareTo(yName.ToLowerInvariant());
                     });
 
                     // ergebnisse zuweisen
@@ -350,11 +348,11 @@ namespace AlviRel.ViewModel.NavigationViewModels
                     }
                 }
             }
-            else if (item is MusicMixFileTableEntryViewModel fillvm)
+            else if (item is MusicMixFileTableEntryViewModel fileVm)
             {
                 if (AutoAddMusicMix != null)
                 {
-                    var executed = await DialogService.Instance.ShowAddItemToMusicMixDialogAsync(AutoAddMusicMix, new MusicMixFile(fillvm.File.Title));
+                    var executed = await DialogService.Instance.ShowAddItemToMusicMixDialogAsync(AutoAddMusicMix, new MusicMixFile(fileVm.File.Title));
 
                     if (!executed)
                     {
@@ -370,19 +368,19 @@ namespace AlviRel.ViewModel.NavigationViewModels
                 }
                 else
                 {
-                    var mix = MusicManager.Instance.MusicMixForFile(fillvm.File);
+                    var mix = MusicManager.Instance.MusicMixForFile(fileVm.File);
 
                     if (mix != null)
                     {
-                        PlayerManager.Instance.Play(mix, mix.MusicFiles.IndexOf(fillvm.File), true);
+                        PlayerManager.Instance.Play(mix, mix.MusicFiles.IndexOf(fileVm.File), true);
 
                         NavigationService.Instance.OpenPlayer();
                     }
                 }
             }
-            else  if (item is MusicSubFolderTableEntryViewModel sfvm)
+            else  if (item is MusicSubFolderTableEntryViewModel folderVm)
             {
-                NavigationService.Instance.MusicMixGroup(new MusicMixGroupViewModel(sfvm.SubFolder) { AutoAddMusicMix = AutoAddMusicMix, FilterString = FilterString }, true);
+                NavigationService.Instance.MusicMixGroup(new MusicMixGroupViewModel(folderVm.SubFolder) { AutoAddMusicMix = AutoAddMusicMix, FilterString = FilterString }, true);
             }
         }
 
@@ -416,9 +414,9 @@ namespace AlviRel.ViewModel.NavigationViewModels
             {
                 await DialogService.Instance.ShowMusicMixOptionsDialogAsync(vm.Mix);
             }
-            else if (item is MusicSubFolderTableEntryViewModel sfvm)
+            else if (item is MusicSubFolderTableEntryViewModel folderVm)
             {
-                await DialogService.Instance.ShowMusicMixFolderOptionsDialogAsync(sfvm.SubFolder);
+                await DialogService.Instance.ShowMusicMixFolderOptionsDialogAsync(folderVm.SubFolder);
             }
         }
 
