@@ -128,12 +128,12 @@ namespace AlviRel.ViewModel
         {
             MediaItem = mediaItem;
             // Look up the mix file or library item the media item was played from
-            object foundCollection = PlayerManager.Instance.ItemForMediaItem(mediaItem);
-            if (foundCollection is MusicMixFile mixFile)
+            object foundItem = PlayerManager.Instance.ItemForMediaItem(mediaItem);
+            if (foundItem is MusicMixFile mixFile)
             {
                 CorrespondingMixFile = mixFile;
             }
-            else if (foundCollection is ILibraryItem libraryItem)
+            else if (foundItem is ILibraryItem libraryItem)
             {
                 CorrespondingLibraryItem = libraryItem;
             }

@@ -162,9 +162,9 @@ namespace AlviRel.ViewModel {
 
             if (WMMediaPlayer.WMMediaPlayer.Instance.CurrentItem != null) {
                 if (WMMediaPlayer.WMMediaPlayer.Instance.CurrentItem.CurrentPosition < 5) {
-                    var nextIndex = WMMediaPlayer.WMMediaPlayer.Instance.IndexOfCurrentItem - 1;
-                    if (nextIndex >= 0) {
-                        WMMediaPlayer.WMMediaPlayer.Instance.PlayItem(WMMediaPlayer.WMMediaPlayer.Instance[nextIndex]);
+                    var previousIndex = WMMediaPlayer.WMMediaPlayer.Instance.IndexOfCurrentItem - 1;
+                    if (previousIndex >= 0) {
+                        WMMediaPlayer.WMMediaPlayer.Instance.PlayItem(WMMediaPlayer.WMMediaPlayer.Instance[previousIndex]);
                     }
                 } else {
                     WMMediaPlayer.WMMediaPlayer.Instance.CurrentItem.CurrentPosition = 0;

@@ -125,15 +125,15 @@ namespace AlviRel.ViewModel.CommonDataTemplates
                 {
                     return Mix.BpmRangeFromMetadata + " BPM";
                 }
-                var bmpMin = this.Mix.BpmMin;
-                var bmpMax = this.Mix.BpmMax;
-                if (bmpMin > 0 && bmpMax > 0)
+                var bpmMin = this.Mix.BpmMin;
+                var bpmMax = this.Mix.BpmMax;
+                if (bpmMin > 0 && bpmMax > 0)
                 {
-                    if (bmpMin == bmpMax)
+                    if (bpmMin == bpmMax)
                     {
-                        return $"{bmpMin} BPM";
+                        return $"{bpmMin} BPM";
                     }
-                    return $"{bmpMin} - {bmpMax} BPM";
+                    return $"{bpmMin} - {bpmMax} BPM";
                 }
                 return "NoBpm".Translate();
             }

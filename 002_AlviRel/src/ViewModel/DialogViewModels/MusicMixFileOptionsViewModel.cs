@@ -24,10 +24,10 @@ namespace AlviRel.ViewModel.DialogViewModels
 
             if (ParentMix?.Group.Type == TitleGroup.GroupType.FolderPrivateTitleGroup)
             {
-                var tmpTitle = MusicManager.Instance.SearchMyMixxFiles(null).FirstOrDefault(x => x.Title.Id == file.Title.Id);
-                if(tmpTitle != null)
+                var myMixxFile = MusicManager.Instance.SearchMyMixxFiles(null).FirstOrDefault(x => x.Title.Id == file.Title.Id);
+                if(myMixxFile != null)
                 {
-                    ParentMix = MusicManager.Instance.MusicMixForFile(tmpTitle) ?? ParentMix;
+                    ParentMix = MusicManager.Instance.MusicMixForFile(myMixxFile) ?? ParentMix;
                 }
             }
 

@@ -186,8 +186,8 @@ namespace AlviRel.ViewModel.NavigationViewModels
                 if (musicMixFile == null)
                     return;
 
-                var userCanceled = await DialogService.Instance.ShowAddItemToMusicMixDialogAsync(this.AutoAddMusicMix, musicMixFile);
-                if (!userCanceled)
+                var added = await DialogService.Instance.ShowAddItemToMusicMixDialogAsync(this.AutoAddMusicMix, musicMixFile);
+                if (!added)
                     return;
 
                 var action = await DialogService.Instance.ShowAddItemToMusicMixSuccessDialogAsync(this.AutoAddMusicMix);
