@@ -106,8 +106,7 @@ namespace AlviRel.ViewModel
                 // in the guis.
                 TitleUserComment[] comments = Task.Run(async () =>
                 {
-                    TitleUserComment[] comments_ = await MusicManager.Instance.MixFileGetComments(CorrespondingMixFile);
-                    return comments_;
+                    return await MusicManager.Instance.MixFileGetComments(CorrespondingMixFile);
                 }).GetAwaiter().GetResult();
                 
                 if (comments == null)

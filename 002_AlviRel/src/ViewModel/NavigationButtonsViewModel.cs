@@ -47,8 +47,7 @@ namespace AlviRel.ViewModel
         {
             if (MusicManager.Instance.Playlists.IsEmpty)
             {
-                Page page = Application.Current.MainPage;
-                MainPage mainPage = page as MainPage;
+                MainPage mainPage = Application.Current.MainPage as MainPage;
 
                 if (mainPage != null)
                 {

@@ -403,8 +403,7 @@ namespace AlviRel.ViewModel {
         }
         public ImageSource TempoLockImageSource {
             get {
-                var str = WMMediaPlayer.WMMediaPlayer.Instance.FixBPM ? "lock_closed" : "lock_open";
-                return ImageSource.FromFile(str);
+                return ImageSource.FromFile(WMMediaPlayer.WMMediaPlayer.Instance.FixBPM ? "lock_closed" : "lock_open");
             }
         }
         public bool TempoLocked => WMMediaPlayer.WMMediaPlayer.Instance.FixBPM;
@@ -522,8 +521,7 @@ namespace AlviRel.ViewModel {
                 var seconds = mediaItem.CorrespondingMixFile.Title.Duration * fraction;
                 var comments = await MusicManager.Instance.MixFileGetComments(mediaItem.CorrespondingMixFile);
                 var minDelta = mediaItem.CorrespondingMixFile.Title.Duration / 40.0;
-                var foundComment = comments.FirstOrDefault(x => x.Position.HasValue && Math.Abs(x.Position.Value - seconds) < minDelta);
-                return foundComment;
+                return comments.FirstOrDefault(x => x.Position.HasValue && Math.Abs(x.Position.Value - seconds) < minDelta);
             }
             return null;
         }
@@ -540,8 +538,7 @@ namespace AlviRel.ViewModel {
             if (mediaItem?.CorrespondingMixFile != null && mediaItem.CorrespondingMixFile.Title.Type != TitleType.Silence) {
                 var comments = await MusicManager.Instance.MixFileGetComments(mediaItem.CorrespondingMixFile);
                 double minDelta = (mediaItem.CorrespondingMixFile.Title.Duration / 40.0);
-                var foundComment = comments.FirstOrDefault(x => x.Position.HasValue && Math.Abs(x.Position.Value - seconds) < minDelta);
-                return foundComment;
+                return comments.FirstOrDefault(x => x.Position.HasValue && Math.Abs(x.Position.Value - seconds) < minDelta);
             }
             return null;
         }
@@ -551,8 +548,7 @@ namespace AlviRel.ViewModel {
             var mediaItem = MediaItems?.FirstOrDefault(x => x.IsPlaying);
             if (mediaItem?.CorrespondingMixFile != null) {
                 var comments = Task.Run(async () => {
-                    var comments = await MusicManager.Instance.MixFileGetComments(mediaItem.CorrespondingMixFile);
-                    return comments;
+                    return await MusicManager.Instance.MixFileGetComments(mediaItem.CorrespondingMixFile);
                 }).GetAwaiter().GetResult();
                 if (comments != null) {
                     foreach (var comment in comments) {

@@ -254,8 +254,7 @@ namespace AlviRel.ViewModel.CommonDataTemplates
                 {
                     var comments = await MusicManager.Instance.MixFileGetComments(File);
                     // A comment with a null Position counts as the default comment.
-                    var existingComment = comments.FirstOrDefault(x => x.Position == null);
-                    return existingComment;
+                    return comments.FirstOrDefault(x => x.Position == null);
                 }).GetAwaiter().GetResult();
 
                 return comment != null;
@@ -273,8 +272,7 @@ namespace AlviRel.ViewModel.CommonDataTemplates
         {
             get
             {
-                var numFolders = MusicManager.Instance.MyMixxRootFolder.FoldersContainingTitleInPrivateMix(File.Title, true).Length;
-                return numFolders;
+                return MusicManager.Instance.MyMixxRootFolder.FoldersContainingTitleInPrivateMix(File.Title, true).Length;
             }
         }
 

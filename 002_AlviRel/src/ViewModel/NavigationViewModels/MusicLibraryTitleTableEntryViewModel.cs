@@ -30,7 +30,7 @@ namespace AlviRel.ViewModel.NavigationViewModels
         {
             // Matching is by reference, so only the same item instance counts. Both the old and
             // the new row notify, so one turns off and the other turns on.
-            if ((object)this.Item == e.OldItem || (object)this.Item == e.NewItem)
+            if (this.Item == e.OldItem || this.Item == e.NewItem)
             {
                 this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("IsPlaying"));
             }
@@ -80,7 +80,7 @@ namespace AlviRel.ViewModel.NavigationViewModels
             {
                 object playingItem = PlayerManager.Instance.GetPlayingItem();
                 // The null check keeps every row from reporting playing when nothing plays.
-                return playingItem != null && (object)Item == playingItem;
+                return playingItem != null && Item == playingItem;
             }
         }
 
