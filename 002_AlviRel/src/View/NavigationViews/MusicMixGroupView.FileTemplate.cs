@@ -6,7 +6,7 @@ namespace AlviRel.View.NavigationViews
 {
     public partial class MusicMixGroupView : global::CalneZa.View.DSNavigationView, global::AlviRel.View.Basic.IWowNavigationView
     {
-        private sealed partial class ge
+        private sealed partial class FileItemLoader
         {
             internal object LoadDataTemplate()
             {

@@ -140,19 +140,19 @@ namespace AlviRel.View.NavigationViews
 
             var groupHeaderTemplates = new DSTypeNameDataTemplateDictionary();
 
-            var mixHeaderLoader = new gc { root = this };
+            var mixHeaderLoader = new MixHeaderLoader { root = this };
             var mixHeaderTemplate = new DataTemplate(mixHeaderLoader.LoadDataTemplate);
             mixHeaderLoader.parentValues = new object[] { mixHeaderTemplate, groupHeaderTemplates, tableView, grid, this };
             groupHeaderTemplates.Add("MusicMixTableEntryViewModel", mixHeaderTemplate);
 
-            var subFolderHeaderLoader = new gd { root = this };
+            var subFolderHeaderLoader = new SubFolderHeaderLoader { root = this };
             var subFolderHeaderTemplate = new DataTemplate(subFolderHeaderLoader.LoadDataTemplate);
             subFolderHeaderLoader.parentValues = new object[] { subFolderHeaderTemplate, groupHeaderTemplates, tableView, grid, this };
             groupHeaderTemplates.Add("MusicSubFolderTableEntryViewModel", subFolderHeaderTemplate);
 
             tableView.SetValue(DSTableView.GroupHeaderTemplatesProperty, groupHeaderTemplates);
 
-            var itemLoader = new ge { root = this };
+            var itemLoader = new FileItemLoader { root = this };
             var itemTemplate = new DataTemplate(itemLoader.LoadDataTemplate);
             itemLoader.parentValues = new object[] { itemTemplate, tableView, grid, this };
             tableView.SetValue(DSTableView.ItemTemplateProperty, itemTemplate);

@@ -9,7 +9,7 @@ namespace AlviRel.View.NavigationViews
 {
     public partial class MusicMixGroupView : DSNavigationView, IWowNavigationView
     {
-        private sealed partial class gc
+        private sealed partial class MixHeaderLoader
         {
             internal object LoadDataTemplate()
             {

@@ -130,13 +130,13 @@ namespace AlviRel.View.NavigationViews
             });
         }
     
-        private sealed partial class gc
+        private sealed partial class MixHeaderLoader
         {
             internal MusicMixGroupView root;
             internal object[] parentValues;
         }
 
-        private sealed partial class gd
+        private sealed partial class SubFolderHeaderLoader
         {
             internal MusicMixGroupView root;
             internal object[] parentValues;
@@ -147,7 +147,7 @@ namespace AlviRel.View.NavigationViews
             }
         }
 
-        private sealed partial class ge
+        private sealed partial class FileItemLoader
         {
             internal MusicMixGroupView root;
             internal object[] parentValues;
