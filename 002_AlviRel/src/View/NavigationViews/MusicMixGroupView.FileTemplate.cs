@@ -4,7 +4,7 @@ using Xamarin.Forms.Internals;
 
 namespace AlviRel.View.NavigationViews
 {
-    public partial class MusicMixGroupView : global::CalneZa.View.DSNavigationView, global::AlviRel.View.Basic.IWowNavigationView
+    public partial class MusicMixGroupView : DSNavigationView, Basic.IWowNavigationView
     {
         private sealed partial class FileItemLoader
         {
@@ -46,8 +46,8 @@ namespace AlviRel.View.NavigationViews
                 commentButton.SetValue(Image.AspectProperty, Aspect.AspectFit);
                 commentButton.SetValue(VisualElement.HeightRequestProperty, 30d);
                 commentButton.SetValue(VisualElement.WidthRequestProperty, 15d);
-                commentButton.SetValue(global::Xamarin.Forms.View.VerticalOptionsProperty, LayoutOptions.Center);
-                commentButton.SetValue(global::Xamarin.Forms.View.HorizontalOptionsProperty, LayoutOptions.End);
+                commentButton.SetValue(Xamarin.Forms.View.VerticalOptionsProperty, LayoutOptions.Center);
+                commentButton.SetValue(Xamarin.Forms.View.HorizontalOptionsProperty, LayoutOptions.End);
                 commentButton.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasDefaultComment"));
                 commentButton.SetBinding(DSImageButton.CommandProperty, new Binding("BindingContext.FileCommentCommand", source: FindReference("ThisMusicMixGroupView")));
                 commentButton.SetBinding(DSImageButton.CommandParameterProperty, new Binding("."));
@@ -71,8 +71,8 @@ namespace AlviRel.View.NavigationViews
                 optionsButton.SetValue(VisualElement.BackgroundColorProperty, Color.Transparent);
                 optionsButton.SetValue(VisualElement.HeightRequestProperty, 30d);
                 optionsButton.SetValue(VisualElement.WidthRequestProperty, 30d);
-                optionsButton.SetValue(global::Xamarin.Forms.View.VerticalOptionsProperty, LayoutOptions.Center);
-                optionsButton.SetValue(global::Xamarin.Forms.View.HorizontalOptionsProperty, LayoutOptions.End);
+                optionsButton.SetValue(Xamarin.Forms.View.VerticalOptionsProperty, LayoutOptions.Center);
+                optionsButton.SetValue(Xamarin.Forms.View.HorizontalOptionsProperty, LayoutOptions.End);
                 optionsButton.SetBinding(DSImageButton.CommandProperty, new Binding("BindingContext.FileOptionsCommand", source: FindReference("ThisMusicMixGroupView")));
                 optionsButton.SetBinding(DSImageButton.CommandParameterProperty, new Binding("."));
                 optionsButton.SetBinding(VisualElement.InputTransparentProperty, new Binding("BindingContext.OptionsEnabled", converter: (IValueConverter)FindResource("Inverter"), source: FindReference("ThisMusicMixGroupView")));
@@ -94,7 +94,7 @@ namespace AlviRel.View.NavigationViews
                 upButton.SetValue(Image.SourceProperty, ImageSource.FromFile("button_up"));
                 upButton.SetValue(VisualElement.BackgroundColorProperty, Color.Transparent);
                 upButton.SetValue(VisualElement.HeightRequestProperty, 20d);
-                upButton.SetValue(global::Xamarin.Forms.View.VerticalOptionsProperty, LayoutOptions.FillAndExpand);
+                upButton.SetValue(Xamarin.Forms.View.VerticalOptionsProperty, LayoutOptions.FillAndExpand);
                 upButton.SetBinding(DSImageButton.CommandProperty, new Binding("BindingContext.MoveFileUpCommand", source: FindReference("ThisMusicMixGroupView")));
                 upButton.SetBinding(DSImageButton.CommandParameterProperty, new Binding("."));
                 moveButtons.Children.Add(upButton);
@@ -103,7 +103,7 @@ namespace AlviRel.View.NavigationViews
                 downButton.SetValue(Image.SourceProperty, ImageSource.FromFile("button_down"));
                 downButton.SetValue(VisualElement.BackgroundColorProperty, Color.Transparent);
                 downButton.SetValue(VisualElement.HeightRequestProperty, 20d);
-                downButton.SetValue(global::Xamarin.Forms.View.VerticalOptionsProperty, LayoutOptions.FillAndExpand);
+                downButton.SetValue(Xamarin.Forms.View.VerticalOptionsProperty, LayoutOptions.FillAndExpand);
                 downButton.SetBinding(DSImageButton.CommandProperty, new Binding("BindingContext.MoveFileDownCommand", source: FindReference("ThisMusicMixGroupView")));
                 downButton.SetBinding(DSImageButton.CommandParameterProperty, new Binding("."));
                 moveButtons.Children.Add(downButton);
