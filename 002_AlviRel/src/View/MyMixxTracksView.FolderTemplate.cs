@@ -6,7 +6,7 @@ namespace AlviRel.View
 {
     public partial class MyMixxTracksView : DSNavigationView, IWowNavigationView
     {
-        private Grid LoadDataTemplate()
+        private Grid CreateFolderItemView()
         {
             var grid = new Grid
             {

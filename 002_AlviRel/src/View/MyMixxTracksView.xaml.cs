@@ -25,7 +25,7 @@ namespace AlviRel.View
             InitializeComponent();
 
             BindingContext = new MyMixxTracksViewModel(parentFolder, autoAddPlaylist, filterString);
-            ListView.ItemTemplates = new DSTypeNameDataTemplateDictionary { { "MusicMixFileTableEntryViewModel", new DataTemplate(CreateTrackItemView) }, { "MusicSubFolderTableEntryViewModel", new DataTemplate(LoadDataTemplate) } };
+            ListView.ItemTemplates = new DSTypeNameDataTemplateDictionary { { "MusicMixFileTableEntryViewModel", new DataTemplate(CreateTrackItemView) }, { "MusicSubFolderTableEntryViewModel", new DataTemplate(CreateFolderItemView) } };
             StatusBarHeight = 0; //Stretch to top
 
             if (parentFolder == MusicManager.Instance.MyMixxRootFolder)
