@@ -46,11 +46,11 @@ namespace AlviRel.View.NavigationViews
                 }
                 if (MusicLibraryManager.Instance.HasTitles)
                 {
-                    var titelView = new MusicLibraryTitlesView(new MusicLibraryTitlesViewModel()
+                    var titlesView = new MusicLibraryTitlesView(new MusicLibraryTitlesViewModel()
                     {
                         AutoAddMusicMix = autoAddPlaylist
                     });
-                    musicLibraryItems.Add(titelView);
+                    musicLibraryItems.Add(titlesView);
                 }
                 if (MusicLibraryManager.Instance.HasAlbums)
                 {
