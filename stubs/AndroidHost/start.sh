@@ -8,7 +8,7 @@ cd "$(dirname "$0")/../.."
 data="$HOME/.alvirel-host"
 [ "${1:-}" != "--data" ] || data="$2"
 bash stubs/ShopServer/setup.sh >/dev/null </dev/null
-bash 003_AlviRel/setup.sh </dev/null
+bash AlviRel.Droid/setup.sh </dev/null
 dotnet build stubs/ShopServer -nologo -v q "-clp:NoSummary;ErrorsOnly" </dev/null
 dotnet build stubs/AndroidHost -nologo -v q "-clp:NoSummary;ErrorsOnly" </dev/null
 [ -d "$data/shop" ] || { mkdir -p "$data" && cp -r stubs/ShopServer/data "$data/shop"; }

@@ -8,7 +8,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 framework=/usr/share/android-framework-res/framework-res.apk
 if ! command -v aapt >/dev/null || [ ! -f "$framework" ]; then
-    echo "resource.sh: error: aapt or $framework is missing; run 'bash 003_AlviRel/setup.sh' as root" >&2
+    echo "resource.sh: error: aapt or $framework is missing; run 'bash AlviRel.Droid/setup.sh' as root" >&2
     exit 1
 fi
 out="$1"
@@ -26,7 +26,7 @@ awk -v names="$names" '
 BEGIN {
     n = split(names, a, " ")
     for (i = 1; i <= n; i++) file[tolower(a[i])] = a[i]
-    print "// Made by 003_AlviRel/resource.sh with aapt from AndroidManifest.xml and Resources/; do not edit."
+    print "// Made by AlviRel.Droid/resource.sh with aapt from AndroidManifest.xml and Resources/; do not edit."
     print "namespace AlviRel.Droid\n{\n    public partial class Resource\n    {"
 }
 /public static final class [a-z]+ \{/ { print "        public static class " toupper(substr($5, 1, 1)) substr($5, 2) "\n        {" }
