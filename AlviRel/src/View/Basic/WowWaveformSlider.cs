@@ -319,13 +319,13 @@ namespace AlviRel.View.Basic
 
         static void MarkerSourcePropertyChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            if (oldValue is INotifyCollectionChanged observableSource)
+            if (oldValue is INotifyCollectionChanged oldSource)
             {
-                observableSource.CollectionChanged -= (bindable as WowWaveformSlider).MarkerSource_CollectionChanged;
+                oldSource.CollectionChanged -= (bindable as WowWaveformSlider).MarkerSource_CollectionChanged;
             }
-            if (newValue is INotifyCollectionChanged observableSource2)
+            if (newValue is INotifyCollectionChanged newSource)
             {
-                observableSource2.CollectionChanged += (bindable as WowWaveformSlider).MarkerSource_CollectionChanged;
+                newSource.CollectionChanged += (bindable as WowWaveformSlider).MarkerSource_CollectionChanged;
             }
 
             (bindable as WowWaveformSlider)?.RefreshMarkers();
