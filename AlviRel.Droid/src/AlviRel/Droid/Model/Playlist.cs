@@ -77,21 +77,21 @@ namespace AlviRel.Droid.Model
                                     int hasLocal = c.GetInt(1);
                                     if (hasLocal != 0)
                                     {
-                                        string[] _cols = {
+                                        string[] columns = {
                                         "title",
                                                 "album",
                                                 "artist"
                         };
 
-                                        string _selection = "_id = " + id.ToString();
+                                        string selection = "_id = " + id.ToString();
 
-                                        ICursor _c = MusicLibrary.AppContext.ContentResolver.Query(MediaStore.Audio.Media.ExternalContentUri, _cols, _selection, null, MediaStore.Audio.Media.InterfaceConsts.TitleKey);
+                                        ICursor trackCursor = MusicLibrary.AppContext.ContentResolver.Query(MediaStore.Audio.Media.ExternalContentUri, columns, selection, null, MediaStore.Audio.Media.InterfaceConsts.TitleKey);
 
-                                        if (_c != null && _c.MoveToFirst())
+                                        if (trackCursor != null && trackCursor.MoveToFirst())
                                         {
-                                            string title = _c.GetString(0);
-                                            string alb = _c.GetString(1);
-                                            string art = _c.GetString(2);
+                                            string title = trackCursor.GetString(0);
+                                            string alb = trackCursor.GetString(1);
+                                            string art = trackCursor.GetString(2);
 
                                             _libraryItems.Add(new LibraryItem(id) { CustomTrackNo = c.Position + 1, Name = (string.IsNullOrWhiteSpace(title) || title.Equals("<unknown>")) ? null : title, Album = (string.IsNullOrWhiteSpace(alb) || alb.Equals("<unknown>")) ? null : alb, Artist = (string.IsNullOrWhiteSpace(art) || art.Equals("<unknown>")) ? null : art });
 
@@ -100,8 +100,8 @@ namespace AlviRel.Droid.Model
                                                 _firstItem = _libraryItems[0];
                                             }
                                         }
-                                        if (_c != null)
-                                            _c.Close();
+                                        if (trackCursor != null)
+                                            trackCursor.Close();
                                     }
                                     else
                                     {
@@ -160,26 +160,26 @@ namespace AlviRel.Droid.Model
                                 int hasLocal = c.GetInt(1);
                                 if (hasLocal != 0)
                                 {
-                                    string[] _cols = {
+                                    string[] columns = {
                                     "title",
                                             "album",
                                             "artist"
                         };
 
-                                    string _selection = "_id = " + id.ToString();
+                                    string selection = "_id = " + id.ToString();
 
-                                    ICursor _c = MusicLibrary.AppContext.ContentResolver.Query(MediaStore.Audio.Media.ExternalContentUri, _cols, _selection, null, MediaStore.Audio.Media.InterfaceConsts.TitleKey);
+                                    ICursor trackCursor = MusicLibrary.AppContext.ContentResolver.Query(MediaStore.Audio.Media.ExternalContentUri, columns, selection, null, MediaStore.Audio.Media.InterfaceConsts.TitleKey);
 
-                                    if (_c != null && _c.MoveToFirst())
+                                    if (trackCursor != null && trackCursor.MoveToFirst())
                                     {
-                                        string title = _c.GetString(0);
-                                        string alb = _c.GetString(1);
-                                        string art = _c.GetString(2);
+                                        string title = trackCursor.GetString(0);
+                                        string alb = trackCursor.GetString(1);
+                                        string art = trackCursor.GetString(2);
 
                                         _firstItem = new LibraryItem(id) { CustomTrackNo = 1, Name = (string.IsNullOrWhiteSpace(title) || title.Equals("<unknown>")) ? null : title, Album = (string.IsNullOrWhiteSpace(alb) || alb.Equals("<unknown>")) ? null : alb, Artist = (string.IsNullOrWhiteSpace(art) || art.Equals("<unknown>")) ? null : art };
                                     }
-                                    if (_c != null)
-                                        _c.Close();
+                                    if (trackCursor != null)
+                                        trackCursor.Close();
                                 }
                             }
                             if (c != null)
